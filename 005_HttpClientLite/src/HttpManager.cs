@@ -1,0 +1,125 @@
+using HttpClientLite.Configurations.interfaces;
+using HttpClientLite.Handlers.interfaces;
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace HttpClientLite
+{
+    /// <summary>
+    /// Default manager: lazily creates its HttpClient and runs the configurations and handlers
+    /// around every send.
+    /// </summary>
+    public class HttpManager : HttpManagerBase
+    {
+        public HttpManager()
+        { }
+
+        public HttpManager(string baseAddress) : base(baseAddress) { }
+
+        /// <summary>
+        /// Adopts a caller's client; Dispose on this manager disposes that client too.
+        /// </summary>
+        public HttpManager(HttpClient httpClient) : this()
+        {
+            this.httpClient = httpClient;
+            baseAddress = httpClient.BaseAddress?.ToString();
+        }
+
+        /// <summary>
+        /// Blocks on the async path, so it carries the same configuration, handler and exception
+        /// behaviour.
+        /// </summary>
+        public override HttpResponseMessage Send(HttpRequestMessage httpRequest)
+            => SendAsync(httpRequest).GetAwaiter().GetResult();
+
+        public override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage httpRequest, CancellationToken? cancellationToken = default)
+        {
+            HttpRequestMessage cloneHttpRequest = null;
+            HttpResponseMessage httpResponse = null;
+
+            try
+            {
+                var httpClient = GetHttpClient();
+
+                // Configurations run on every send, so anything they add to the client accumulates
+                // across calls.
+                PreSendConfiguration(httpRequest);
+
+
+                if (cancellationToken != null)
+                    httpResponse = await httpClient.SendAsync(httpRequest, cancellationToken.Value);
+                else
+                    httpResponse = await httpClient.SendAsync(httpRequest);
+
+                // The clone is made only when a handler exists, after the original was sent, so
+                // handlers get a fresh request to resend.
+                if (_responseMessageHandler.Any())
+                {
+                    cloneHttpRequest = await HttpHelper.CloneAsync(httpRequest);
+
+                    // Handlers run in registration order, each receiving the response returned by
+                    // the one before.
+                    foreach (var handler in _responseMessageHandler)
+                        httpResponse = await handler.HandleAsync(this, httpClient, cloneHttpRequest, httpResponse, cancellationToken);
+                }
+
+                return httpResponse;
+            }
+            catch (Exception ex)
+            {
+                // httpResponse is null if the send itself failed.
+                foreach (var handler in _httpManagerExceptionHandler)
+                    handler.Handle(ex, httpResponse);
+
+                // Without throwing enabled, failures reach callers only as a null response.
+                if (IsThrowException)
+                    throw;
+
+                return null;
+            }
+            finally
+            {
+                if (cloneHttpRequest != null)
+                    cloneHttpRequest.Dispose();
+            }
+
+        }
+
+        /// <summary>
+        /// Creates the client on first use, applying BaseAddress only when it is not blank.
+        /// </summary>
+        private HttpClient GetHttpClient()
+        {
+            if (httpClient == null)
+            {
+                httpClient = new HttpClient();
+
+                if (!string.IsNullOrWhiteSpace(BaseAddress))
+                    httpClient.BaseAddress = new Uri(BaseAddress);
+            }
+
+            return httpClient;
+        }
+
+        /// <summary>
+        /// Order matters: manager configurations may change BaseAddress and so replace the client,
+        /// which is fetched only afterwards.
+        /// </summary>
+        private void PreSendConfiguration(HttpRequestMessage httpRequest)
+        {
+            foreach (var configuration in _httpManagerConfiguration)
+                configuration.Configure(this);
+
+            var httpClient = GetHttpClient();
+
+            foreach (var configuration in _httpClientConfiguration)
+                configuration.Configure(httpClient);
+
+            foreach (var configuration in _requestMessageConfiguration)
+                configuration.Configure(httpRequest);
+        }
+    }
+}
