@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using static GaltaTo.Toolbar.Toolbar;
 
 namespace GaltaTo.Toolbar.Components;
 

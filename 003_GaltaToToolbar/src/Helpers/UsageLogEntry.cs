@@ -9,6 +9,7 @@ using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.RefactorNames;
 using GaltaTo.Toolbar.Models;
 using Autodesk.Revit.DB;
+using static GaltaTo.Toolbar.Toolbar;
 
 namespace GaltaTo.Toolbar.Helpers;
 

@@ -833,7 +833,7 @@ namespace GaltaTo.Toolbar.Models
         /// </summary>
         public ViewPlan GetOrCreateBlankViewPlanTemplate()
         {
-            if (RevitVersion == GardeniaVersions.v2019)
+            if (RevitVersion == RevitVersionEnum.Nineteen)
             {
                 return GetOrCreateBlankViewPlanTemplate2019();
             }

@@ -1,4 +1,3 @@
-using GaltaTo.Client.Resources;
 using GaltaTo.Shared.Models;
 using LiteDB;
 using Microsoft.AspNetCore.Components;

@@ -1,4 +1,3 @@
-using GaltaTo.Client.Utils;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 

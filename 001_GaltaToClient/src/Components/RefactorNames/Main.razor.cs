@@ -1,4 +1,3 @@
-using GaltaTo.Client.Util;
 using GaltaTo.Shared.Models.RefactorNames;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

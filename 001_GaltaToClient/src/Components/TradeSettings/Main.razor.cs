@@ -883,7 +883,7 @@ namespace GaltaTo.Client.Components.TradeSettings
         private async Task DownloadJsonFile()
         {
             // Serialize the object into a JSON string
-            var jsonString = JsonSerializer.Serialize(_selectedTradeSettingSet, new JsonSerializerOptions { WriteIndented = true });
+            var jsonString = System.Text.Json.JsonSerializer.Serialize(_selectedTradeSettingSet, new JsonSerializerOptions { WriteIndented = true });
 
             // Encode the JSON string as a base64 string
             var jsonBytes = Encoding.UTF8.GetBytes(jsonString);

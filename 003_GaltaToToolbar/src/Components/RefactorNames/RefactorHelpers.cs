@@ -74,7 +74,7 @@ public static class RefactorHelpers
         returnData.RefactorableItems.AddRange(viewsCollector
             .Select(v => new RefactorableItem
             {
-                ItemType = RefactorType.TitleOnSheet,
+                ItemType = RefactorType.ViewTitleOnSheet,
                 PropertyName = v.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)?.AsString() ?? "",
                 HoverText = v.Name,
                 ElementId = v.Id.ToString(),
@@ -100,7 +100,7 @@ public static class RefactorHelpers
                 case RefactorType.ViewName:
                     RefactorViewName(doc, i);
                     break;
-                case RefactorType.TitleOnSheet:
+                case RefactorType.ViewTitleOnSheet:
                     RefactorTitleOnSheet(doc, i);
                     break;
                 case RefactorType.SheetName:

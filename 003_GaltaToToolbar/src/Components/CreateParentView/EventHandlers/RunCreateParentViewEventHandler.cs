@@ -2,13 +2,10 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Text.Json;
-using GaltaTo.Toolbar.Components.Revit.Model;
 using GaltaTo.Toolbar.Components.Router;
 using GaltaTo.Toolbar.Helpers;
 using GaltaTo.Toolbar.Models;
-using GaltaTo.Toolbar.Services;
 using GaltaTo.Shared.Models.ParentViews;
-using GaltaTo.Toolbar.Components.Revit.Utils;
 
 
 namespace GaltaTo.Toolbar.Components.CreateParentView.EventHandlers;

@@ -7,6 +7,7 @@ using GaltaTo.Toolbar.Interfaces;
 using Autodesk.Revit.DB;
 
 using Autodesk.Revit.UI;
+using static GaltaTo.Toolbar.Toolbar;
 
 namespace GaltaTo.Toolbar.Components.ToggleViewPlanType.Buttons;
 
