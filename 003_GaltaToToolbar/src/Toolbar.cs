@@ -230,7 +230,7 @@ namespace GaltaTo.Toolbar
         }
         private async Task GetProjectSetupStateBox(HttpContextBase ctx)
         {
-            string json = JsonSerializer.Serialize(ProjectSetupStateBox);
+            string json = System.Text.Json.JsonSerializer.Serialize(ProjectSetupStateBox);
             await ctx.Response.Send(json);
         }
 

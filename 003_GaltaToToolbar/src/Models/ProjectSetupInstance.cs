@@ -180,7 +180,7 @@ namespace GaltaTo.Toolbar.Models
                         // example, view 3 of 12 gives 3 * 85 / 12 = 21, plus 10 = 31. The loop
                         // body never runs when max is 0, so no division by zero can occur.
                         var progress = cnt * 85 / max + 10;
-                        ProjectSetupStateBox.UpdateProgress(hdr, progress);
+                        Toolbar.ProjectSetupStateBox.UpdateProgress(hdr, progress);
                     }
                 }
             }
@@ -611,7 +611,7 @@ namespace GaltaTo.Toolbar.Models
             {
                 var (md5, num) = projectSetupSheet.CreateSheet(TargetDoc);
 
-                ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
+                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
             }
         }
         
@@ -621,7 +621,7 @@ namespace GaltaTo.Toolbar.Models
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
                 var (md5, num) =  projectSetupSheet.CopyCreateSheet(TargetDoc);
-                ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
+                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
             }
         }
 

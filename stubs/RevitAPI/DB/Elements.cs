@@ -76,7 +76,7 @@ public class Parameter
 
     private bool SetValue(object value)
     {
-        if (!_storageType.IsInstanceOfType(value) || (_get != null && _set == null))
+        if (!(value == null ? _storageType == typeof(string) : _storageType.IsInstanceOfType(value)) || (_get != null && _set == null))
         {
             return false;
         }

@@ -108,6 +108,7 @@ public class View : Element
     {
         var template = (View)CopyFor(Document);
         template.IsTemplate = true;
+        template.LevelId = ElementId.InvalidElementId;
         template.SetNameUnchecked(Document.UniqueName(template, Name));
         return Document.Add(template);
     }

@@ -1,0 +1,139 @@
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using GaltaTo.Shared.Models;
+using GaltaTo.Shared.Models.ChangeAssociatedLevel;
+using GaltaTo.Shared.Models.ParentViews;
+using GaltaTo.Shared.Models.RefactorNames;
+using GaltaTo.Toolbar.Models;
+
+namespace GaltaTo.Tests.ToolbarJobs;
+
+/// <summary>
+/// The view screens' jobs and the routes no screen calls, over HTTP as the client calls them.
+/// </summary>
+[Collection("Toolbar")]
+public class ViewJobTests
+{
+    private readonly ToolbarHost _host;
+    private readonly RevitModel _model = new(@"C:\Jobs\Arch.rvt");
+
+    public ViewJobTests(ToolbarHost host)
+    {
+        _host = host;
+        _host.Open(_model.Doc, _model.Plan);
+    }
+
+    [Fact]
+    public async Task Refactor_data_lists_sheets_and_views_and_the_run_renames_what_was_asked()
+    {
+        _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("MAIN PLAN");
+
+        var data = await _host.Get<RefactorDataResponse>("/RequestRefactorData");
+
+        var items = new[]
+        {
+            data.RefactorableItems.Single(i => i.ItemType == RefactorType.SheetName),
+            data.RefactorableItems.Single(i => i.ItemType == RefactorType.SheetNumber),
+            data.RefactorableItems.Single(i => i.ItemType == RefactorType.ViewName && i.PropertyName == "A Level 1"),
+            data.RefactorableItems.Single(i => i.ItemType == RefactorType.ViewTitleOnSheet),
+        };
+        Assert.Equal(new[] { ("Floor Plans", "A101"), ("A101", "Floor Plans"), ("A Level 1", ""), ("MAIN PLAN", "A Level 1") }, items.Select(i => (i.PropertyName, i.HoverText)));
+        var newValues = new[] { "Level Plans", "M101", "M Level 1", "KEY PLAN" };
+        for (var i = 0; i < items.Length; i++)
+        {
+            items[i].FutureValue = newValues[i];
+        }
+
+        var after = await _host.Post<RefactorDataResponse>("/RunRefactor", new RefactorRequest { RefactorItems = items.ToList() });
+
+        Assert.Equal(newValues, new[] { _model.Sheet.Name, _model.Sheet.SheetNumber, _model.Plan.Name, _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString() });
+        Assert.Contains(after.RefactorableItems, i => i.ItemType == RefactorType.SheetNumber && i.PropertyName == "M101");
+    }
+
+    [Fact]
+    public async Task Change_associated_level_recreates_the_active_view_on_the_chosen_level_in_its_viewport()
+    {
+        _model.Doc.Add(new Element(BuiltInCategory.OST_TextNotes) { OwnerViewId = _model.Plan.Id });
+
+        var data = await _host.Get<InitialData>("/LoadChangeAssociatedLevelEventHandler");
+
+        Assert.Equal(("A Level 1", _model.Plan.Id.ToString(), "Level 1"), (data.SelectedView.Name, data.SelectedView.ElementId, data.SelectedView.AssociatedLevel.Name));
+        Assert.Equal(new[] { ("Level 1", 0.0), ("Level 2", 12.0) }, data.AvailableLevels.Select(l => (l.Name, l.Elevation)));
+
+        var response = await _host.Post<ChangeLevelResponse>("/BeginChangeAssociatedLevel", new BeginChangeLevel
+        {
+            ViewElementId = data.SelectedView.ElementId,
+            StartLevelElementId = data.SelectedView.AssociatedLevel.ElementId,
+            TargetLevelElementId = data.AvailableLevels[1].ElementId,
+        });
+
+        Assert.True(response.Success);
+        var moved = (ViewPlan)_host.App.ActiveUIDocument.ActiveView;
+        Assert.Equal(("A Level 1", "Level 2", 96), (moved.Name, moved.GenLevel.Name, moved.Scale));
+        Assert.Equal($"A Level 1 __{_model.Level1.Id}", _model.Plan.Name);
+        Assert.Equal(moved.Id, _model.PlanViewport.ViewId);
+        Assert.Single(_model.All<Element>(), e => e.OwnerViewId == moved.Id);
+    }
+
+    [Fact]
+    public async Task Parent_view_spans_the_chosen_views_which_are_recreated_and_keep_their_sheet_places()
+    {
+        var east = ViewPlan.Create(_model.Doc, _model.FloorType.Id, _model.Level1.Id);
+        east.Name = "A Level 1 East";
+        east.CropBox = new BoundingBoxXYZ { Min = new XYZ(30, -10, 0), Max = new XYZ(80, 30, 0) };
+        east.CropBoxActive = true;
+
+        var found = await _host.Get<SearchResultResponse>("/GetAvailableChildSheets");
+
+        Assert.Equal(
+            new[] { ("A Level 1", true, "A101"), ("A Level 1 RCP", true, "A101"), ("A Level 2", false, ""), ("A Level 1 East", false, "") },
+            found.Items.Select(i => (i.ViewName, i.PlacedOnSheet, i.SheetNumber)));
+        var response = await _host.Post<CreateParentViewResponse>("/RunCreateParentView", new CreateParentViewRequest
+        {
+            FirstItem = found.Items[0],
+            AdditionalChildViews = new List<SearchResultItem> { found.Items[3] },
+        });
+
+        Assert.True(response.Success);
+        Assert.Equal("A Level 1 - Parent", response.ParentView.ViewName);
+        Assert.Equal(new[] { ("A Level 1", true), ("A Level 1 East", false) }, response.ViewData.Select(v => (v.ViewName, v.PlacedOnSheet)));
+        var parent = _model.All<ViewPlan>().Single(v => v.Name == "A Level 1 - Parent");
+        Assert.Equal((-25.0, -12.0, 85.0, 32.0), (parent.CropBox.Min.X, parent.CropBox.Min.Y, parent.CropBox.Max.X, parent.CropBox.Max.Y));
+        var child = _model.All<ViewPlan>().Single(v => v.Name == "A Level 1");
+        Assert.Equal(child.Id, _model.PlanViewport.ViewId);
+        Assert.Equal((-20.0, 40.0), (child.CropBox.Min.X, child.CropBox.Max.X));
+        Assert.StartsWith("A Level 1_", _model.Plan.Name);
+    }
+
+    [Fact]
+    public async Task View_templates_are_the_plan_templates_by_name()
+    {
+        _model.Ceiling.CreateViewTemplate().Name = "Ceiling Std";
+        _model.Plan.CreateViewTemplate().Name = "Arch Plan";
+
+        var templates = await _host.Get<List<GardeniaViewTemplate>>("/LoadViewTemplates");
+
+        Assert.Equal(new[] { ("Arch Plan", "FloorPlan"), ("Ceiling Std", "CeilingPlan") }, templates.Select(t => (t.Name, t.ViewType)));
+    }
+
+    [Fact]
+    public async Task Routes_no_screen_calls_answer_and_an_unknown_route_says_so()
+    {
+        var arch = new RevitModel(@"C:\Jobs\Link.rvt", "L");
+        var link = _model.Link(arch);
+
+        var plans = await _host.Get<List<GardeniaViewPlan>>("/EchoEventHandler");
+        var linkSheets = await _host.Get<List<SelectableViewSheet>>("/LoadLinkedModelSheetsEventHandler/" + link.Id);
+        var ownSheets = await _host.Get<List<SelectableViewSheet>>("/LoadLinkedModelSheetsEventHandler");
+        var heartbeat = await _host.GetString("/GetLastHeartbeat");
+        var state = await _host.GetString("/ProjectSetupStateBox");
+
+        Assert.Equal(new[] { "A Level 1", "A Level 1 RCP", "A Level 2" }, plans.Select(p => p.Name));
+        Assert.Equal(_model.Plan.Id.ToString(), plans[0].ElementId);
+        Assert.Equal(new[] { "L101" }, linkSheets.Select(s => s.SheetNumber));
+        Assert.Equal(new[] { "A101" }, ownSheets.Select(s => s.SheetNumber));
+        Assert.Equal(heartbeat, state);
+        Assert.False(JsonSerializer.Deserialize<ProjectSetupStateBox>(state).InProgress);
+        Assert.Equal("Event not found", await _host.GetString("/NoSuchEventHandler"));
+    }
+}
