@@ -69,6 +69,30 @@ public class CommandTests
     }
 
     [Fact]
+    public void Window_commands_start_the_client_with_the_server_port_and_their_screen()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var client = Path.Combine(folder, "GaltaTo.Client.exe");
+        File.WriteAllText(client, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
+        File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var installPath = AddIn.AppFilePath;
+        try
+        {
+            AddIn.AppFilePath = folder;
+
+            Assert.Equal(Result.Succeeded, Run(new RefactorNamesCommand()));
+
+            Assert.True(AddIn.ClientProcess.WaitForExit(10000));
+            Assert.Equal($"{AddIn.WatsonPort} RefactorNames", File.ReadAllText(Path.Combine(folder, "args.txt")).Trim());
+        }
+        finally
+        {
+            AddIn.AppFilePath = installPath;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task Buttons_need_their_licence_claim_a_document_no_running_setup_and_for_view_tools_a_plan()
     {
         var model = new RevitModel(@"C:\Jobs\Host.rvt", "H");

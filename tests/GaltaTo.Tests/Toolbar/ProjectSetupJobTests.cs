@@ -32,7 +32,7 @@ public class ProjectSetupJobTests
     [Fact]
     public async Task Linked_models_list_my_model_first_then_each_loaded_link_with_its_sheets()
     {
-        var models = await _host.Get<List<LinkedModel>>("/LoadLinkedModelsEventHandler");
+        var models = await _host.Data.RequestLinkedModels();
 
         Assert.Equal(new[] { "< Use My Model >", "Arch.rvt" }, models.Select(m => m.Name));
         Assert.Equal(new[] { "INTERNAL", _link.Id.ToString() }, models.Select(m => m.ElementId));
@@ -60,14 +60,14 @@ public class ProjectSetupJobTests
             LinkedModel = ArchLink,
         };
 
-        var config = await _host.Post<ProjectSetupConfiguration>("/ConfigureProjectSetup", request);
+        var config = await _host.Data.ConfigureProjectSetupRequest(request);
 
         Assert.Equal((_arch.Doc.PathName, _model.Doc.PathName), (config.SourceRevitFile, config.TargetRevitFile));
         Assert.Equal(new[] { _link.GetTypeId().ToString() }, config.LoadedRevitLinkTypes);
         Assert.Equal(new[] { ("Mechanical", "A101"), ("Structural", "A101") }, config.ConfigurationSheets.Select(c => (c.TradeName, c.SourceViewSheetNumber)));
 
         GaltaTo.Toolbar.Toolbar.ProjectSetupStateBox.ResetState();
-        Assert.Null(await _host.Post<object>("/StartProjectSetup", config));
+        await _host.Data.StartProjectSetupRequest(config);
         var state = await _host.WaitForComplete();
 
         Assert.Equal((100, _model.Doc.PathName), (state.PercentComplete, state.ProjectName));
@@ -108,10 +108,40 @@ public class ProjectSetupJobTests
     }
 
     [Fact]
+    public async Task Setup_on_my_own_model_keeps_its_levels_and_site_plans_get_a_floor_plan_only()
+    {
+        var own = new RevitModel(@"C:\Jobs\Own.rvt");
+        own.Ceiling.Name = "A Site";
+        _host.Open(own.Doc);
+        var config = await _host.Data.ConfigureProjectSetupRequest(new ConfigureProjectSetup
+        {
+            SelectedTrades = new List<TradeSetting> { new() { Name = "Electrical", Abbreviation = "E", FloorPlan = true, ReflectedCeilingPlan = true, HideReflectedCeilingPlanViewTitle = true } },
+            SelectedSheets = new List<SelectableViewSheet> { new() { Name = "Floor Plans", SheetNumber = "A101", ElementId = own.Sheet.Id.ToString() } },
+            InternalModel = true,
+        });
+
+        GaltaTo.Toolbar.Toolbar.ProjectSetupStateBox.ResetState();
+        await _host.Data.StartProjectSetupRequest(config);
+        await _host.WaitForComplete();
+
+        var sheet = Assert.Single(own.All<ViewSheet>(), s => s.SheetNumber == "E101");
+        var placed = own.All<Viewport>().Where(v => v.SheetId == sheet.Id).Select(v => (Vp: v, View: (ViewPlan)own.Doc.GetElement(v.ViewId)))
+            .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Id, p.Vp.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString(), own.Doc.GetElement(p.Vp.GetTypeId()).Name));
+        Assert.Equal(
+            new[]
+            {
+                (ViewType.CeilingPlan, "Electrical A Level 1", own.Level1.Id, "101", "GaltaTo - No Title"),
+                (ViewType.FloorPlan, "Electrical A Level 1", own.Level1.Id, "1", "Title w Line"),
+                (ViewType.FloorPlan, "Electrical A Site", own.Level1.Id, "2", "GaltaTo - No Title"),
+            },
+            placed);
+    }
+
+    [Fact]
     public async Task Copy_from_linked_model_recreates_the_selected_sheets_of_the_link()
     {
         GaltaTo.Toolbar.Toolbar.ProjectSetupStateBox.ResetState();
-        var response = await _host.Post<BeginCopyFromLinkedModelResponse>("/BeginCopyFromLinkedModel",
+        var response = await _host.Data.BeginCopyFromLinkedModelRequest(
             new BeginCopyFromLinkedModel { LinkedModel = ArchLink, SelectedSheets = new List<SelectableViewSheet> { ArchSheet } });
 
         Assert.True(response.Success);

@@ -1,9 +1,9 @@
-using System.Net.Http.Json;
 using System.Reflection;
 using System.Text.Json;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using GaltaTo.Client;
 using GaltaTo.Toolbar.Components.Router;
 using AddIn = GaltaTo.Toolbar.Toolbar;
 
@@ -42,11 +42,17 @@ public class ToolbarHost
 
         BaseAddress = "http://127.0.0.1:" + AddIn.WatsonPort;
         Http = new HttpClient { BaseAddress = new Uri(BaseAddress), Timeout = TimeSpan.FromSeconds(20) };
+        Data = new GardeniaDataService(BaseAddress);
     }
 
     public UIApplication App { get; }
     public string BaseAddress { get; }
     public HttpClient Http { get; }
+
+    /// <summary>
+    /// The client's own service, pointed at this host as MainWindow points it.
+    /// </summary>
+    public GardeniaDataService Data { get; }
 
     /// <summary>
     /// Makes the document the active one, with the given active view (or none open at all).
@@ -64,13 +70,6 @@ public class ToolbarHost
 
     public async Task<T> Get<T>(string route) => JsonSerializer.Deserialize<T>(await Http.GetStringAsync(route), ClientJson);
 
-    public async Task<T> Post<T>(string route, object body)
-    {
-        var response = await Http.PostAsJsonAsync(route, body);
-        var text = await response.Content.ReadAsStringAsync();
-        return text == string.Empty ? default : JsonSerializer.Deserialize<T>(text, ClientJson);
-    }
-
     /// <summary>
     /// Polls the state box as the client's status page does, until the running setup completes.
     /// </summary>
@@ -78,7 +77,7 @@ public class ToolbarHost
     {
         for (var i = 0; i < 300; i++)
         {
-            var state = await Get<GaltaTo.Toolbar.Models.ProjectSetupStateBox>("/ProjectSetupStateBox");
+            var state = await Data.GetProjectSetupState();
             if (state.Complete)
             {
                 return state;

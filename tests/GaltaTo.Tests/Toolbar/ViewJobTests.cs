@@ -28,7 +28,7 @@ public class ViewJobTests
     {
         _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("MAIN PLAN");
 
-        var data = await _host.Get<RefactorDataResponse>("/RequestRefactorData");
+        var data = await _host.Data.RequestRefactorData();
 
         var items = new[]
         {
@@ -44,7 +44,7 @@ public class ViewJobTests
             items[i].FutureValue = newValues[i];
         }
 
-        var after = await _host.Post<RefactorDataResponse>("/RunRefactor", new RefactorRequest { RefactorItems = items.ToList() });
+        var after = await _host.Data.RunRefactor(new RefactorRequest { RefactorItems = items.ToList() });
 
         Assert.Equal(newValues, new[] { _model.Sheet.Name, _model.Sheet.SheetNumber, _model.Plan.Name, _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString() });
         Assert.Contains(after.RefactorableItems, i => i.ItemType == RefactorType.SheetNumber && i.PropertyName == "M101");
@@ -55,12 +55,12 @@ public class ViewJobTests
     {
         _model.Doc.Add(new Element(BuiltInCategory.OST_TextNotes) { OwnerViewId = _model.Plan.Id });
 
-        var data = await _host.Get<InitialData>("/LoadChangeAssociatedLevelEventHandler");
+        var data = await _host.Data.RequestChangeAssociatedLevelData();
 
         Assert.Equal(("A Level 1", _model.Plan.Id.ToString(), "Level 1"), (data.SelectedView.Name, data.SelectedView.ElementId, data.SelectedView.AssociatedLevel.Name));
         Assert.Equal(new[] { ("Level 1", 0.0), ("Level 2", 12.0) }, data.AvailableLevels.Select(l => (l.Name, l.Elevation)));
 
-        var response = await _host.Post<ChangeLevelResponse>("/BeginChangeAssociatedLevel", new BeginChangeLevel
+        var response = await _host.Data.BeginChangeAssociatedLevel(new BeginChangeLevel
         {
             ViewElementId = data.SelectedView.ElementId,
             StartLevelElementId = data.SelectedView.AssociatedLevel.ElementId,
@@ -83,12 +83,12 @@ public class ViewJobTests
         east.CropBox = new BoundingBoxXYZ { Min = new XYZ(30, -10, 0), Max = new XYZ(80, 30, 0) };
         east.CropBoxActive = true;
 
-        var found = await _host.Get<SearchResultResponse>("/GetAvailableChildSheets");
+        var found = await _host.Data.GetAvailableChildSheets();
 
         Assert.Equal(
             new[] { ("A Level 1", true, "A101"), ("A Level 1 RCP", true, "A101"), ("A Level 2", false, ""), ("A Level 1 East", false, "") },
             found.Items.Select(i => (i.ViewName, i.PlacedOnSheet, i.SheetNumber)));
-        var response = await _host.Post<CreateParentViewResponse>("/RunCreateParentView", new CreateParentViewRequest
+        var response = await _host.Data.RunCreateParentView(new CreateParentViewRequest
         {
             FirstItem = found.Items[0],
             AdditionalChildViews = new List<SearchResultItem> { found.Items[3] },
@@ -111,7 +111,7 @@ public class ViewJobTests
         _model.Ceiling.CreateViewTemplate().Name = "Ceiling Std";
         _model.Plan.CreateViewTemplate().Name = "Arch Plan";
 
-        var templates = await _host.Get<List<GardeniaViewTemplate>>("/LoadViewTemplates");
+        var templates = await _host.Data.LoadViewTemplates();
 
         Assert.Equal(new[] { ("Arch Plan", "FloorPlan"), ("Ceiling Std", "CeilingPlan") }, templates.Select(t => (t.Name, t.ViewType)));
     }
