@@ -138,7 +138,6 @@ public class View : Element
             yield return parameter;
         }
 
-        yield return new Parameter("Crop View", BuiltInParameter.VIEWER_CROP_REGION, typeof(int), () => CropBoxActive ? 1 : 0, v => CropBoxActive = (int)v != 0);
         // A view's detail number is that of the viewport that shows it.
         yield return new Parameter("Detail Number", BuiltInParameter.VIEWER_DETAIL_NUMBER, typeof(string),
             () => PlacingViewport?.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString() ?? string.Empty,

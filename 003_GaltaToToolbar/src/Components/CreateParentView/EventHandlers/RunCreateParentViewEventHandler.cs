@@ -385,14 +385,14 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
 
 
     /// <summary>
-    /// Finds the crop region element by matching its VIEWER_CROP_REGION value to the view id,
+    /// Finds the crop region element by matching its ID_PARAM value to the view id,
     /// excluding the view itself. If nothing matches, cropBoxId is null.
     /// </summary>
     private Element GetCropBox(ViewPlan viewPlan, Document targetDoc)
     {
         var eParamFilter = new ElementParameterFilter(
             new FilterElementIdRule(
-                new ParameterValueProvider(new ElementId(BuiltInParameter.VIEWER_CROP_REGION)),
+                new ParameterValueProvider(new ElementId(BuiltInParameter.ID_PARAM)),
                 new FilterNumericEquals(),
                 viewPlan.Id
             ));
