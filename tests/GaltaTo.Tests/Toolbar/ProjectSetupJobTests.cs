@@ -27,6 +27,9 @@ public class ProjectSetupJobTests
 
     private LinkedModel ArchLink => new() { Name = "Arch.rvt", ElementId = _link.Id.ToString(), PathName = _arch.Doc.PathName };
 
+    private static Element CropRegionOf(View view) => new FilteredElementCollector(view.Document).WherePasses(new ElementParameterFilter(new FilterElementIdRule(
+        new ParameterValueProvider(new ElementId(BuiltInParameter.ID_PARAM)), new FilterNumericEquals(), view.Id))).First(e => e.Id != view.Id);
+
     private SelectableViewSheet ArchSheet => new() { Name = "Floor Plans", SheetNumber = "A101", ElementId = _arch.Sheet.Id.ToString(), IsSelected = true };
 
     [Fact]
@@ -48,6 +51,9 @@ public class ProjectSetupJobTests
         var mechTemplate = _model.Plan.CreateViewTemplate();
         mechTemplate.Name = "Mech Plan";
         mechTemplate.Scale = 48;
+        // The source ceiling plan is cropped and turned a quarter turn.
+        _arch.Ceiling.CropBoxActive = true;
+        ElementTransformUtils.RotateElement(_arch.Doc, CropRegionOf(_arch.Ceiling).Id, Line.CreateBound(XYZ.Zero, XYZ.BasisZ), Math.PI / 2);
         var request = new ConfigureProjectSetup
         {
             SelectedTrades = new List<TradeSetting>
@@ -101,10 +107,48 @@ public class ProjectSetupJobTests
         Assert.Equal((mechTemplate.Id, 48), (floor.View.ViewTemplateId, floor.View.Scale));
         Assert.Equal((-20.0, -10.0, 40.0, 30.0), (floor.View.CropBox.Min.X, floor.View.CropBox.Min.Y, floor.View.CropBox.Max.X, floor.View.CropBox.Max.Y));
         Assert.Equal(96, placed[4].View.Scale);
+        Assert.Equal(new[] { false, false, true, true, false, true }, placed.Select(p => p.View.RightDirection.IsAlmostEqualTo(XYZ.BasisY)));
 
         // The link is loaded again afterwards; the link that was unloaded before stays so.
         Assert.True(RevitLinkType.IsLoaded(_model.Doc, _link.GetTypeId()));
         Assert.False(RevitLinkType.IsLoaded(_model.Doc, _unloaded.GetTypeId()));
+    }
+
+    [Fact]
+    public async Task Dependent_source_views_become_dependents_of_one_trade_parent_plan_per_trade_and_plan_type()
+    {
+        foreach (var x in new[] { -40.0, 10.0 })
+        {
+            var dependent = (ViewPlan)_arch.Doc.GetElement(_arch.Upper.Duplicate(ViewDuplicateOption.AsDependent));
+            dependent.CropBox = new BoundingBoxXYZ { Min = new XYZ(x, -10, 0), Max = new XYZ(x + 30, 10, 0) };
+            dependent.CropBoxActive = true;
+            Viewport.Create(_arch.Doc, _arch.Sheet.Id, dependent.Id, new XYZ(x / 20 + 3, 2, 0));
+        }
+        var config = await _host.Data.ConfigureProjectSetupRequest(new ConfigureProjectSetup
+        {
+            SelectedTrades = new List<TradeSetting>
+            {
+                new() { Name = "Mechanical", Abbreviation = "M", FloorPlan = true, ReflectedCeilingPlan = true },
+                new() { Name = "Electrical", Abbreviation = "E", FloorPlan = true },
+            },
+            SelectedSheets = new List<SelectableViewSheet> { ArchSheet },
+            InternalModel = false,
+            LinkedModel = ArchLink,
+        });
+
+        GaltaTo.Toolbar.Toolbar.ProjectSetupStateBox.ResetState();
+        await _host.Data.StartProjectSetupRequest(config);
+        await _host.WaitForComplete();
+
+        var parents = _model.All<ViewPlan>().Where(v => v.GetDependentViewIds().Count > 0);
+        Assert.Equal(
+            new[] { ("Mechanical A Level 2", ViewType.CeilingPlan, "Level 2", 2), ("Mechanical A Level 2", ViewType.FloorPlan, "Level 2", 2), ("Electrical A Level 2", ViewType.FloorPlan, "Level 2", 2) },
+            parents.Select(p => (p.Name, p.ViewType, p.GenLevel.Name, p.GetDependentViewIds().Count)));
+        var dependents = parents.SelectMany(p => p.GetDependentViewIds()).Select(id => (ViewPlan)_model.Doc.GetElement(id));
+        Assert.Equal(
+            new[] { ("Mechanical A Level 2 - Dependent 1", -40.0), ("Mechanical A Level 2 - Dependent 2", 10.0) },
+            dependents.Take(2).Select(d => (d.Name, d.CropBox.Min.X)));
+        Assert.All(dependents, d => Assert.Single(_model.All<Viewport>(), v => v.ViewId == d.Id));
     }
 
     [Fact]
