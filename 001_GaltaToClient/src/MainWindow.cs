@@ -26,7 +26,6 @@ public class MainWindow : Window
         };
         blazorWebView.RootComponents.Add(new RootComponent { Selector = "#app", ComponentType = typeof(Routes) });
 
-        Title = "GaltaTo";
         Content = blazorWebView;
     }
 }

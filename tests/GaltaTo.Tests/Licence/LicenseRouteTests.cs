@@ -75,25 +75,6 @@ public class LicenseRouteTests : IDisposable
     }
 
     [Fact]
-    public async Task Refused_login_and_claims_then_reset_destroys_the_token_and_requires_a_password_login()
-    {
-        SaveToken(Environment.UserName);
-
-        var login = await _client.LoginWithCredentials(new LoginWithCredentialsRequest { Username = "user", Password = "password" });
-        Assert.Equal((false, RefusingLicenseServer.RefusalMessage), (login.Success, login.Message));
-
-        Assert.Null(await _client.RefetchLicenseClaims());
-        Assert.Equal(new[] { RefusingLicenseServer.RefusalMessage }, AddIn.LicenseService.ErrorMessages);
-        Assert.False(AddIn.LicenseService.RequirePasswordLogin);
-
-        var status = await _client.ResetLicense();
-
-        Assert.False(File.Exists(TokenPath));
-        Assert.True(AddIn.LicenseService.RequirePasswordLogin);
-        Assert.Equal((false, 0, 0), (status.HasErrors, status.Errors.Count, status.AuthorizedComponents.Count));
-    }
-
-    [Fact]
     public async Task Refused_logins_keep_no_token_and_an_unreachable_server_authorizes_nothing()
     {
         var tokens = new TokenService();

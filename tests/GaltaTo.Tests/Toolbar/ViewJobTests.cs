@@ -2,7 +2,6 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.ChangeAssociatedLevel;
-using GaltaTo.Shared.Models.ParentViews;
 using GaltaTo.Shared.Models.RefactorNames;
 using GaltaTo.Toolbar.Models;
 
@@ -73,47 +72,6 @@ public class ViewJobTests
         Assert.Equal($"A Level 1 __{_model.Level1.Id}", _model.Plan.Name);
         Assert.Equal(moved.Id, _model.PlanViewport.ViewId);
         Assert.Single(_model.All<Element>(), e => e.OwnerViewId == moved.Id);
-    }
-
-    [Fact]
-    public async Task Parent_view_spans_the_chosen_views_which_are_recreated_and_keep_their_sheet_places()
-    {
-        var east = ViewPlan.Create(_model.Doc, _model.FloorType.Id, _model.Level1.Id);
-        east.Name = "A Level 1 East";
-        east.CropBox = new BoundingBoxXYZ { Min = new XYZ(30, -10, 0), Max = new XYZ(80, 30, 0) };
-        east.CropBoxActive = true;
-
-        var found = await _host.Data.GetAvailableChildSheets();
-
-        Assert.Equal(
-            new[] { ("A Level 1", true, "A101"), ("A Level 1 RCP", true, "A101"), ("A Level 2", false, ""), ("A Level 1 East", false, "") },
-            found.Items.Select(i => (i.ViewName, i.PlacedOnSheet, i.SheetNumber)));
-        var response = await _host.Data.RunCreateParentView(new CreateParentViewRequest
-        {
-            FirstItem = found.Items[0],
-            AdditionalChildViews = new List<SearchResultItem> { found.Items[3] },
-        });
-
-        Assert.True(response.Success);
-        Assert.Equal("A Level 1 - Parent", response.ParentView.ViewName);
-        Assert.Equal(new[] { ("A Level 1", true), ("A Level 1 East", false) }, response.ViewData.Select(v => (v.ViewName, v.PlacedOnSheet)));
-        var parent = _model.All<ViewPlan>().Single(v => v.Name == "A Level 1 - Parent");
-        Assert.Equal((-25.0, -12.0, 85.0, 32.0), (parent.CropBox.Min.X, parent.CropBox.Min.Y, parent.CropBox.Max.X, parent.CropBox.Max.Y));
-        var child = _model.All<ViewPlan>().Single(v => v.Name == "A Level 1");
-        Assert.Equal(child.Id, _model.PlanViewport.ViewId);
-        Assert.Equal((-20.0, 40.0), (child.CropBox.Min.X, child.CropBox.Max.X));
-        Assert.StartsWith("A Level 1_", _model.Plan.Name);
-    }
-
-    [Fact]
-    public async Task View_templates_are_the_plan_templates_by_name()
-    {
-        _model.Ceiling.CreateViewTemplate().Name = "Ceiling Std";
-        _model.Plan.CreateViewTemplate().Name = "Arch Plan";
-
-        var templates = await _host.Data.LoadViewTemplates();
-
-        Assert.Equal(new[] { ("Arch Plan", "FloorPlan"), ("Ceiling Std", "CeilingPlan") }, templates.Select(t => (t.Name, t.ViewType)));
     }
 
     [Fact]

@@ -1,0 +1,48 @@
+using Bunit;
+using GaltaTo.Shared.Models;
+using GaltaTo.Tests.ToolbarJobs;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Autodesk.Revit.DB;
+using Screen = GaltaTo.Client.Components.CopyFromLinkedModel.Main;
+
+using AddIn = GaltaTo.Toolbar.Toolbar;
+
+namespace GaltaTo.Tests.Client;
+
+[Collection("Toolbar")]
+public class CopyFromLinkedModelTests : ScreenTest
+{
+    public CopyFromLinkedModelTests(ToolbarHost host) : base(host)
+    {
+    }
+
+    [Fact]
+    public async Task Copies_the_chosen_sheet_of_the_loaded_link_and_goes_to_the_status_page()
+    {
+        var host = new RevitModel(@"C:\Jobs\CopyHost.rvt", "A", "TB Host");
+        var linked = new RevitModel(@"C:\Jobs\CopyLinked.rvt", "B");
+        var link = host.Link(linked);
+        host.Link(new RevitModel(@"C:\Jobs\Old.rvt", "X", "TB Old"), loaded: false);
+        Host.Open(host.Doc, host.Plan);
+        AddIn.ProjectSetupStateBox.ResetState();
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Equal((1, true), (screen.FindAll("tr.cursor-pointer").Count, screen.Markup.Contains("Select Source Model"))));
+        Assert.Equal(new[] { "CopyLinked.rvt" }, Open(screen.FindComponent<MudSelect<LinkedModel>>()).Select(o => o.TextContent));
+        Click(screen, () => screen.Find("tr.cursor-pointer"));
+        ClickButton(screen, "Copy From Linked Model");
+
+        screen.WaitForAssertion(() => Assert.EndsWith("/Status", Ctx.Services.GetRequiredService<NavigationManager>().Uri));
+        await Host.WaitForComplete();
+        var sheet = host.All<ViewSheet>().Single(s => s.SheetNumber == "B101");
+        Assert.Equal("Floor Plans", sheet.Name);
+        Assert.Contains(host.All<FamilyInstance>(), t => t.OwnerViewId == sheet.Id && t.Symbol.Family.Name == "TB A1");
+        var placed = host.All<Viewport>().Where(v => v.SheetId == sheet.Id)
+            .Select(v => (View: (ViewPlan)host.Doc.GetElement(v.ViewId), Number: v.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString(), Center: v.GetBoxCenter()))
+            .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Name, p.Number, p.Center.X));
+        Assert.Equal(new[] { (ViewType.FloorPlan, "B Level 1", "Level 1", "1", 1.2), (ViewType.CeilingPlan, "B Level 1 RCP", "Level 1", "2", 2.4) }, placed);
+        Assert.True(RevitLinkType.IsLoaded(host.Doc, link.GetTypeId()));
+    }
+}
