@@ -2,6 +2,7 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.ChangeAssociatedLevel;
+using GaltaTo.Shared.Models.ParentViews;
 using GaltaTo.Shared.Models.RefactorNames;
 using GaltaTo.Toolbar.Models;
 
@@ -47,6 +48,30 @@ public class ViewJobTests
 
         Assert.Equal(newValues, new[] { _model.Sheet.Name, _model.Sheet.SheetNumber, _model.Plan.Name, _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString() });
         Assert.Contains(after.RefactorableItems, i => i.ItemType == RefactorType.SheetNumber && i.PropertyName == "M101");
+    }
+
+    [Fact]
+    public async Task Parent_view_turns_a_rotated_child_crop_again_on_its_new_view()
+    {
+        var east = ViewPlan.Create(_model.Doc, _model.FloorType.Id, _model.Level1.Id);
+        east.Name = "A Level 1 East";
+        east.Scale = 96;
+        east.CropBox = new BoundingBoxXYZ { Min = new XYZ(30, -10, 0), Max = new XYZ(80, 30, 0) };
+        east.CropBoxActive = true;
+        // The handler finds a view's crop element by its ID_PARAM, as it is found here.
+        var crop = new FilteredElementCollector(_model.Doc).WherePasses(new ElementParameterFilter(new FilterElementIdRule(
+            new ParameterValueProvider(new ElementId(BuiltInParameter.ID_PARAM)), new FilterNumericEquals(), east.Id))).First(e => e.Id != east.Id);
+        ElementTransformUtils.RotateElement(_model.Doc, crop.Id, Line.CreateBound(XYZ.Zero, XYZ.BasisZ), Math.PI / 2);
+        var found = await _host.Data.GetAvailableChildSheets();
+
+        var response = await _host.Data.RunCreateParentView(new CreateParentViewRequest
+        {
+            FirstItem = found.Items.Single(i => i.ViewName == "A Level 1"),
+            AdditionalChildViews = found.Items.Where(i => i.ViewName == "A Level 1 East").ToList(),
+        });
+
+        Assert.True(response.Success);
+        Assert.True(_model.All<ViewPlan>().Single(v => v.Name == "A Level 1 East").RightDirection.IsAlmostEqualTo(XYZ.BasisY));
     }
 
     [Fact]
