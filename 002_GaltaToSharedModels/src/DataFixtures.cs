@@ -6,7 +6,8 @@ namespace GaltaTo.Shared
     public static class DataFixtures
     {
         /// <summary>
-        /// A new set on each call, with an empty id, so each upsert stores a further set.
+        /// A new set on each call, with an empty id, so each upsert stores a further set. Its
+        /// trades start on "&lt;None&gt;", the template pickers' entry for no template.
         /// </summary>
         public static TradeSettingSet DefaultTradeSettingSet()
         {
@@ -15,13 +16,21 @@ namespace GaltaTo.Shared
                 Name = "GaltaTo Default",
                 TradeSettings = new List<TradeSetting>
                 {
-                    new TradeSetting { Name = "Mechanical", Abbreviation = "M", Discipline = "Mechanical", FloorPlan = true, ReflectedCeilingPlan = true },
-                    new TradeSetting { Name = "Plumbing", Abbreviation = "P", Discipline = "Plumbing", FloorPlan = true },
-                    new TradeSetting { Name = "Electrical", Abbreviation = "E", Discipline = "Electrical", FloorPlan = true, ReflectedCeilingPlan = true },
-                    new TradeSetting { Name = "Fire Protection", Abbreviation = "FP", Discipline = "Fire Protection", ReflectedCeilingPlan = true },
-                    new TradeSetting { Name = "Structural", Abbreviation = "S", Discipline = "Structural", StructuralPlan = true }
+                    Trade(new TradeSetting { Name = "Mechanical", Abbreviation = "M", Discipline = "Mechanical", FloorPlan = true, ReflectedCeilingPlan = true }),
+                    Trade(new TradeSetting { Name = "Plumbing", Abbreviation = "P", Discipline = "Plumbing", FloorPlan = true }),
+                    Trade(new TradeSetting { Name = "Electrical", Abbreviation = "E", Discipline = "Electrical", FloorPlan = true, ReflectedCeilingPlan = true }),
+                    Trade(new TradeSetting { Name = "Fire Protection", Abbreviation = "FP", Discipline = "Fire Protection", ReflectedCeilingPlan = true }),
+                    Trade(new TradeSetting { Name = "Structural", Abbreviation = "S", Discipline = "Structural", StructuralPlan = true })
                 }
             };
+        }
+
+        private static TradeSetting Trade(TradeSetting trade)
+        {
+            trade.FloorPlanViewTemplate = "<None>";
+            trade.ReflectedCeilingPlanViewTemplate = "<None>";
+            trade.StructuralPlanViewTemplate = "<None>";
+            return trade;
         }
     }
 }
