@@ -13,7 +13,7 @@ public class CreateParentViewTests : ScreenTest
     }
 
     [Fact]
-    public void Makes_the_chosen_plans_dependents_of_a_new_parent_and_lists_them_again()
+    public void Makes_a_parent_over_the_chosen_plans_recreates_them_from_it_and_lists_them_again()
     {
         var model = new RevitModel(@"C:\Jobs\Parent.rvt");
         var east = ViewPlan.Create(model.Doc, model.FloorType.Id, model.Level1.Id);
