@@ -3,12 +3,15 @@ using MudBlazor;
 
 namespace GaltaTo.Client.Components.ProjectSetup
 {
+    /// <summary>
+    /// TradeSettingsLayout takes its theme from this one and differs only in its app bar link.
+    /// </summary>
     public partial class MainLayout : LayoutComponentBase
     {
-        private bool _darkMode;
-        private MudTheme _theme = ThemeHelper.GetMudTheme();
+        protected bool _darkMode;
+        protected MudTheme _theme = ThemeHelper.GetMudTheme();
 
-        private string _mainCssClasses = "gardenia-main-content-container";
+        protected string _mainCssClasses = "gardenia-main-content-container";
 
         protected override async Task OnInitializedAsync()
         {
