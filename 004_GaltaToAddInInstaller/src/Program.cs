@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Security;
 
 namespace GaltaTo.AddInInstaller;
 
@@ -78,8 +79,9 @@ internal class Program
 
         var filePath = AppData + @"\Autodesk\Revit\Addins\2023\GARDENIAToolbar.addin";
 
-        // Fills the single ADD_IN_DIR placeholder with the full library path for this version.
-        var text = BaseText.Replace("ADD_IN_DIR", dllPath);
+        // Fills the single ADD_IN_DIR placeholder with the full library path for this version, escaped
+        // for XML.
+        var text = BaseText.Replace("ADD_IN_DIR", SecurityElement.Escape(dllPath));
 
         Console.WriteLine(text);
 
@@ -102,7 +104,7 @@ internal class Program
 
         var filePath = AppData + @"\Autodesk\Revit\Addins\2024\GARDENIAToolbar.addin";
 
-        var text = BaseText.Replace("ADD_IN_DIR", dllPath);
+        var text = BaseText.Replace("ADD_IN_DIR", SecurityElement.Escape(dllPath));
 
         Console.WriteLine(text);
 
@@ -122,7 +124,7 @@ internal class Program
 
         var filePath = AppData + @"\Autodesk\Revit\Addins\2025\GARDENIAToolbar.addin";
 
-        var text = BaseText.Replace("ADD_IN_DIR", dllPath);
+        var text = BaseText.Replace("ADD_IN_DIR", SecurityElement.Escape(dllPath));
 
         Console.WriteLine(text);
 
@@ -142,7 +144,7 @@ internal class Program
 
         var filePath = AppData + @"\Autodesk\Revit\Addins\2026\GARDENIAToolbar.addin";
 
-        var text = BaseText.Replace("ADD_IN_DIR", dllPath);
+        var text = BaseText.Replace("ADD_IN_DIR", SecurityElement.Escape(dllPath));
 
         Console.WriteLine(text);
 

@@ -14,6 +14,9 @@ namespace HttpClientLite
     /// </summary>
     public class HttpManager : HttpManagerBase
     {
+        private readonly object clientLock = new object();
+        private HttpClient configuredHttpClient;
+
         public HttpManager()
         { }
 
@@ -42,28 +45,27 @@ namespace HttpClientLite
 
             try
             {
-                var httpClient = GetHttpClient();
-
-                // Configurations run on every send, so anything they add to the client accumulates
-                // across calls.
+                // Manager and request configurations run on every send; client configurations run
+                // once for each new client.
                 PreSendConfiguration(httpRequest);
 
+                var httpClient = GetHttpClient();
 
                 if (cancellationToken != null)
-                    httpResponse = await httpClient.SendAsync(httpRequest, cancellationToken.Value);
+                    httpResponse = await httpClient.SendAsync(httpRequest, cancellationToken.Value).ConfigureAwait(false);
                 else
-                    httpResponse = await httpClient.SendAsync(httpRequest);
+                    httpResponse = await httpClient.SendAsync(httpRequest).ConfigureAwait(false);
 
                 // The clone is made only when a handler exists, after the original was sent, so
                 // handlers get a fresh request to resend.
                 if (_responseMessageHandler.Any())
                 {
-                    cloneHttpRequest = await HttpHelper.CloneAsync(httpRequest);
+                    cloneHttpRequest = await HttpHelper.CloneAsync(httpRequest).ConfigureAwait(false);
 
                     // Handlers run in registration order, each receiving the response returned by
                     // the one before.
                     foreach (var handler in _responseMessageHandler)
-                        httpResponse = await handler.HandleAsync(this, httpClient, cloneHttpRequest, httpResponse, cancellationToken);
+                        httpResponse = await handler.HandleAsync(this, httpClient, cloneHttpRequest, httpResponse, cancellationToken).ConfigureAwait(false);
                 }
 
                 return httpResponse;
@@ -73,6 +75,9 @@ namespace HttpClientLite
                 // httpResponse is null if the send itself failed.
                 foreach (var handler in _httpManagerExceptionHandler)
                     handler.Handle(ex, httpResponse);
+
+                // The caller never gets a response received before the failure, so it is released here.
+                httpResponse?.Dispose();
 
                 // Without throwing enabled, failures reach callers only as a null response.
                 if (IsThrowException)
@@ -93,15 +98,18 @@ namespace HttpClientLite
         /// </summary>
         private HttpClient GetHttpClient()
         {
-            if (httpClient == null)
+            lock (clientLock)
             {
-                httpClient = new HttpClient();
+                if (httpClient == null)
+                {
+                    httpClient = new HttpClient();
 
-                if (!string.IsNullOrWhiteSpace(BaseAddress))
-                    httpClient.BaseAddress = new Uri(BaseAddress);
+                    if (!string.IsNullOrWhiteSpace(BaseAddress))
+                        httpClient.BaseAddress = new Uri(BaseAddress);
+                }
+
+                return httpClient;
             }
-
-            return httpClient;
         }
 
         /// <summary>
@@ -115,8 +123,14 @@ namespace HttpClientLite
 
             var httpClient = GetHttpClient();
 
-            foreach (var configuration in _httpClientConfiguration)
-                configuration.Configure(httpClient);
+            // A client's properties can't change once it has sent, so each client is configured once.
+            if (httpClient != configuredHttpClient)
+            {
+                foreach (var configuration in _httpClientConfiguration)
+                    configuration.Configure(httpClient);
+
+                configuredHttpClient = httpClient;
+            }
 
             foreach (var configuration in _requestMessageConfiguration)
                 configuration.Configure(httpRequest);

@@ -77,6 +77,46 @@ public class HttpManagerTests : IDisposable
         Assert.Equal(new[] { "a manager", "a client", "a request", "send /ping" }, _log);
     }
 
+    private class Setting : IHttpManagerConfiguration, IHttpClientConfiguration
+    {
+        public Action<HttpManagerBase> Manager = _ => { };
+        public Action<HttpClient> Client = _ => { };
+        public void Configure(HttpManagerBase manager) => Manager(manager);
+        public void Configure(HttpClient client) => Client(client);
+    }
+
+    [Fact]
+    public async Task Configurations_that_set_the_address_or_a_client_property_leave_every_send_working()
+    {
+        var setsAddress = new HttpManager().Configuration((IHttpManagerConfiguration)new Setting { Manager = m => m.BaseAddress = _address }).SetThrowException();
+        Assert.Equal(HttpStatusCode.OK, (await setsAddress.SendAsync(new HttpRequestMessage(HttpMethod.Get, "one"))).StatusCode);
+
+        var setsTimeout = new HttpManager(_address).Configuration((IHttpClientConfiguration)new Setting { Client = c => c.Timeout = TimeSpan.FromSeconds(30) }).SetThrowException();
+        await setsTimeout.SendAsync(new HttpRequestMessage(HttpMethod.Get, "two"));
+        Assert.Equal(HttpStatusCode.OK, (await setsTimeout.SendAsync(new HttpRequestMessage(HttpMethod.Get, "three"))).StatusCode);
+    }
+
+    private class UnpumpedContext : SynchronizationContext
+    {
+        // A blocked UI thread: what is posted to it never runs.
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
+    public void Send_returns_on_a_thread_whose_single_threaded_context_it_blocks()
+    {
+        HttpResponseMessage? response = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new UnpumpedContext());
+            response = new HttpManager(_address).Send(new HttpRequestMessage(HttpMethod.Get, "ui"));
+        }) { IsBackground = true };
+        thread.Start();
+
+        Assert.True(thread.Join(TimeSpan.FromSeconds(10)));
+        Assert.Equal(HttpStatusCode.OK, response!.StatusCode);
+    }
+
     [Fact]
     public async Task Response_handlers_run_in_order_on_the_previous_response_and_a_clone_of_the_request()
     {
