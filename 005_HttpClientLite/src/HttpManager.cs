@@ -10,7 +10,7 @@ namespace HttpClientLite
 {
     /// <summary>
     /// Default manager: lazily creates its HttpClient and runs the configurations and handlers
-    /// around every send.
+    /// around every send (client configurations once for each client).
     /// </summary>
     public class HttpManager : HttpManagerBase
     {
