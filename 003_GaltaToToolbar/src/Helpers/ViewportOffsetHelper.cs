@@ -64,11 +64,11 @@ public class ViewportOffsetHelper
         var newCenterY = (NewMaxY - NewMinY) / 2 + NewMinY;
         // Example: an original box with X from 0 to 10 has midpoint 5, and a new box with X from 4
         // to 10 has midpoint 7. That gives xTranslation = -2, so the returned X is
-        // OriginalCenter.X + 2.
+        // OriginalCenter.X - 2.
         var xTranslation = originalCenterX - newCenterX;
         var yTranslation = originalCenterY - newCenterY;
         // Z is 0 because sheet placement is planar.
-        var newCenter = new XYZ(OriginalCenter.X - xTranslation, OriginalCenter.Y + yTranslation, 0);
+        var newCenter = new XYZ(OriginalCenter.X + xTranslation, OriginalCenter.Y + yTranslation, 0);
         return newCenter;
     }
 }

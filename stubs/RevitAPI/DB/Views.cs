@@ -1,7 +1,7 @@
 // Stand-in for the Revit API, which isn't rebuilt: views, plans, sheets and viewports.
 // A view keeps its crop as Min/Max in its own coordinates plus a transform (whose X axis is the
 // right direction); the outline on a sheet is that box divided by the scale. A viewport's box is
-// centred on its box centre and sized by its view's outline.
+// centred on its box centre and sized by its view's outline; its bounding box takes in its label.
 namespace Autodesk.Revit.DB;
 
 public class View : Element
@@ -384,7 +384,7 @@ public class Viewport : Element
 
     public Outline GetLabelOutline()
     {
-        if ((Document.GetElement(TypeId)?.GetParameters("Show Title").FirstOrDefault()?.AsInteger() ?? 1) == 0)
+        if (!ShowsLabel)
         {
             throw new Exceptions.InternalException("The viewport has no label.");
         }
@@ -395,7 +395,13 @@ public class Viewport : Element
 
     public override BoundingBoxXYZ get_BoundingBox(View view)
     {
-        var outline = GetBoxOutline();
-        return new BoundingBoxXYZ { Min = outline.MinimumPoint, Max = outline.MaximumPoint };
+        var (box, label) = (GetBoxOutline(), ShowsLabel ? GetLabelOutline() : GetBoxOutline());
+        return new BoundingBoxXYZ
+        {
+            Min = new XYZ(Math.Min(box.MinimumPoint.X, label.MinimumPoint.X), Math.Min(box.MinimumPoint.Y, label.MinimumPoint.Y), box.MinimumPoint.Z),
+            Max = new XYZ(Math.Max(box.MaximumPoint.X, label.MaximumPoint.X), Math.Max(box.MaximumPoint.Y, label.MaximumPoint.Y), box.MaximumPoint.Z),
+        };
     }
+
+    private bool ShowsLabel => (Document.GetElement(TypeId)?.GetParameters("Show Title").FirstOrDefault()?.AsInteger() ?? 1) != 0;
 }

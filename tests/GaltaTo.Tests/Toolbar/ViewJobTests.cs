@@ -4,6 +4,7 @@ using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.ChangeAssociatedLevel;
 using GaltaTo.Shared.Models.ParentViews;
 using GaltaTo.Shared.Models.RefactorNames;
+using GaltaTo.Toolbar.Helpers;
 using GaltaTo.Toolbar.Models;
 
 namespace GaltaTo.Tests.ToolbarJobs;
@@ -97,6 +98,18 @@ public class ViewJobTests
         Assert.Equal($"A Level 1 __{_model.Level1.Id}", _model.Plan.Name);
         Assert.Equal(moved.Id, _model.PlanViewport.ViewId);
         Assert.Single(_model.All<Element>(), e => e.OwnerViewId == moved.Id);
+    }
+
+    [Fact]
+    public void Viewport_offset_gives_the_centre_that_brings_a_widened_viewport_back_over_its_old_sheet_box()
+    {
+        var offset = new ViewportOffsetHelper(_model.Doc, _model.PlanViewport);
+        _model.PlanViewport.LabelLineLength += 1;
+        offset.SetNewViewport(_model.Doc, _model.PlanViewport);
+
+        var center = offset.GetNewCenter();
+
+        Assert.Equal((0.7, 0.9), (Math.Round(center.X, 9), Math.Round(center.Y, 9)));
     }
 
     [Fact]
