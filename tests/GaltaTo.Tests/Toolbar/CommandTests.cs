@@ -55,6 +55,37 @@ public class CommandTests
     }
 
     [Fact]
+    public void Toggle_view_plan_type_leaves_the_crop_off_on_the_new_view_of_an_uncropped_plan()
+    {
+        var model = new RevitModel(@"C:\Jobs\Arch.rvt");
+        model.Plan.CropBoxActive = false;
+        _host.Open(model.Doc, model.Plan);
+
+        Assert.Equal(Result.Succeeded, Run(new ToggleViewPlanTypeCommand()));
+
+        var ceiling = _host.App.ActiveUIDocument.ActiveView;
+        Assert.Equal((ViewType.CeilingPlan, false), (ceiling.ViewType, ceiling.CropBoxActive));
+    }
+
+    [Fact]
+    public void Legacy_parent_view_refuses_no_selection_a_non_plan_and_a_second_run_on_the_same_plan()
+    {
+        var model = new RevitModel(@"C:\Jobs\Arch.rvt");
+        _host.Open(model.Doc, model.Plan);
+        var runs = new[] { new ElementId[0], new[] { model.Plan.Id, model.Sheet.Id }, new[] { model.Plan.Id }, new[] { model.Plan.Id } }.Select(ids =>
+        {
+            _host.App.ActiveUIDocument.Selection.SetElementIds(ids);
+            string message = null;
+            return (Result: new CreateParentViewCommandLegacy().Execute(new ExternalCommandData(_host.App), ref message, new ElementSet()), Message: message);
+        }).ToList();
+
+        Assert.Equal(new[] { Result.Failed, Result.Failed, Result.Succeeded, Result.Failed }, runs.Select(r => r.Result));
+        Assert.All(runs.Where(r => r.Result == Result.Failed), r => Assert.NotEmpty(r.Message));
+        Assert.Single(model.All<ViewPlan>(), v => v.Name == "A Level 1 - Parent");
+        Assert.Equal("A Level 1 - Child", model.Doc.GetElement(model.PlanViewport.ViewId).Name);
+    }
+
+    [Fact]
     public void Import_titleblocks_loads_the_titleblock_families_of_the_loaded_links()
     {
         var model = new RevitModel(@"C:\Jobs\Host.rvt", "H", "TB Host");

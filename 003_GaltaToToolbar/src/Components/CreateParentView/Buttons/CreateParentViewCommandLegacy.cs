@@ -37,9 +37,13 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 SourceDataCopyComplete = false
             };
             
-            // The cast assumes every selected element is a floor-plan view; any other selected
-            // element throws here before any view is created.
-            ViewPlan springView = (ViewPlan)doc.GetElement(selectedElement);
+            // Any selected element that is not a plan view ends the command here, before any view
+            // is created.
+            if (doc.GetElement(selectedElement) is not ViewPlan springView)
+            {
+                message = "Select plan views only.";
+                return Result.Failed;
+            }
             SourceViewPlan sourceViewPlan = new ()
             {
                 LevelId = springView.GenLevel.Id.ToString(),
@@ -47,7 +51,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 Scale = springView.Scale,
                 CropBoxIsSet = springView.CropBoxActive,
                 Name = springView.Name,
-                DetailNumber = springView.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString(),
+                DetailNumber = springView.get_Parameter(BuiltInParameter.VIEWER_DETAIL_NUMBER).AsString(),
                 CropBoxEnabled = springView.CropBox.Enabled,
                 CropBoxVisible = springView.CropBoxVisible,
                 TitleOnSheet = springView.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString(),
@@ -158,6 +162,12 @@ public class CreateParentViewCommandLegacy : IExternalCommand
             thisOperation.SourceViews.Add(thisView);
         }
 
+        if (thisOperation.SourceViews.Count == 0)
+        {
+            message = "Select one or more plan views.";
+            return Result.Failed;
+        }
+
         // Determine the 'parent' viewplan view bounding box.
         // The Max/Min value in X/Y we assign to this boundingbox will
         // inherit the biggest value in X/Y of all the viewplan Source Crop Box
@@ -167,8 +177,6 @@ public class CreateParentViewCommandLegacy : IExternalCommand
             .Select(sv => sv.CropBoxMax)
             .Select(xyz => xyz.X)
             .Max();
-        // With no selected views, Max and Min throw on the empty sequence, so at least one plan
-        // view must be selected.
         double allMaxY = thisOperation
             .SourceViews.Select(v => v.SourceViewPlanData)
             .Select(sv => sv.CropBoxMax)
@@ -203,7 +211,14 @@ public class CreateParentViewCommandLegacy : IExternalCommand
         // Create the parent ViewPlan Object.
         // This will have the same properties as a source ViewPlan.
         ViewPlan firstViewPlan = (ViewPlan)doc.GetElement(selectedElements.First());
-        Transaction commonParentViewTxn = new (doc);
+        // A second run on the same views would repeat these names, which Revit refuses.
+        List<string> newViewNames = thisOperation.SourceViews.Select(v => v.SourceViewPlanData.Name + " - Child").Append(firstViewPlan.Name + " - Parent").ToList();
+        if (new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Any(v => v.ViewType == firstViewPlan.ViewType && newViewNames.Contains(v.Name)))
+        {
+            message = "A parent or child view of these views already exists.";
+            return Result.Failed;
+        }
+        using Transaction commonParentViewTxn = new (doc);
         commonParentViewTxn.Start("Create parent view");
         // The parent copies type, level and scale from the first selected view only, so views on
         // other levels or at other scales still get children of this parent.
@@ -225,7 +240,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
 
         foreach (CreateParentViewSourceView thisView in thisOperation.SourceViews)
         {
-            Transaction childTxn = new (doc);
+            using Transaction childTxn = new (doc);
             childTxn.Start("Create Dependent View");
             // Each child is committed before the swap, because the viewport has to point at a view
             // that already exists.
@@ -234,7 +249,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
             if (thisView.SourceViewSheetElementId != null)
             {
                 // SWAP VIEW
-                Transaction swapView = new (doc);
+                using Transaction swapView = new (doc);
                 swapView.Start("Swap placed view");
                 ElementId viewportId = ElementId.Parse(thisView.SourceViewportId.ToString());
                 Viewport viewport = (Viewport)doc.GetElement(viewportId);
@@ -245,7 +260,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 swapView.Commit();
 
                 // REPOSITION
-                Transaction reposition = new(doc);
+                using Transaction reposition = new(doc);
                 reposition.Start("Alter Label Position");
                 XYZ newOutlineMin = viewport.GetBoxOutline().MinimumPoint;
                 // The label is moved by the same amount the viewport's lower-left corner moved, so
@@ -318,8 +333,8 @@ public class CreateParentViewCommandLegacy : IExternalCommand
         }
         else
         {
-            // Without an active crop, the crop box bounds come from the source data, and the crop
-            // is still turned on.
+            // Without an active crop, the crop box bounds come from the source data; the crop is
+            // turned on here and takes the source's flag below.
             BoundingBoxXYZ unboundbox = new ();
             unboundbox.Max = sourceViewPlan.UnboundCropBoxMax();
             unboundbox.Min = sourceViewPlan.UnboundCropBoxMin();
@@ -330,7 +345,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
         
         // This runs after both branches, so the child always ends with the source's Enabled and
         // Visible flags.
-        duplicatedViewPlan.CropBox.Enabled = sourceViewPlan.CropBoxEnabled;
+        duplicatedViewPlan.CropBoxActive = sourceViewPlan.CropBoxEnabled;
         duplicatedViewPlan.CropBoxVisible = sourceViewPlan.CropBoxVisible;
 
         return duplicatedViewPlan;

@@ -79,13 +79,13 @@ namespace GaltaTo.Toolbar.Components.ToggleViewPlanType.Buttons
             }
             string renamedActiveViewName = activeViewName;
 
-            // A view made by an earlier toggle is found by its name ending in this view's id,
-            // because both branches below append "__" plus the partner view's id to the view being
-            // left.
+            // A view made by an earlier toggle is found by its name ending in "__" and this view's
+            // id, because both branches below append "__" plus the partner view's id to the view
+            // being left.
             List<ViewPlan> toggledViews = new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewPlan))
                 .Cast<ViewPlan>()
-                .Where(vp => vp.ViewType == targetViewPlanType && vp.Name.EndsWith(activeView.Id.ToString()))
+                .Where(vp => vp.ViewType == targetViewPlanType && vp.Name.EndsWith($"__{activeView.Id}"))
                 .ToList();
 
             Viewport viewport = new FilteredElementCollector(doc)
@@ -288,7 +288,7 @@ namespace GaltaTo.Toolbar.Components.ToggleViewPlanType.Buttons
                 viewPlan.CropBoxActive = true;
             }
 
-            viewPlan.CropBox.Enabled = source.CropBoxEnabled;
+            viewPlan.CropBoxActive = source.CropBoxEnabled;
             viewPlan.CropBoxVisible = source.CropBoxVisible;
             viewPlan.AreAnalyticalModelCategoriesHidden = false;
             return viewPlan;
