@@ -143,8 +143,7 @@ namespace GaltaTo.Toolbar.Models
         }
 
         /// <summary>
-        /// Loads the listed link types back into TargetDoc. The loop ends at the first link type
-        /// that is already loaded, so entries after it are not visited.
+        /// Loads the listed link types back into TargetDoc. Link types already loaded are skipped.
         /// </summary>
         public void ReloadSourceModels()
         {
@@ -155,7 +154,7 @@ namespace GaltaTo.Toolbar.Models
             {
                 var typeId = ElementId.Parse(rltId);
                 if (RevitLinkType.IsLoaded(TargetDoc, typeId))
-                    return;
+                    continue;
                 
                 var table = TargetDoc.GetElement(typeId) as RevitLinkType;
                 table.Load();
@@ -403,11 +402,11 @@ namespace GaltaTo.Toolbar.Models
 
         /// <summary>
         /// Produces LevelMaps from source level to target level, matched by name. It is skipped
-        /// when both documents share a path, and then LevelMaps keeps its previous value.
+        /// when both are the same document, and then LevelMaps keeps its previous value.
         /// </summary>
         public void DuplicateLevels()
         {
-            if (SourceDoc.PathName == TargetDoc.PathName)
+            if (SourceDoc.Equals(TargetDoc))
             {
                 return;
             }
@@ -742,7 +741,7 @@ namespace GaltaTo.Toolbar.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
             {
-                ReflectedCeilingPlanViewFamilyTypeId = reflectedCeilingViewFamilyType.Id.ToString();
+                ReflectedCeilingPlanViewFamilyTypeId ??= reflectedCeilingViewFamilyType.Id.ToString();
             }
 
             var floorPlanViewFamilyType = new FilteredElementCollector(TargetDoc)
@@ -758,7 +757,7 @@ namespace GaltaTo.Toolbar.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
             {
-                FloorPlanViewFamilyTypeId = floorPlanViewFamilyType.Id.ToString();
+                FloorPlanViewFamilyTypeId ??= floorPlanViewFamilyType.Id.ToString();
             }
 
             var areaViewFamilyType = new FilteredElementCollector(TargetDoc)
@@ -774,7 +773,7 @@ namespace GaltaTo.Toolbar.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
             {
-                AreaPlanViewFamilyTypeId = areaViewFamilyType.Id.ToString();
+                AreaPlanViewFamilyTypeId ??= areaViewFamilyType.Id.ToString();
             }
             
             var strViewFamilyType = new FilteredElementCollector(TargetDoc)
@@ -793,7 +792,7 @@ namespace GaltaTo.Toolbar.Models
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
             {
-                StructuralPlanViewFamilyTypeId = strViewFamilyType.Id.ToString();
+                StructuralPlanViewFamilyTypeId ??= strViewFamilyType.Id.ToString();
             }
         }
 

@@ -209,13 +209,13 @@ namespace GaltaTo.Toolbar.Models
 
                 Family titleblockFamily = titleblockSymbol.Family;
 
-                // Matching paths mean the same document, so no family load is needed.
-                if (sourceDoc.PathName != targetDoc.PathName)
+                // The same document needs no family load.
+                if (!sourceDoc.Equals(targetDoc))
                 {
                     // copy it to target document as active tab is overwritten causing a transaction failure
-                    sourceDoc
-                        .EditFamily(titleblockFamily)
-                        .LoadFamily(targetDoc, new FamilyLoadOptions());
+                    Document familyDoc = sourceDoc.EditFamily(titleblockFamily);
+                    familyDoc.LoadFamily(targetDoc, new FamilyLoadOptions());
+                    familyDoc.Close(false);
                 }
             }
             catch (Autodesk.Revit.Exceptions.InvalidOperationException)
@@ -229,11 +229,11 @@ namespace GaltaTo.Toolbar.Models
                     .OfClass(typeof(FamilySymbol))
                     .OfCategory(BuiltInCategory.OST_TitleBlocks)
                     .Cast<FamilySymbol>()
-                    .Where((FamilySymbol f) => f.Name == titleblockSymbol.Name)
+                    .Where((FamilySymbol f) => f.FamilyName == titleblockSymbol.FamilyName && f.Name == titleblockSymbol.Name)
                     .First().Id;
 
-                // The target type is matched by symbol name alone. This also runs when the load
-                // threw, so a same-named type must already exist, or First throws.
+                // The target type is matched by family and symbol name. This also runs when the
+                // load threw, so such a type must already exist, or First throws.
                 SourceTitleblockFamilySymbolId = titleblockSymbol.Id.ToString();
                 TargetTitleblockFamilySymbolId = targetTitleblockType.ToString();
 

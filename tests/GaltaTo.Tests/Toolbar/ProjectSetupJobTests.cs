@@ -28,8 +28,10 @@ public class ProjectSetupJobTests
     private SelectableViewSheet ArchSheet => new() { Name = "Floor Plans", SheetNumber = "A101", ElementId = _arch.Sheet.Id.ToString(), IsSelected = true };
 
     [Fact]
-    public async Task Dependent_source_views_become_dependents_of_one_trade_parent_plan_per_trade_and_plan_type()
+    public async Task Link_setup_takes_the_link_titleblock_and_makes_dependent_source_views_dependents_of_one_trade_parent_per_plan_type()
     {
+        // Another titleblock family of the host has a type named as the link's.
+        _model.Doc.Add(new FamilySymbol(_model.Doc.Add(new Family("TB Other", BuiltInCategory.OST_TitleBlocks)), "TB A1 Sheet"));
         foreach (var x in new[] { -40.0, 10.0 })
         {
             var dependent = (ViewPlan)_arch.Doc.GetElement(_arch.Upper.Duplicate(ViewDuplicateOption.AsDependent));
@@ -62,6 +64,7 @@ public class ProjectSetupJobTests
             new[] { ("Mechanical A Level 2 - Dependent 1", -40.0), ("Mechanical A Level 2 - Dependent 2", 10.0) },
             dependents.Take(2).Select(d => (d.Name, d.CropBox.Min.X)));
         Assert.All(dependents, d => Assert.Single(_model.All<Viewport>(), v => v.ViewId == d.Id));
+        Assert.Equal(new[] { "TB Host", "TB A1", "TB A1" }, _model.All<FamilyInstance>().Select(i => i.Symbol.Family.Name));
     }
 
     [Fact]

@@ -44,7 +44,9 @@ namespace GaltaTo.Toolbar.Components.ImportTitleblocks.Buttons
                 {
                     // FamilyLoadOptions decides how families that already exist in the target are
                     // handled.
-                    sourceDoc.EditFamily(fam).LoadFamily(targetDoc, new FamilyLoadOptions());
+                    var familyDoc = sourceDoc.EditFamily(fam);
+                    familyDoc.LoadFamily(targetDoc, new FamilyLoadOptions());
+                    familyDoc.Close(false);
                 }
                 catch (Autodesk.Revit.Exceptions.InvalidOperationException)
                 {
