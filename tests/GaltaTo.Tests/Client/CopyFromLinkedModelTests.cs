@@ -1,6 +1,7 @@
 using Bunit;
 using GaltaTo.Shared.Models;
 using GaltaTo.Tests.ToolbarJobs;
+using GaltaTo.Toolbar.Models;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
@@ -44,5 +45,28 @@ public class CopyFromLinkedModelTests : ScreenTest
             .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Name, p.Number, p.Center.X));
         Assert.Equal(new[] { (ViewType.FloorPlan, "B Level 1", "Level 1", "1", 1.2), (ViewType.CeilingPlan, "B Level 1 RCP", "Level 1", "2", 2.4) }, placed);
         Assert.True(RevitLinkType.IsLoaded(host.Doc, link.GetTypeId()));
+    }
+
+    [Fact]
+    public async Task A_copy_failing_on_the_way_ends_the_run_with_its_message_and_stops_the_heartbeat()
+    {
+        // The host already has plans of the names the linked sheet's views would take.
+        var host = new RevitModel(@"C:\Jobs\CopyAgain.rvt", "B", "TB Host");
+        var linked = new RevitModel(@"C:\Jobs\CopyLinked.rvt", "B");
+        var link = host.Link(linked);
+        Host.Open(host.Doc, host.Plan);
+
+        await Data.BeginCopyFromLinkedModelRequest(new BeginCopyFromLinkedModel
+        {
+            LinkedModel = new LinkedModel { Name = "CopyLinked.rvt", ElementId = link.Id.ToString(), PathName = linked.Doc.PathName },
+            SelectedSheets = new List<SelectableViewSheet> { new() { Name = "Floor Plans", SheetNumber = "B101", ElementId = linked.Sheet.Id.ToString(), IsSelected = true } },
+        });
+        // Answered on the Revit thread once the copy has run.
+        var state = await Host.Get<ProjectSetupStateBox>("/GetLastHeartbeat");
+
+        Assert.Equal((false, false), (state.InProgress, state.Complete));
+        Assert.Contains("B Level 1", state.LastMessage);
+        await Task.Delay(1100);
+        Assert.Equal(state.LastHeartbeat, (await Data.GetProjectSetupState()).LastHeartbeat);
     }
 }

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.ChangeAssociatedLevel;
 using GaltaTo.Shared.Models.ParentViews;
@@ -75,6 +76,19 @@ public class ViewJobTests
     }
 
     [Fact]
+    public async Task Parent_view_run_again_on_its_first_view_cannot_name_the_parent_and_is_still_answered()
+    {
+        async Task<SearchResultItem> Plan() => (await _host.Data.GetAvailableChildSheets()).Items.Single(i => i.ViewName == "A Level 1");
+        var request = new CreateParentViewRequest { FirstItem = await Plan(), AdditionalChildViews = new() };
+        Assert.True((await _host.Data.RunCreateParentView(request)).Success);
+
+        // "A Level 1 - Parent" is taken by the first run's parent.
+        request.FirstItem = await Plan();
+
+        Assert.Null(await _host.Data.RunCreateParentView(request));
+    }
+
+    [Fact]
     public async Task Change_associated_level_recreates_the_active_view_on_the_chosen_level_in_its_viewport()
     {
         _model.Doc.Add(new Element(BuiltInCategory.OST_TextNotes) { OwnerViewId = _model.Plan.Id });
@@ -118,5 +132,28 @@ public class ViewJobTests
         Assert.Equal(heartbeat, state);
         Assert.False(JsonSerializer.Deserialize<ProjectSetupStateBox>(state).InProgress);
         Assert.Equal("Event not found", await _host.GetString("/NoSuchEventHandler"));
+    }
+
+    [Fact]
+    public async Task Two_requests_on_one_route_at_once_both_get_the_answer()
+    {
+        using var revitBusy = new ManualResetEventSlim();
+        ExternalEvent.Create(new WaitingHandler(revitBusy)).Raise();
+        var requests = Enumerable.Range(0, 2).Select(_ => _host.Get<List<GardeniaViewPlan>>("/EchoEventHandler")).ToList();
+        await Task.Delay(200);
+
+        revitBusy.Set();
+
+        Assert.All(await Task.WhenAll(requests), plans => Assert.Equal(3, plans.Count));
+    }
+
+    /// <summary>
+    /// Keeps the Revit thread busy until released.
+    /// </summary>
+    private class WaitingHandler(ManualResetEventSlim release) : IExternalEventHandler
+    {
+        public void Execute(UIApplication app) => release.Wait();
+
+        public string GetName() => "Waiting";
     }
 }

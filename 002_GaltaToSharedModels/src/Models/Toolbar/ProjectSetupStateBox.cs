@@ -45,6 +45,15 @@ namespace GaltaTo.Toolbar.Models
             InProgress = false;
         }
 
+        /// <summary>
+        /// Ends a run that failed: out of progress, not complete, with the failure as its message.
+        /// </summary>
+        public void MarkFailed(string message)
+        {
+            LastMessage = message;
+            InProgress = false;
+        }
+
         public void ResetState()
         {
             ProjectName = "";

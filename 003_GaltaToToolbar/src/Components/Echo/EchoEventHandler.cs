@@ -28,19 +28,24 @@ public class EchoEventHandler: IWrappedExternalEvent
 
     public void Execute(UIApplication app)
     {
-        var planViews = new FilteredElementCollector(app.ActiveUIDocument.Document)
-            .OfClass(typeof(ViewPlan))
-            .ToElements()
-            .Select(x => new GardeniaViewPlan
-            {
-                Name = x.Name,
-                ElementId = x.Id.ToString(),
-            })
-            .ToList();
+        try
+        {
+            var planViews = new FilteredElementCollector(app.ActiveUIDocument.Document)
+                .OfClass(typeof(ViewPlan))
+                .ToElements()
+                .Select(x => new GardeniaViewPlan
+                {
+                    Name = x.Name,
+                    ElementId = x.Id.ToString(),
+                })
+                .ToList();
 
-        Output = JsonSerializer.Serialize(planViews);
-        
-        Ready = true;
+            Output = JsonSerializer.Serialize(planViews);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
     public string GetName()

@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Autodesk.Revit.UI;
 using GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers;
@@ -18,6 +20,8 @@ namespace GaltaTo.Toolbar.Components.Router;
 public class EventRouter
 {
     public static List<IWrappedExternalEvent> WrappedEvents { get; set; } = new();
+
+    private static readonly ConcurrentDictionary<IWrappedExternalEvent, SemaphoreSlim> Gates = new();
 
     public EventRouter()
     {
@@ -63,26 +67,36 @@ public class EventRouter
             return;
         }
 
-        //Check if request was POST
-        if (ctx.Request.Method == HttpMethod.POST)
+        // The handler's Input, Output and Ready serve one request at a time.
+        var gate = Gates.GetOrAdd(thisEvent, _ => new SemaphoreSlim(1));
+        await gate.WaitAsync();
+        try
         {
-            System.Console.WriteLine("Received POST request");
-            //set in object from inbound request
-            var inData = ctx.Request.DataAsString;
-            thisEvent.Input = inData;
+            //Check if request was POST
+            if (ctx.Request.Method == HttpMethod.POST)
+            {
+                System.Console.WriteLine("Received POST request");
+                //set in object from inbound request
+                var inData = ctx.Request.DataAsString;
+                thisEvent.Input = inData;
+            }
+
+            thisEvent.ExternalEventInstance.Raise();
+
+            while (!thisEvent.Ready)
+            {
+                System.Threading.Thread.Sleep(10);
+            }
+
+            System.Console.WriteLine("Received event out data: " + thisEvent.Output);
+            await ctx.Response.Send(thisEvent.Output);
+            thisEvent.Ready = false;
+            thisEvent.Output = string.Empty;
         }
-
-        thisEvent.ExternalEventInstance.Raise();
-
-        while (!thisEvent.Ready)
+        finally
         {
-            System.Threading.Thread.Sleep(10);
+            gate.Release();
         }
-
-        System.Console.WriteLine("Received event out data: " + thisEvent.Output);
-        await ctx.Response.Send(thisEvent.Output);
-        thisEvent.Ready = false;
-        thisEvent.Output = string.Empty;
     }
 
     public async Task RouteResourceRequestAsync(HttpContextBase ctx)
@@ -102,23 +116,32 @@ public class EventRouter
         }
 
 
-        thisEvent.ResourceId = resourceId;
-
-        await Task.Run(() =>
+        var gate = Gates.GetOrAdd(thisEvent, _ => new SemaphoreSlim(1));
+        await gate.WaitAsync();
+        try
         {
-            thisEvent.ExternalEventInstance.Raise();
+            thisEvent.ResourceId = resourceId;
 
-            while (!thisEvent.Ready)
+            await Task.Run(async () =>
             {
-                System.Threading.Thread.Sleep(10);
-            }
+                thisEvent.ExternalEventInstance.Raise();
 
-            System.Console.WriteLine("Received event out data: " + thisEvent.Output);
-            ctx.Response.Send(thisEvent.Output);
-        });
+                while (!thisEvent.Ready)
+                {
+                    System.Threading.Thread.Sleep(10);
+                }
+
+                System.Console.WriteLine("Received event out data: " + thisEvent.Output);
+                await ctx.Response.Send(thisEvent.Output);
+            });
 
 
-        thisEvent.Ready = false;
-        thisEvent.Output = string.Empty;
+            thisEvent.Ready = false;
+            thisEvent.Output = string.Empty;
+        }
+        finally
+        {
+            gate.Release();
+        }
     }
 }

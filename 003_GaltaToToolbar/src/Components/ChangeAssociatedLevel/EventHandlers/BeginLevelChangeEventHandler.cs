@@ -49,72 +49,78 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
 
         public void Execute(UIApplication app)
         {
-            Console.WriteLine("Beginning level change");
-            _doc = app.ActiveUIDocument.Document;
-            DeserializeInput();
-            LoadSourceView();
-            LoadTargetLevel();
-            LoadTargetNames();
-            // The usage log is sent before any transaction starts, so an attempt is logged even if
-            // creating the view fails later.
-            UsageLogEntry.SendLevelChangeLog(_targetLevel, _sourceView.GenLevel, _sourceView.Name, _doc.PathName);
-            // A missing source view or target level has already thrown by this point, before any
-            // transaction is open, so a bad id leaves the model unchanged.
-            Transaction createView = new Transaction(_doc);
-            createView.Start("Create View on New Level");
-            ViewPlan newSourceView = CreateView(_doc);
-            
-            // update names
-            _sourceView.Name = _targetSourceViewName;
-            newSourceView.Name = _targetNewViewName;
-            createView.Commit();
-            // Sheet placement is checked against the source view id. The new view is not on any
-            // sheet yet.
-            if (IsViewPlacedOnSheet())
+            try
             {
-                var viewport = GetViewport();
-                var viewportOffsetHelper = new ViewportOffsetHelper(_doc, viewport);
+                Console.WriteLine("Beginning level change");
+                _doc = app.ActiveUIDocument.Document;
+                DeserializeInput();
+                LoadSourceView();
+                LoadTargetLevel();
+                LoadTargetNames();
+                // The usage log is sent before any transaction starts, so an attempt is logged even if
+                // creating the view fails later.
+                UsageLogEntry.SendLevelChangeLog(_targetLevel, _sourceView.GenLevel, _sourceView.Name, _doc.PathName);
+                // A missing source view or target level has already thrown by this point, before any
+                // transaction is open, so a bad id leaves the model unchanged.
+                Transaction createView = new Transaction(_doc);
+                createView.Start("Create View on New Level");
+                ViewPlan newSourceView = CreateView(_doc);
 
-                // capture the original viewport top left corner location
-                var originalViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
-                var swapViewOnSheetTransaction = new Transaction(_doc);
-                swapViewOnSheetTransaction.Start("Swap view on sheet");
-                // Positioning is fixed before ViewId is changed, so the swap is done in defined
-                // positions rather than the default.
-                viewport.ViewportPositioning = ViewportPositioning.DefinedPositions;
-                viewport.ViewId = newSourceView.Id;
-                swapViewOnSheetTransaction.Commit();
-                // This runs between the two transactions, after the swap is committed and before
-                // the box is measured again.
-                viewportOffsetHelper.SetNewViewport(_doc, viewport);
+                // update names
+                _sourceView.Name = _targetSourceViewName;
+                newSourceView.Name = _targetNewViewName;
+                createView.Commit();
+                // Sheet placement is checked against the source view id. The new view is not on any
+                // sheet yet.
+                if (IsViewPlacedOnSheet())
+                {
+                    var viewport = GetViewport();
+                    var viewportOffsetHelper = new ViewportOffsetHelper(_doc, viewport);
 
-                // capture the new viewport top left corner location
-                var moveViewportTransaction = new Transaction(_doc);
-                moveViewportTransaction.Start("Move Viewport");
-                var newViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
+                    // capture the original viewport top left corner location
+                    var originalViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
+                    var swapViewOnSheetTransaction = new Transaction(_doc);
+                    swapViewOnSheetTransaction.Start("Swap view on sheet");
+                    // Positioning is fixed before ViewId is changed, so the swap is done in defined
+                    // positions rather than the default.
+                    viewport.ViewportPositioning = ViewportPositioning.DefinedPositions;
+                    viewport.ViewId = newSourceView.Id;
+                    swapViewOnSheetTransaction.Commit();
+                    // This runs between the two transactions, after the swap is committed and before
+                    // the box is measured again.
+                    viewportOffsetHelper.SetNewViewport(_doc, viewport);
 
-                // determine the offset between the two
-                var displacement = originalViewportTopLeft - newViewportTopLeft;
+                    // capture the new viewport top left corner location
+                    var moveViewportTransaction = new Transaction(_doc);
+                    moveViewportTransaction.Start("Move Viewport");
+                    var newViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
 
-                // The label length and offset were read in LoadSourceView, before the swap. Adding
-                // the displacement keeps the label where it was on the sheet. With the numbers
-                // above, an offset of (0.05, 0) becomes (0.03, 0.02).
-                viewport.LabelLineLength = _labelLineLength;
-                viewport.LabelOffset = _labelOffset + displacement;
-                moveViewportTransaction.Commit();
+                    // determine the offset between the two
+                    var displacement = originalViewportTopLeft - newViewportTopLeft;
+
+                    // The label length and offset were read in LoadSourceView, before the swap. Adding
+                    // the displacement keeps the label where it was on the sheet. With the numbers
+                    // above, an offset of (0.05, 0) becomes (0.03, 0.02).
+                    viewport.LabelLineLength = _labelLineLength;
+                    viewport.LabelOffset = _labelOffset + displacement;
+                    moveViewportTransaction.Commit();
+                }
+                // Annotations are copied only after the view swap, in their own transaction.
+                CopyTagsAndAnnotations(newSourceView);
+                app.ActiveUIDocument.ActiveView = newSourceView;
+                var response = new ChangeLevelResponse
+                {
+                    Success = true,
+                    Message = "Success"
+                };
+                Output = JsonSerializer.Serialize(response);
             }
-            // Annotations are copied only after the view swap, in their own transaction.
-            CopyTagsAndAnnotations(newSourceView);
-            app.ActiveUIDocument.ActiveView = newSourceView;
-            var response = new ChangeLevelResponse
+            finally
             {
-                Success = true,
-                Message = "Success"
-            };
-            Output = JsonSerializer.Serialize(response);
-            // Ready is set last, after Output is written, so a caller that polls Ready always sees
-            // the finished response.
-            Ready = true;
+                // Ready is set last, after Output is written, so a caller that polls Ready sees the
+                // finished response, or nothing when a step throws.
+                Ready = true;
+            }
         }
 
         /// <summary>

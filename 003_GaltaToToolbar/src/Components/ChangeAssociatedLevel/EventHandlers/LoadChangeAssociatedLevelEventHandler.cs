@@ -25,47 +25,53 @@ public class LoadChangeAssociatedLevelEventHandler : IWrappedExternalEvent
 
     public void Execute(UIApplication app)
     {
-        // Runs on Revit's main thread when the external event is raised, so reading the document
-        // here is permitted without a transaction.
-        DB.Document doc = app.ActiveUIDocument.Document;
-        DB.View view = doc.ActiveView;
-
-        // GenLevel is only dereferenced here; the availability check limits the command to floor,
-        // ceiling and structural plan views, which carry a level.
-        SelectedView selectedView = new()
+        try
         {
-            Name = view.Name,
-            ElementId = view.Id.ToString(),
-            AssociatedLevel = new()
+            // Runs on Revit's main thread when the external event is raised, so reading the document
+            // here is permitted without a transaction.
+            DB.Document doc = app.ActiveUIDocument.Document;
+            DB.View view = doc.ActiveView;
+
+            // GenLevel is only dereferenced here; the availability check limits the command to floor,
+            // ceiling and structural plan views, which carry a level.
+            SelectedView selectedView = new()
             {
-                Name = view.GenLevel.Name,
-                Elevation = view.GenLevel.Elevation,
-                ElementId = view.GenLevel.Id.ToString(),
-            },
-        };
+                Name = view.Name,
+                ElementId = view.Id.ToString(),
+                AssociatedLevel = new()
+                {
+                    Name = view.GenLevel.Name,
+                    Elevation = view.GenLevel.Elevation,
+                    ElementId = view.GenLevel.Id.ToString(),
+                },
+            };
 
-        // Collects all levels, not only those with plan views, so the client can offer any level
-        // as the new association.
-        var levels = new DB.FilteredElementCollector(doc)
-            .OfClass(typeof(DB.Level))
-            .OfCategory(DB.BuiltInCategory.OST_Levels)
-            .Cast<DB.Level>()
-            .ToList();
+            // Collects all levels, not only those with plan views, so the client can offer any level
+            // as the new association.
+            var levels = new DB.FilteredElementCollector(doc)
+                .OfClass(typeof(DB.Level))
+                .OfCategory(DB.BuiltInCategory.OST_Levels)
+                .Cast<DB.Level>()
+                .ToList();
 
-        InitialData initialData = new()
+            InitialData initialData = new()
+            {
+                SelectedView = selectedView,
+                AvailableLevels = levels.Select(x => new ClientLevel
+                {
+                    Name = x.Name,
+                    Elevation = x.Elevation,
+                    ElementId = x.Id.ToString(),
+                }).ToList(),
+            };
+
+            Output = JsonSerializer.Serialize(initialData);
+        }
+        finally
         {
-            SelectedView = selectedView,
-            AvailableLevels = levels.Select(x => new ClientLevel
-            {
-                Name = x.Name,
-                Elevation = x.Elevation,
-                ElementId = x.Id.ToString(),
-            }).ToList(),
-        };
-
-        Output = JsonSerializer.Serialize(initialData);
-        // Set last so a caller polling Ready never sees it before Output has been written.
-        Ready = true;
+            // Set last so a caller polling Ready sees Output written, or nothing when the run throws.
+            Ready = true;
+        }
     }
 
     public string GetName()

@@ -29,8 +29,19 @@ public class BeginCopyFromLinkedModelEventHandler : IWrappedExternalEvent
     {
         Console.WriteLine("Begin Copy From Linked Model Event");
 
-        Document document = app.ActiveUIDocument.Document;
-        ProjectSetupInstance setup = CreateProjectSetupInstance(document);
+        Document document;
+        ProjectSetupInstance setup;
+        try
+        {
+            document = app.ActiveUIDocument.Document;
+            setup = CreateProjectSetupInstance(document);
+        }
+        catch
+        {
+            // A request no copy can start from is answered with nothing rather than left waiting.
+            Ready = true;
+            throw;
+        }
         RunProjectSetup(document, setup);
 
         return;
@@ -71,64 +82,76 @@ public class BeginCopyFromLinkedModelEventHandler : IWrappedExternalEvent
         // progress then comes through the heartbeat and state box.
         ReturnResponseOk();
         
-        setup.ConfigureDocs(targetDoc);
-        setup.CopyTitleBlocks();
+        try
+        {
+            setup.ConfigureDocs(targetDoc);
+            setup.CopyTitleBlocks();
 
-        Transaction createViewTemplates = new (targetDoc);
-        createViewTemplates.Start("Create duplicate view templates");
-        setup.GetOrCreateBlankViewPlanTemplate();
-        createViewTemplates.Commit();
-        
-        Transaction createViewFamilyTypes = new(targetDoc);
-        createViewFamilyTypes.Start("Create view family types");
-        setup.CreateViewFamilyTypes();
-        createViewFamilyTypes.Commit();
-        
-        Transaction copyLevels = new (targetDoc);
-        copyLevels.Start("Duplicate Levels");
-        // Access current failure handling options
-        FailureHandlingOptions failOpt = copyLevels.GetFailureHandlingOptions();
+            Transaction createViewTemplates = new (targetDoc);
+            createViewTemplates.Start("Create duplicate view templates");
+            setup.GetOrCreateBlankViewPlanTemplate();
+            createViewTemplates.Commit();
 
-        // Set preprocessor
-        failOpt.SetFailuresPreprocessor(new WarningSwallower());
+            Transaction createViewFamilyTypes = new(targetDoc);
+            createViewFamilyTypes.Start("Create view family types");
+            setup.CreateViewFamilyTypes();
+            createViewFamilyTypes.Commit();
 
-        // Commit the change of failure handling options
-        copyLevels.SetFailureHandlingOptions(failOpt);
-        setup.LoadFamiliesAndLevels();
-        copyLevels.Commit();
+            Transaction copyLevels = new (targetDoc);
+            copyLevels.Start("Duplicate Levels");
+            // Access current failure handling options
+            FailureHandlingOptions failOpt = copyLevels.GetFailureHandlingOptions();
 
-        Transaction loadDataTxn = new (targetDoc);
-        loadDataTxn.Start("Load source data");
-        setup.LoadSourceData();
-        loadDataTxn.Commit();
-        
-        // These steps run outside the handler's own transactions. The source links are unloaded
-        // while sheets and views are created and reloaded afterwards.
-        setup.CreateProjectSetupViewPlansForCopy();
-        setup.UnloadSourceModels();
-        
-        Transaction copySheetsTxn = new (targetDoc);
-        copySheetsTxn.Start("Creating new sheets");
-        setup.CopyCreateSheets();
-        copySheetsTxn.Commit();
+            // Set preprocessor
+            failOpt.SetFailuresPreprocessor(new WarningSwallower());
 
-        Transaction createViewsTxn = new (targetDoc);
-        createViewsTxn.Start("Create new views");
-        setup.CreateViews();
-        createViewsTxn.Commit();
-        
-        setup.ReloadSourceModels();
-        
-        Transaction resetShowTitleOnViewPorts = new Transaction(targetDoc);
-        resetShowTitleOnViewPorts.Start("Reset Show Title Properties");
-        setup.ResetShowTitleProperties();
-        // Regenerates before the commit so that the reset title properties take effect inside the
-        // same transaction.
-        setup.TargetDoc.Regenerate();
-        resetShowTitleOnViewPorts.Commit();
-        
-        // Stop the heartbeat
-        _heartbeat.Stop();
+            // Commit the change of failure handling options
+            copyLevels.SetFailureHandlingOptions(failOpt);
+            setup.LoadFamiliesAndLevels();
+            copyLevels.Commit();
+
+            Transaction loadDataTxn = new (targetDoc);
+            loadDataTxn.Start("Load source data");
+            setup.LoadSourceData();
+            loadDataTxn.Commit();
+
+            // These steps run outside the handler's own transactions. The source links are unloaded
+            // while sheets and views are created and reloaded afterwards.
+            setup.CreateProjectSetupViewPlansForCopy();
+            setup.UnloadSourceModels();
+
+            Transaction copySheetsTxn = new (targetDoc);
+            copySheetsTxn.Start("Creating new sheets");
+            setup.CopyCreateSheets();
+            copySheetsTxn.Commit();
+
+            Transaction createViewsTxn = new (targetDoc);
+            createViewsTxn.Start("Create new views");
+            setup.CreateViews();
+            createViewsTxn.Commit();
+
+            setup.ReloadSourceModels();
+
+            Transaction resetShowTitleOnViewPorts = new Transaction(targetDoc);
+            resetShowTitleOnViewPorts.Start("Reset Show Title Properties");
+            setup.ResetShowTitleProperties();
+            // Regenerates before the commit so that the reset title properties take effect inside the
+            // same transaction.
+            setup.TargetDoc.Regenerate();
+            resetShowTitleOnViewPorts.Commit();
+        }
+        catch (Exception e)
+        {
+            // Not marked complete, which the client would show as success; the setup buttons work
+            // again.
+            Toolbar.ProjectSetupStateBox.MarkFailed(e.Message);
+            throw;
+        }
+        finally
+        {
+            // Stop the heartbeat
+            _heartbeat.Stop();
+        }
         Toolbar.ProjectSetupStateBox.MarkComplete();
     }
     

@@ -22,58 +22,64 @@ namespace GaltaTo.Toolbar.Components.CreateParentView.EventHandlers
         }
         public void Execute(UIApplication app)
         {
-            Document doc = app.ActiveUIDocument.Document;
-            List<ViewType> validViewTypes = new(){
-                ViewType.FloorPlan, // view type plan
-                ViewType.CeilingPlan, // ceiling plan
-                ViewType.AreaPlan, // area plan
-            };
-            List<ViewPlan> possibleParentViews = new FilteredElementCollector(doc)
-                .OfClass(typeof(ViewPlan))
-                .Cast<ViewPlan>()
-                .Where(v => v.GenLevel != null)
-                .Where(v => validViewTypes.Contains(v.ViewType))
-                .Where(v => v.GetPrimaryViewId() == ElementId.InvalidElementId) // Only main/primary views
-                .Where(v => v.GetDependentViewIds().Count == 0) // Only main/primary views
-                .ToList();
-            // Sheets are gathered once and searched per view, so the cost grows with views times
-            // sheets.
-            List<ViewSheet> sheetCollection = new FilteredElementCollector(doc)
-                .OfClass(typeof(ViewSheet))
-                .Cast<ViewSheet>()
-                .ToList();
-            List<SearchResultItem> response = [];
-            foreach (ViewPlan view in possibleParentViews)
+            try
             {
-                // DefaultIfEmpty().First() yields null when no sheet holds the view; if several
-                // do, the first in collector order is reported.
-                ViewSheet? viewSheet = sheetCollection.Where(s => s.GetAllPlacedViews().Contains(view.Id)).DefaultIfEmpty().First();
-                SearchResultItem resultItem = new()
-                {
-                    ViewName = view.Name,
-                    AssociatedLevelName = view.GenLevel.Name,
-                    PlacedOnSheet = false,
-                    ViewType = view.ViewType.ToString(),
-                    ViewScale = view.Scale,
-                    LevelId = view.GenLevel.Id.ToString(),
-                    Id = view.Id.ToString()
+                Document doc = app.ActiveUIDocument.Document;
+                List<ViewType> validViewTypes = new(){
+                    ViewType.FloorPlan, // view type plan
+                    ViewType.CeilingPlan, // ceiling plan
+                    ViewType.AreaPlan, // area plan
                 };
-                if (viewSheet != null)
+                List<ViewPlan> possibleParentViews = new FilteredElementCollector(doc)
+                    .OfClass(typeof(ViewPlan))
+                    .Cast<ViewPlan>()
+                    .Where(v => v.GenLevel != null)
+                    .Where(v => validViewTypes.Contains(v.ViewType))
+                    .Where(v => v.GetPrimaryViewId() == ElementId.InvalidElementId) // Only main/primary views
+                    .Where(v => v.GetDependentViewIds().Count == 0) // Only main/primary views
+                    .ToList();
+                // Sheets are gathered once and searched per view, so the cost grows with views times
+                // sheets.
+                List<ViewSheet> sheetCollection = new FilteredElementCollector(doc)
+                    .OfClass(typeof(ViewSheet))
+                    .Cast<ViewSheet>()
+                    .ToList();
+                List<SearchResultItem> response = [];
+                foreach (ViewPlan view in possibleParentViews)
                 {
-                    resultItem.PlacedOnSheet = true;
-                    resultItem.SheetNumber = viewSheet.SheetNumber;
-                    resultItem.SheetName = viewSheet.Name;
+                    // DefaultIfEmpty().First() yields null when no sheet holds the view; if several
+                    // do, the first in collector order is reported.
+                    ViewSheet? viewSheet = sheetCollection.Where(s => s.GetAllPlacedViews().Contains(view.Id)).DefaultIfEmpty().First();
+                    SearchResultItem resultItem = new()
+                    {
+                        ViewName = view.Name,
+                        AssociatedLevelName = view.GenLevel.Name,
+                        PlacedOnSheet = false,
+                        ViewType = view.ViewType.ToString(),
+                        ViewScale = view.Scale,
+                        LevelId = view.GenLevel.Id.ToString(),
+                        Id = view.Id.ToString()
+                    };
+                    if (viewSheet != null)
+                    {
+                        resultItem.PlacedOnSheet = true;
+                        resultItem.SheetNumber = viewSheet.SheetNumber;
+                        resultItem.SheetName = viewSheet.Name;
+                    }
+                    response.Add(resultItem);
                 }
-                response.Add(resultItem);
+                SearchResultResponse searchResultResponse = new SearchResultResponse
+                {
+                    Items = response
+                };
+                Output = JsonSerializer.Serialize(searchResultResponse);
             }
-            SearchResultResponse searchResultResponse = new SearchResultResponse
+            finally
             {
-                Items = response
-            };
-            Output = JsonSerializer.Serialize(searchResultResponse);
-            // Ready is set only after Output holds the full JSON, so a reader checking Ready never
-            // sees a partial result.
-            Ready = true;
+                // Ready is set after Output holds the full JSON, so a reader checking Ready never sees
+                // a partial result; a run that throws is answered with nothing.
+                Ready = true;
+            }
         }
 
         public string GetName()

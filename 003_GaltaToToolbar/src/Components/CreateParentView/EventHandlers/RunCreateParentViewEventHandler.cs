@@ -33,20 +33,26 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
 
     /// <summary>
     /// Runs on the Revit API thread when the external event is raised. Input must already hold the
-    /// request JSON; Ready is set only after Output is written, so a poller sees a complete
-    /// response.
+    /// request JSON; Ready is set after Output is written, so a poller sees a complete response,
+    /// or nothing when the run throws.
     /// </summary>
     public void Execute(UIApplication app)
     {
-        // active document
-        var doc = app.ActiveUIDocument.Document;
-        var request = JsonSerializer.Deserialize<CreateParentViewRequest>(Input);
-        UsageLogEntry.SendCreateParentViewLog(request, doc.PathName);
+        try
+        {
+            // active document
+            var doc = app.ActiveUIDocument.Document;
+            var request = JsonSerializer.Deserialize<CreateParentViewRequest>(Input);
+            UsageLogEntry.SendCreateParentViewLog(request, doc.PathName);
 
-        var response = RunCreateParentView(doc, request);
-        
-        Output = JsonSerializer.Serialize(response);
-        Ready = true;
+            var response = RunCreateParentView(doc, request);
+
+            Output = JsonSerializer.Serialize(response);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
 

@@ -80,13 +80,19 @@ public class ConfigureProjectSetupEventHandler : IWrappedExternalEvent, IExterna
 
     public void Execute(UIApplication app)
     {
-        System.Console.WriteLine("Begin Project Setup Event");
-        
-        var targetDoc = app.ActiveUIDocument.Document;
+        try
+        {
+            System.Console.WriteLine("Begin Project Setup Event");
 
-        var thisSetup = CreateProjectSetupConfiguration(targetDoc);
-        Output = JsonSerializer.Serialize(thisSetup);
-        Ready = true;
+            var targetDoc = app.ActiveUIDocument.Document;
+
+            var thisSetup = CreateProjectSetupConfiguration(targetDoc);
+            Output = JsonSerializer.Serialize(thisSetup);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
     public string GetName()

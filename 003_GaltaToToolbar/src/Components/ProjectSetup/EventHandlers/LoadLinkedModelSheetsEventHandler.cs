@@ -30,22 +30,28 @@ public class LoadLinkedModelSheetsEventHandler: IWrappedExternalEvent
 
     public void Execute(UIApplication app)
     {
-        var activeDoc = app.ActiveUIDocument.Document;
-        var linkedModelDocument = activeDoc;
-        if (ResourceId != null)
+        try
         {
-            linkedModelDocument = RevitHelpers.LoadLinkedRevitModels(activeDoc)
-                .First(x => x.Id.ToString() == ResourceId)
-                .GetLinkDocument();
-        }
-        
-        var viewSheets = RevitHelpers.GetSelectableViewSheets(linkedModelDocument);
+            var activeDoc = app.ActiveUIDocument.Document;
+            var linkedModelDocument = activeDoc;
+            if (ResourceId != null)
+            {
+                linkedModelDocument = RevitHelpers.LoadLinkedRevitModels(activeDoc)
+                    .First(x => x.Id.ToString() == ResourceId)
+                    .GetLinkDocument();
+            }
 
-        Output = JsonSerializer.Serialize(viewSheets);
-        // Clearing ResourceId makes the next request without an id fall back to the active
-        // document.
-        ResourceId = null;
-        Ready = true;
+            var viewSheets = RevitHelpers.GetSelectableViewSheets(linkedModelDocument);
+
+            Output = JsonSerializer.Serialize(viewSheets);
+        }
+        finally
+        {
+            // Clearing ResourceId makes the next request without an id fall back to the active
+            // document.
+            ResourceId = null;
+            Ready = true;
+        }
     }
 
     public string GetName()

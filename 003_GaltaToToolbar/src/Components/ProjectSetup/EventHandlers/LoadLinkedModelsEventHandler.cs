@@ -31,38 +31,43 @@ public class LoadLinkedModelsEventHandler: IWrappedExternalEvent
 
     public void Execute(UIApplication app)
     {
-        var activeDoc = app.ActiveUIDocument.Document;
-        
-        var options = new FilteredElementCollector(activeDoc)
-            .OfCategory(BuiltInCategory.OST_RvtLinks)
-            .OfClass(typeof(RevitLinkInstance))
-            .Cast<RevitLinkInstance>()
-            .Where(rli => rli.GetLinkDocument() != null)
-            .ToList()
-            .Select(x => new LinkedModel
-            {
-                Name = x.Name,
-                ElementId = x.Id.ToString(),
-                PathName = x.GetLinkDocument().PathName,
-                Sheets = LoadViewSheets(x)
-            });
-            
-        // The active model is offered as a pseudo-link with the fixed id "INTERNAL", so the client
-        // can pick it like any linked model.
-        var thisModelOption = new LinkedModel
+        try
         {
-            Name = "< Use My Model >",
-            ElementId = "INTERNAL",
-            PathName = activeDoc.ActiveProjectLocation.Location.ToString(),
-            Sheets = RevitHelpers.GetSelectableViewSheets(activeDoc)
-        };
-            
-        // Prepending keeps the active model as the first option in the serialized list.
-        options = options.Prepend(thisModelOption);
+            var activeDoc = app.ActiveUIDocument.Document;
 
-        Output = JsonSerializer.Serialize(options);
-        
-        Ready = true;
+            var options = new FilteredElementCollector(activeDoc)
+                .OfCategory(BuiltInCategory.OST_RvtLinks)
+                .OfClass(typeof(RevitLinkInstance))
+                .Cast<RevitLinkInstance>()
+                .Where(rli => rli.GetLinkDocument() != null)
+                .ToList()
+                .Select(x => new LinkedModel
+                {
+                    Name = x.Name,
+                    ElementId = x.Id.ToString(),
+                    PathName = x.GetLinkDocument().PathName,
+                    Sheets = LoadViewSheets(x)
+                });
+
+            // The active model is offered as a pseudo-link with the fixed id "INTERNAL", so the client
+            // can pick it like any linked model.
+            var thisModelOption = new LinkedModel
+            {
+                Name = "< Use My Model >",
+                ElementId = "INTERNAL",
+                PathName = activeDoc.ActiveProjectLocation.Location.ToString(),
+                Sheets = RevitHelpers.GetSelectableViewSheets(activeDoc)
+            };
+
+            // Prepending keeps the active model as the first option in the serialized list.
+            options = options.Prepend(thisModelOption);
+
+            Output = JsonSerializer.Serialize(options);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
     
     private List<SelectableViewSheet> LoadViewSheets(RevitLinkInstance linkedModelInstance)

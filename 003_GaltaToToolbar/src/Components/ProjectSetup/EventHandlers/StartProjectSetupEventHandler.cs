@@ -33,14 +33,21 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
     // that receives all imported stuff.
     public void Execute(UIApplication app)
     {
-        var targetDoc = app.ActiveUIDocument.Document;
-        var setup = ProjectSetupInstance.FromConfig(JsonSerializer.Deserialize<ProjectSetupConfiguration>(Input));
+        Document targetDoc;
+        ProjectSetupInstance setup;
+        try
+        {
+            targetDoc = app.ActiveUIDocument.Document;
+            setup = ProjectSetupInstance.FromConfig(JsonSerializer.Deserialize<ProjectSetupConfiguration>(Input));
 
-        Output = "";
-        
-        // Ready is raised before the long setup runs, so the caller gets its empty reply without
-        // waiting for the setup to finish.
-        Ready = true;
+            Output = "";
+        }
+        finally
+        {
+            // Ready is raised before the long setup runs, so the caller gets its empty reply without
+            // waiting for the setup to finish, and gets it too when no setup can start.
+            Ready = true;
+        }
 
         RunProjectSetup(targetDoc, setup);
     }
@@ -64,59 +71,71 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
         StartHeartbeat();
         UsageLogEntry.Send(setup);
 
-        setup.ConfigureDocs(targetDoc);
-        setup.CopyTitleBlocks();
+        try
+        {
+            setup.ConfigureDocs(targetDoc);
+            setup.CopyTitleBlocks();
 
-        var transGetOrCreateBlankViewPlanTemplate = new Transaction(targetDoc);
-        transGetOrCreateBlankViewPlanTemplate.Start("Create duplicate view templates");
-        var templ = setup.GetOrCreateBlankViewPlanTemplate();
-        transGetOrCreateBlankViewPlanTemplate.Commit();
-        
-        var transCreateViewFamilyTypes = new Transaction(targetDoc);
-        transCreateViewFamilyTypes.Start("Create view family types");
-        setup.CreateViewFamilyTypes();
-        transCreateViewFamilyTypes.Commit();
+            var transGetOrCreateBlankViewPlanTemplate = new Transaction(targetDoc);
+            transGetOrCreateBlankViewPlanTemplate.Start("Create duplicate view templates");
+            var templ = setup.GetOrCreateBlankViewPlanTemplate();
+            transGetOrCreateBlankViewPlanTemplate.Commit();
 
-        var transLoadFamiliesAndLevels = new Transaction(targetDoc);
-        transLoadFamiliesAndLevels.Start("Duplicate Levels");
-        var options = transLoadFamiliesAndLevels.GetFailureHandlingOptions();
-        // Warnings raised while duplicating levels are passed to WarningSwallower so they do not
-        // stop the commit.
-        options.SetFailuresPreprocessor(new WarningSwallower());
-        transLoadFamiliesAndLevels.SetFailureHandlingOptions(options);
-        setup.LoadFamiliesAndLevels();
-        transLoadFamiliesAndLevels.Commit();
+            var transCreateViewFamilyTypes = new Transaction(targetDoc);
+            transCreateViewFamilyTypes.Start("Create view family types");
+            setup.CreateViewFamilyTypes();
+            transCreateViewFamilyTypes.Commit();
 
-        var transLoadSourceData = new Transaction(targetDoc);
-        transLoadSourceData.Start("Load source data");
-        setup.LoadSourceData();
-        transLoadSourceData.Commit();
-        
-        // Source models are unloaded while sheets and views are created and reloaded once views
-        // are committed.
-        setup.CreateProjectSetupViewPlans();
-        setup.UnloadSourceModels();
+            var transLoadFamiliesAndLevels = new Transaction(targetDoc);
+            transLoadFamiliesAndLevels.Start("Duplicate Levels");
+            var options = transLoadFamiliesAndLevels.GetFailureHandlingOptions();
+            // Warnings raised while duplicating levels are passed to WarningSwallower so they do not
+            // stop the commit.
+            options.SetFailuresPreprocessor(new WarningSwallower());
+            transLoadFamiliesAndLevels.SetFailureHandlingOptions(options);
+            setup.LoadFamiliesAndLevels();
+            transLoadFamiliesAndLevels.Commit();
 
-        var transCreateSheets = new Transaction(targetDoc);
-        transCreateSheets.Start("Creating new sheets");
-        setup.CreateSheets();
-        transCreateSheets.Commit();
+            var transLoadSourceData = new Transaction(targetDoc);
+            transLoadSourceData.Start("Load source data");
+            setup.LoadSourceData();
+            transLoadSourceData.Commit();
 
-        var transCreateNewViews = new Transaction(targetDoc);
-        transCreateNewViews.Start("Create new views");
-        setup.CreateViews();
-        transCreateNewViews.Commit();
-        setup.ReloadSourceModels();
+            // Source models are unloaded while sheets and views are created and reloaded once views
+            // are committed.
+            setup.CreateProjectSetupViewPlans();
+            setup.UnloadSourceModels();
 
-        var transResetShowTitleProperties = new Transaction(targetDoc);
-        transResetShowTitleProperties.Start("Reset Show Title Properties");
-        setup.ResetShowTitleProperties();
-        // Regenerates inside the transaction so the reset title properties are applied before
-        // commit.
-        setup.TargetDoc.Regenerate();
-        transResetShowTitleProperties.Commit();
+            var transCreateSheets = new Transaction(targetDoc);
+            transCreateSheets.Start("Creating new sheets");
+            setup.CreateSheets();
+            transCreateSheets.Commit();
 
-        _heartbeat.Stop();
+            var transCreateNewViews = new Transaction(targetDoc);
+            transCreateNewViews.Start("Create new views");
+            setup.CreateViews();
+            transCreateNewViews.Commit();
+            setup.ReloadSourceModels();
+
+            var transResetShowTitleProperties = new Transaction(targetDoc);
+            transResetShowTitleProperties.Start("Reset Show Title Properties");
+            setup.ResetShowTitleProperties();
+            // Regenerates inside the transaction so the reset title properties are applied before
+            // commit.
+            setup.TargetDoc.Regenerate();
+            transResetShowTitleProperties.Commit();
+        }
+        catch (Exception e)
+        {
+            // Not marked complete, which the client would show as success; the setup buttons work
+            // again.
+            Toolbar.ProjectSetupStateBox.MarkFailed(e.Message);
+            throw;
+        }
+        finally
+        {
+            _heartbeat.Stop();
+        }
         Toolbar.ProjectSetupStateBox.MarkComplete();
         // The complete state stays visible for 3 seconds so a polling client can see it before the
         // state is reset.

@@ -20,11 +20,17 @@ public class RequestRefactorDataEventHandler : IWrappedExternalEvent, IExternalE
 
     public void Execute(UIApplication app)
     {
-        var doc = app.ActiveUIDocument.Document;
-        var resultData = RefactorHelpers.GetRefactorData(doc);
+        try
+        {
+            var doc = app.ActiveUIDocument.Document;
+            var resultData = RefactorHelpers.GetRefactorData(doc);
 
-        Output = JsonSerializer.Serialize(resultData);
-        Ready = true;
+            Output = JsonSerializer.Serialize(resultData);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
     public string GetName()

@@ -21,17 +21,23 @@ public class RunRefactorEventHandler : IWrappedExternalEvent, IExternalEventHand
 
     public void Execute(UIApplication app)
     {
-        var doc = app.ActiveUIDocument.Document;
-        var inputData = JsonSerializer.Deserialize<RefactorRequest>(Input);
+        try
+        {
+            var doc = app.ActiveUIDocument.Document;
+            var inputData = JsonSerializer.Deserialize<RefactorRequest>(Input);
 
-        UsageLogEntry.SendRefactorNamesLog(inputData, doc.PathName);
+            UsageLogEntry.SendRefactorNamesLog(inputData, doc.PathName);
 
-        RefactorHelpers.ProcessRefactor(doc, inputData);
+            RefactorHelpers.ProcessRefactor(doc, inputData);
 
-        var resultData = RefactorHelpers.GetRefactorData(doc);
+            var resultData = RefactorHelpers.GetRefactorData(doc);
 
-        Output = JsonSerializer.Serialize(resultData);
-        Ready = true;
+            Output = JsonSerializer.Serialize(resultData);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
     public string GetName()

@@ -28,32 +28,39 @@ public class LoadViewTemplatesEventHandler : IWrappedExternalEvent, IExternalEve
 
     public void Execute(UIApplication app)
     {
-        // This assumes a document is open. If ActiveUIDocument is null, this throws.
-        var doc = app.ActiveUIDocument.Document;
-        // Only plan-type templates are listed, and other template types are skipped. When none
-        // exist, Output is "[]".
-        var availableViewTypes = new List<ViewType>
+        try
         {
-            ViewType.FloorPlan,
-            ViewType.CeilingPlan,
-            ViewType.EngineeringPlan
-        };
-        var templates = new FilteredElementCollector(doc)
-            .OfClass(typeof(View))
-            .Cast<View>()
-            .Where(v => v.IsTemplate && availableViewTypes.Contains(v.ViewType))
-            .OrderBy(v => v.Name)
-            .Select(v => new GardeniaViewTemplate
+            // This assumes a document is open. If ActiveUIDocument is null, this throws.
+            var doc = app.ActiveUIDocument.Document;
+            // Only plan-type templates are listed, and other template types are skipped. When none
+            // exist, Output is "[]".
+            var availableViewTypes = new List<ViewType>
             {
-                Name = v.Name,
-                ElementId = v.Id.ToString(),
-                ViewType = v.ViewType.ToString()
-            })
-            .ToList();
-        var responseJson = JsonSerializer.Serialize(templates);
-        Output = responseJson;
-        // Ready is set after Output, so a poller that sees Ready reads the completed JSON.
-        Ready = true;
+                ViewType.FloorPlan,
+                ViewType.CeilingPlan,
+                ViewType.EngineeringPlan
+            };
+            var templates = new FilteredElementCollector(doc)
+                .OfClass(typeof(View))
+                .Cast<View>()
+                .Where(v => v.IsTemplate && availableViewTypes.Contains(v.ViewType))
+                .OrderBy(v => v.Name)
+                .Select(v => new GardeniaViewTemplate
+                {
+                    Name = v.Name,
+                    ElementId = v.Id.ToString(),
+                    ViewType = v.ViewType.ToString()
+                })
+                .ToList();
+            var responseJson = JsonSerializer.Serialize(templates);
+            Output = responseJson;
+        }
+        finally
+        {
+            // Ready is set after Output, so a poller that sees Ready reads the completed JSON; a run
+            // that throws is answered with nothing.
+            Ready = true;
+        }
     }
 
     public string GetName()
