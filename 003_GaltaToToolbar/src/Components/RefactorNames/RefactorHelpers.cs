@@ -112,7 +112,7 @@ public static class RefactorHelpers
 
     private static void RefactorSheetNumber(Document doc, RefactorableItem refactorItem)
     {
-        var trans = new Transaction(doc);
+        using var trans = new Transaction(doc);
         trans.Start("Refactoring Sheet Number");
 
         var targetSheets = new FilteredElementCollector(doc)
@@ -133,7 +133,7 @@ public static class RefactorHelpers
 
     private static void RefactorSheetName(Document doc, RefactorableItem refactorItem)
     {
-        var trans = new Transaction(doc);
+        using var trans = new Transaction(doc);
         trans.Start("Refactoring Sheet Name");
 
         var targetSheets = new FilteredElementCollector(doc)
@@ -154,7 +154,7 @@ public static class RefactorHelpers
 
     private static void RefactorViewName(Document doc, RefactorableItem refactorItem)
     {
-        var trans = new Transaction(doc);
+        using var trans = new Transaction(doc);
         trans.Start("Refactoring View Name");
 
         var targetView = new FilteredElementCollector(doc)
@@ -175,7 +175,7 @@ public static class RefactorHelpers
 
     private static void RefactorTitleOnSheet(Document doc, RefactorableItem refactorItem)
     {
-        var trans = new Transaction(doc);
+        using var trans = new Transaction(doc);
         trans.Start("Refactoring Title on Sheet");
 
         var targetView = new FilteredElementCollector(doc)

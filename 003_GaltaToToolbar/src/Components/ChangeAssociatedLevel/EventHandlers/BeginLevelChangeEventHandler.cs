@@ -62,7 +62,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
                 UsageLogEntry.SendLevelChangeLog(_targetLevel, _sourceView.GenLevel, _sourceView.Name, _doc.PathName);
                 // A missing source view or target level has already thrown by this point, before any
                 // transaction is open, so a bad id leaves the model unchanged.
-                Transaction createView = new Transaction(_doc);
+                using Transaction createView = new Transaction(_doc);
                 createView.Start("Create View on New Level");
                 ViewPlan newSourceView = CreateView(_doc);
 
@@ -79,7 +79,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
 
                     // capture the original viewport top left corner location
                     var originalViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
-                    var swapViewOnSheetTransaction = new Transaction(_doc);
+                    using var swapViewOnSheetTransaction = new Transaction(_doc);
                     swapViewOnSheetTransaction.Start("Swap view on sheet");
                     // Positioning is fixed before ViewId is changed, so the swap is done in defined
                     // positions rather than the default.
@@ -91,7 +91,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
                     viewportOffsetHelper.SetNewViewport(_doc, viewport);
 
                     // capture the new viewport top left corner location
-                    var moveViewportTransaction = new Transaction(_doc);
+                    using var moveViewportTransaction = new Transaction(_doc);
                     moveViewportTransaction.Start("Move Viewport");
                     var newViewportTopLeft = viewport.GetBoxOutline().MinimumPoint;
 
@@ -494,7 +494,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
             // Copy the tags
             var elementIds = elementsToCopy.Select(e => e.Id).ToList();
                 
-            var tagsTransaction = new Transaction(_doc);
+            using var tagsTransaction = new Transaction(_doc);
             tagsTransaction.Start("Copy Tags and Annotations");
             // A null transform copies the elements view to view, keeping their positions.
             ElementTransformUtils.CopyElements(

@@ -87,17 +87,17 @@ public class BeginCopyFromLinkedModelEventHandler : IWrappedExternalEvent
             setup.ConfigureDocs(targetDoc);
             setup.CopyTitleBlocks();
 
-            Transaction createViewTemplates = new (targetDoc);
+            using Transaction createViewTemplates = new (targetDoc);
             createViewTemplates.Start("Create duplicate view templates");
             setup.GetOrCreateBlankViewPlanTemplate();
             createViewTemplates.Commit();
 
-            Transaction createViewFamilyTypes = new(targetDoc);
+            using Transaction createViewFamilyTypes = new(targetDoc);
             createViewFamilyTypes.Start("Create view family types");
             setup.CreateViewFamilyTypes();
             createViewFamilyTypes.Commit();
 
-            Transaction copyLevels = new (targetDoc);
+            using Transaction copyLevels = new (targetDoc);
             copyLevels.Start("Duplicate Levels");
             // Access current failure handling options
             FailureHandlingOptions failOpt = copyLevels.GetFailureHandlingOptions();
@@ -110,7 +110,7 @@ public class BeginCopyFromLinkedModelEventHandler : IWrappedExternalEvent
             setup.LoadFamiliesAndLevels();
             copyLevels.Commit();
 
-            Transaction loadDataTxn = new (targetDoc);
+            using Transaction loadDataTxn = new (targetDoc);
             loadDataTxn.Start("Load source data");
             setup.LoadSourceData();
             loadDataTxn.Commit();
@@ -120,19 +120,19 @@ public class BeginCopyFromLinkedModelEventHandler : IWrappedExternalEvent
             setup.CreateProjectSetupViewPlansForCopy();
             setup.UnloadSourceModels();
 
-            Transaction copySheetsTxn = new (targetDoc);
+            using Transaction copySheetsTxn = new (targetDoc);
             copySheetsTxn.Start("Creating new sheets");
             setup.CopyCreateSheets();
             copySheetsTxn.Commit();
 
-            Transaction createViewsTxn = new (targetDoc);
+            using Transaction createViewsTxn = new (targetDoc);
             createViewsTxn.Start("Create new views");
             setup.CreateViews();
             createViewsTxn.Commit();
 
             setup.ReloadSourceModels();
 
-            Transaction resetShowTitleOnViewPorts = new Transaction(targetDoc);
+            using Transaction resetShowTitleOnViewPorts = new Transaction(targetDoc);
             resetShowTitleOnViewPorts.Start("Reset Show Title Properties");
             setup.ResetShowTitleProperties();
             // Regenerates before the commit so that the reset title properties take effect inside the

@@ -234,7 +234,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         var firstViewId = ElementId.Parse(request.FirstItem.Id);
         var originalView = (ViewPlan)doc.GetElement(firstViewId);
 
-        var t1 = new Transaction(doc);
+        using var t1 = new Transaction(doc);
         t1.Start("Create parent view");
         // The parent is a plain duplicate of the first requested view, so it inherits that view's
         // type and level.
@@ -265,7 +265,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         {
             // A separate transaction per child keeps each committed new view available to the
             // sheet swap that follows.
-            var t2 = new Transaction(doc);
+            using var t2 = new Transaction(doc);
             t2.Start("Create Dependent View");
 
             var duplicatedChild = CreateView(doc, viewProps, parentViewPlan);
@@ -282,7 +282,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             //swap if needed
             if (viewProps.SourceViewSheetElementId != null)
             {
-                var t3 = new Transaction(doc);
+                using var t3 = new Transaction(doc);
                 t3.Start("Swap placed view");
                 var vpIdParsed = ElementId.Parse(viewProps.SourceViewportId.ToString());
                 var viewPort = (Viewport)doc.GetElement(vpIdParsed);
@@ -295,7 +295,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
                 // The new box is read after the swap commits so it reflects the regenerated
                 // viewport. The label is then shifted by the box movement, which keeps it in the
                 // same place on the sheet.
-                var t4 = new Transaction(doc);
+                using var t4 = new Transaction(doc);
                 t4.Start("Alter Label Position");
                 var newBoundOutline = viewPort.GetBoxOutline().MinimumPoint;
                 var offset = oldBoundOutline - newBoundOutline;

@@ -76,17 +76,17 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
             setup.ConfigureDocs(targetDoc);
             setup.CopyTitleBlocks();
 
-            var transGetOrCreateBlankViewPlanTemplate = new Transaction(targetDoc);
+            using var transGetOrCreateBlankViewPlanTemplate = new Transaction(targetDoc);
             transGetOrCreateBlankViewPlanTemplate.Start("Create duplicate view templates");
             var templ = setup.GetOrCreateBlankViewPlanTemplate();
             transGetOrCreateBlankViewPlanTemplate.Commit();
 
-            var transCreateViewFamilyTypes = new Transaction(targetDoc);
+            using var transCreateViewFamilyTypes = new Transaction(targetDoc);
             transCreateViewFamilyTypes.Start("Create view family types");
             setup.CreateViewFamilyTypes();
             transCreateViewFamilyTypes.Commit();
 
-            var transLoadFamiliesAndLevels = new Transaction(targetDoc);
+            using var transLoadFamiliesAndLevels = new Transaction(targetDoc);
             transLoadFamiliesAndLevels.Start("Duplicate Levels");
             var options = transLoadFamiliesAndLevels.GetFailureHandlingOptions();
             // Warnings raised while duplicating levels are passed to WarningSwallower so they do not
@@ -96,7 +96,7 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
             setup.LoadFamiliesAndLevels();
             transLoadFamiliesAndLevels.Commit();
 
-            var transLoadSourceData = new Transaction(targetDoc);
+            using var transLoadSourceData = new Transaction(targetDoc);
             transLoadSourceData.Start("Load source data");
             setup.LoadSourceData();
             transLoadSourceData.Commit();
@@ -106,18 +106,18 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
             setup.CreateProjectSetupViewPlans();
             setup.UnloadSourceModels();
 
-            var transCreateSheets = new Transaction(targetDoc);
+            using var transCreateSheets = new Transaction(targetDoc);
             transCreateSheets.Start("Creating new sheets");
             setup.CreateSheets();
             transCreateSheets.Commit();
 
-            var transCreateNewViews = new Transaction(targetDoc);
+            using var transCreateNewViews = new Transaction(targetDoc);
             transCreateNewViews.Start("Create new views");
             setup.CreateViews();
             transCreateNewViews.Commit();
             setup.ReloadSourceModels();
 
-            var transResetShowTitleProperties = new Transaction(targetDoc);
+            using var transResetShowTitleProperties = new Transaction(targetDoc);
             transResetShowTitleProperties.Start("Reset Show Title Properties");
             setup.ResetShowTitleProperties();
             // Regenerates inside the transaction so the reset title properties are applied before
