@@ -55,7 +55,7 @@ namespace GaltaTo.Toolbar.Models
             else
             {
                 // Without an active source crop, the crop takes the source's unbound extents, and
-                // Enabled below follows the source.
+                // whether it crops follows the source below.
                 viewPlan.CropBox = new BoundingBoxXYZ
                 {
                     Max = sourceViewPlan.UnboundCropBoxMax(),
@@ -63,7 +63,7 @@ namespace GaltaTo.Toolbar.Models
                 };
                 viewPlan.CropBoxActive = true;
             }
-            viewPlan.CropBox.Enabled = sourceViewPlan.CropBoxEnabled;
+            viewPlan.CropBoxActive = sourceViewPlan.CropBoxEnabled;
             viewPlan.CropBoxVisible = sourceViewPlan.CropBoxVisible;
             viewPlan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set(sourceViewPlan.TitleOnSheet);
 

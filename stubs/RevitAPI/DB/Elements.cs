@@ -163,9 +163,14 @@ public class Element
 
     public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
 
+    /// <summary>
+    /// A parameter with a built-in id replaces the element's own of that id, e.g. under the name
+    /// a Revit in another language gives it.
+    /// </summary>
     public Parameter AddParameter(string name, object value, BuiltInParameter id = BuiltInParameter.INVALID)
     {
         var parameter = new Parameter(name, value, id);
+        _parameters.RemoveAll(p => p.BuiltIn == id && id != BuiltInParameter.INVALID);
         _parameters.Add(parameter);
         return parameter;
     }

@@ -28,6 +28,14 @@ public class ProjectSetupJobTests
     private SelectableViewSheet ArchSheet => new() { Name = "Floor Plans", SheetNumber = "A101", ElementId = _arch.Sheet.Id.ToString(), IsSelected = true };
 
     [Fact]
+    public async Task Linked_models_offer_my_own_model_by_its_path_then_the_loaded_link()
+    {
+        var models = await _host.Data.RequestLinkedModels();
+
+        Assert.Equal(new[] { ("INTERNAL", _model.Doc.PathName), (_link.Id.ToString(), _arch.Doc.PathName) }, models.Select(m => (m.ElementId, m.PathName)));
+    }
+
+    [Fact]
     public async Task Dependent_source_views_become_dependents_of_one_trade_parent_plan_per_trade_and_plan_type()
     {
         foreach (var x in new[] { -40.0, 10.0 })
@@ -83,13 +91,14 @@ public class ProjectSetupJobTests
 
         var sheet = Assert.Single(own.All<ViewSheet>(), s => s.SheetNumber == "E101");
         var placed = own.All<Viewport>().Where(v => v.SheetId == sheet.Id).Select(v => (Vp: v, View: (ViewPlan)own.Doc.GetElement(v.ViewId)))
-            .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Id, p.Vp.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString(), own.Doc.GetElement(p.Vp.GetTypeId()).Name));
+            .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Id, p.Vp.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER).AsString(), own.Doc.GetElement(p.Vp.GetTypeId()).Name, p.View.CropBoxActive));
+        // The site plan's source does not crop.
         Assert.Equal(
             new[]
             {
-                (ViewType.CeilingPlan, "Electrical A Level 1", own.Level1.Id, "101", "GaltaTo - No Title"),
-                (ViewType.FloorPlan, "Electrical A Level 1", own.Level1.Id, "1", "Title w Line"),
-                (ViewType.FloorPlan, "Electrical A Site", own.Level1.Id, "2", "GaltaTo - No Title"),
+                (ViewType.CeilingPlan, "Electrical A Level 1", own.Level1.Id, "101", "GaltaTo - No Title", true),
+                (ViewType.FloorPlan, "Electrical A Level 1", own.Level1.Id, "1", "Title w Line", true),
+                (ViewType.FloorPlan, "Electrical A Site", own.Level1.Id, "2", "GaltaTo - No Title", false),
             },
             placed);
     }

@@ -27,7 +27,8 @@ public class ViewJobTests
     [Fact]
     public async Task Refactor_data_lists_sheets_and_views_and_the_run_renames_what_was_asked()
     {
-        _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("MAIN PLAN");
+        // A French Revit names the title on sheet in French.
+        _model.Plan.AddParameter("Titre sur la feuille", "MAIN PLAN", BuiltInParameter.VIEW_DESCRIPTION);
 
         var data = await _host.Data.RequestRefactorData();
 
@@ -73,6 +74,24 @@ public class ViewJobTests
 
         Assert.True(response.Success);
         Assert.True(_model.All<ViewPlan>().Single(v => v.Name == "A Level 1 East").RightDirection.IsAlmostEqualTo(XYZ.BasisY));
+    }
+
+    [Fact]
+    public async Task Parent_view_child_of_a_view_that_does_not_crop_does_not_crop()
+    {
+        var whole = ViewPlan.Create(_model.Doc, _model.FloorType.Id, _model.Level1.Id);
+        whole.Name = "A Level 1 Whole";
+        // Its crop box is set, but the view does not crop.
+        whole.CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(30, 20, 0) };
+        var found = await _host.Data.GetAvailableChildSheets();
+
+        await _host.Data.RunCreateParentView(new CreateParentViewRequest
+        {
+            FirstItem = found.Items.Single(i => i.ViewName == "A Level 1"),
+            AdditionalChildViews = found.Items.Where(i => i.ViewName == "A Level 1 Whole").ToList(),
+        });
+
+        Assert.Equal(new[] { true, false }, new[] { "A Level 1", "A Level 1 Whole" }.Select(n => _model.All<ViewPlan>().Single(v => v.Name == n).CropBoxActive));
     }
 
     [Fact]

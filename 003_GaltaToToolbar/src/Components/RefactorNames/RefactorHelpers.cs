@@ -188,8 +188,7 @@ public static class RefactorHelpers
         if (targetView.Any())
         {
             var view = targetView.First();
-            view.GetParameters("Title on Sheet")
-                .FirstOrDefault()
+            view.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)
                 .Set(refactorItem.FutureValue);
         }
 

@@ -138,7 +138,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
             newSourceView.Scale = sourceViewPlan.Scale;
             if (sourceViewPlan.CropBoxIsSet)
             {
-                newSourceView.CropBox = new BoundingBoxXYZ();
+                newSourceView.CropBox = _sourceView.CropBox;
                 newSourceView.CropBoxActive = true;
 
                 // Rotate crop box if needed (taking into account right direction)
@@ -174,9 +174,9 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
                 newSourceView.CropBoxActive = true;
             }
 
-            // Enabled is set again here so it applies after either branch has replaced the crop
-            // box.
-            newSourceView.CropBox.Enabled = sourceViewPlan.CropBoxEnabled;
+            // Whether the crop is on is set here so it applies after either branch has replaced the
+            // crop box.
+            newSourceView.CropBoxActive = sourceViewPlan.CropBoxEnabled;
             newSourceView.CropBoxVisible = sourceViewPlan.CropBoxVisible;
             newSourceView.AreAnalyticalModelCategoriesHidden = false;
             // The template is cleared first so ApplyViewTemplateParameters can copy the source

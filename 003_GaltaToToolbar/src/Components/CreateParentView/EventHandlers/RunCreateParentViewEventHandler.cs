@@ -347,7 +347,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         if (sourceProps.CropBoxIsSet)
         {
             // set cropbox to original extents
-            dupViewPlan.CropBox = new BoundingBoxXYZ();
+            dupViewPlan.CropBox = originalViewPlan.CropBox;
             dupViewPlan.CropBoxActive = true;
 
             
@@ -383,7 +383,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             dupViewPlan.CropBoxActive = true;
         }
 
-        dupViewPlan.CropBox.Enabled = sourceProps.CropBoxEnabled;
+        dupViewPlan.CropBoxActive = sourceProps.CropBoxEnabled;
         dupViewPlan.CropBoxVisible = sourceProps.CropBoxVisible;
 
         return dupViewPlan;

@@ -55,7 +55,7 @@ public class LoadLinkedModelsEventHandler: IWrappedExternalEvent
             {
                 Name = "< Use My Model >",
                 ElementId = "INTERNAL",
-                PathName = activeDoc.ActiveProjectLocation.Location.ToString(),
+                PathName = activeDoc.PathName,
                 Sheets = RevitHelpers.GetSelectableViewSheets(activeDoc)
             };
 
