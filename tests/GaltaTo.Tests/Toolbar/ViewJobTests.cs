@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using GaltaTo.Shared.Models;
 using GaltaTo.Shared.Models.ChangeAssociatedLevel;
 using GaltaTo.Shared.Models.ParentViews;
@@ -27,7 +28,8 @@ public class ViewJobTests
     [Fact]
     public async Task Refactor_data_lists_sheets_and_views_and_the_run_renames_what_was_asked()
     {
-        _model.Plan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).Set("MAIN PLAN");
+        // A French Revit names the title on sheet in French.
+        _model.Plan.AddParameter("Titre sur la feuille", "MAIN PLAN", BuiltInParameter.VIEW_DESCRIPTION);
 
         var data = await _host.Data.RequestRefactorData();
 
@@ -73,6 +75,37 @@ public class ViewJobTests
 
         Assert.True(response.Success);
         Assert.True(_model.All<ViewPlan>().Single(v => v.Name == "A Level 1 East").RightDirection.IsAlmostEqualTo(XYZ.BasisY));
+    }
+
+    [Fact]
+    public async Task Parent_view_child_of_a_view_that_does_not_crop_does_not_crop()
+    {
+        var whole = ViewPlan.Create(_model.Doc, _model.FloorType.Id, _model.Level1.Id);
+        whole.Name = "A Level 1 Whole";
+        // Its crop box is set, but the view does not crop.
+        whole.CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(30, 20, 0) };
+        var found = await _host.Data.GetAvailableChildSheets();
+
+        await _host.Data.RunCreateParentView(new CreateParentViewRequest
+        {
+            FirstItem = found.Items.Single(i => i.ViewName == "A Level 1"),
+            AdditionalChildViews = found.Items.Where(i => i.ViewName == "A Level 1 Whole").ToList(),
+        });
+
+        Assert.Equal(new[] { true, false }, new[] { "A Level 1", "A Level 1 Whole" }.Select(n => _model.All<ViewPlan>().Single(v => v.Name == n).CropBoxActive));
+    }
+
+    [Fact]
+    public async Task Parent_view_run_again_on_its_first_view_cannot_name_the_parent_and_is_still_answered()
+    {
+        async Task<SearchResultItem> Plan() => (await _host.Data.GetAvailableChildSheets()).Items.Single(i => i.ViewName == "A Level 1");
+        var request = new CreateParentViewRequest { FirstItem = await Plan(), AdditionalChildViews = new() };
+        Assert.True((await _host.Data.RunCreateParentView(request)).Success);
+
+        // "A Level 1 - Parent" is taken by the first run's parent.
+        request.FirstItem = await Plan();
+
+        Assert.Null(await _host.Data.RunCreateParentView(request));
     }
 
     [Fact]
@@ -131,5 +164,28 @@ public class ViewJobTests
         Assert.Equal(heartbeat, state);
         Assert.False(JsonSerializer.Deserialize<ProjectSetupStateBox>(state).InProgress);
         Assert.Equal("Event not found", await _host.GetString("/NoSuchEventHandler"));
+    }
+
+    [Fact]
+    public async Task Two_requests_on_one_route_at_once_both_get_the_answer()
+    {
+        using var revitBusy = new ManualResetEventSlim();
+        ExternalEvent.Create(new WaitingHandler(revitBusy)).Raise();
+        var requests = Enumerable.Range(0, 2).Select(_ => _host.Get<List<GardeniaViewPlan>>("/EchoEventHandler")).ToList();
+        await Task.Delay(200);
+
+        revitBusy.Set();
+
+        Assert.All(await Task.WhenAll(requests), plans => Assert.Equal(3, plans.Count));
+    }
+
+    /// <summary>
+    /// Keeps the Revit thread busy until released.
+    /// </summary>
+    private class WaitingHandler(ManualResetEventSlim release) : IExternalEventHandler
+    {
+        public void Execute(UIApplication app) => release.Wait();
+
+        public string GetName() => "Waiting";
     }
 }

@@ -33,20 +33,26 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
 
     /// <summary>
     /// Runs on the Revit API thread when the external event is raised. Input must already hold the
-    /// request JSON; Ready is set only after Output is written, so a poller sees a complete
-    /// response.
+    /// request JSON; Ready is set after Output is written, so a poller sees a complete response,
+    /// or nothing when the run throws.
     /// </summary>
     public void Execute(UIApplication app)
     {
-        // active document
-        var doc = app.ActiveUIDocument.Document;
-        var request = JsonSerializer.Deserialize<CreateParentViewRequest>(Input);
-        UsageLogEntry.SendCreateParentViewLog(request, doc.PathName);
+        try
+        {
+            // active document
+            var doc = app.ActiveUIDocument.Document;
+            var request = JsonSerializer.Deserialize<CreateParentViewRequest>(Input);
+            UsageLogEntry.SendCreateParentViewLog(request, doc.PathName);
 
-        var response = RunCreateParentView(doc, request);
-        
-        Output = JsonSerializer.Serialize(response);
-        Ready = true;
+            var response = RunCreateParentView(doc, request);
+
+            Output = JsonSerializer.Serialize(response);
+        }
+        finally
+        {
+            Ready = true;
+        }
     }
 
 
@@ -228,7 +234,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         var firstViewId = ElementId.Parse(request.FirstItem.Id);
         var originalView = (ViewPlan)doc.GetElement(firstViewId);
 
-        var t1 = new Transaction(doc);
+        using var t1 = new Transaction(doc);
         t1.Start("Create parent view");
         // The parent is a plain duplicate of the first requested view, so it inherits that view's
         // type and level.
@@ -259,7 +265,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         {
             // A separate transaction per child keeps each committed new view available to the
             // sheet swap that follows.
-            var t2 = new Transaction(doc);
+            using var t2 = new Transaction(doc);
             t2.Start("Create Dependent View");
 
             var duplicatedChild = CreateView(doc, viewProps, parentViewPlan);
@@ -276,7 +282,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             //swap if needed
             if (viewProps.SourceViewSheetElementId != null)
             {
-                var t3 = new Transaction(doc);
+                using var t3 = new Transaction(doc);
                 t3.Start("Swap placed view");
                 var vpIdParsed = ElementId.Parse(viewProps.SourceViewportId.ToString());
                 var viewPort = (Viewport)doc.GetElement(vpIdParsed);
@@ -289,7 +295,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
                 // The new box is read after the swap commits so it reflects the regenerated
                 // viewport. The label is then shifted by the box movement, which keeps it in the
                 // same place on the sheet.
-                var t4 = new Transaction(doc);
+                using var t4 = new Transaction(doc);
                 t4.Start("Alter Label Position");
                 var newBoundOutline = viewPort.GetBoxOutline().MinimumPoint;
                 var offset = oldBoundOutline - newBoundOutline;
@@ -341,7 +347,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         if (sourceProps.CropBoxIsSet)
         {
             // set cropbox to original extents
-            dupViewPlan.CropBox = new BoundingBoxXYZ();
+            dupViewPlan.CropBox = originalViewPlan.CropBox;
             dupViewPlan.CropBoxActive = true;
 
             
@@ -377,7 +383,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             dupViewPlan.CropBoxActive = true;
         }
 
-        dupViewPlan.CropBox.Enabled = sourceProps.CropBoxEnabled;
+        dupViewPlan.CropBoxActive = sourceProps.CropBoxEnabled;
         dupViewPlan.CropBoxVisible = sourceProps.CropBoxVisible;
 
         return dupViewPlan;
