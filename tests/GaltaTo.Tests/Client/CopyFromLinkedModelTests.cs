@@ -2,6 +2,7 @@ using Bunit;
 using GaltaTo.Shared.Models;
 using GaltaTo.Tests.ToolbarJobs;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Autodesk.Revit.DB;
@@ -44,5 +45,35 @@ public class CopyFromLinkedModelTests : ScreenTest
             .Select(p => (p.View.ViewType, p.View.Name, p.View.GenLevel.Name, p.Number, p.Center.X));
         Assert.Equal(new[] { (ViewType.FloorPlan, "B Level 1", "Level 1", "1", 1.2), (ViewType.CeilingPlan, "B Level 1 RCP", "Level 1", "2", 2.4) }, placed);
         Assert.True(RevitLinkType.IsLoaded(host.Doc, link.GetTypeId()));
+    }
+
+    [Fact]
+    public void Shift_click_after_choosing_another_link_selects_from_the_first_row()
+    {
+        var host = new RevitModel(@"C:\Jobs\ShiftHost.rvt", "A", "TB Host");
+        host.Link(new RevitModel(@"C:\Jobs\ShiftB.rvt", "B"));
+        host.Link(new RevitModel(@"C:\Jobs\ShiftC.rvt", "C"));
+        Host.Open(host.Doc, host.Plan);
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Contains("B101", screen.Find("tr.cursor-pointer").TextContent));
+        Click(screen, () => screen.Find("tr.cursor-pointer"));
+        Open(screen.FindComponent<MudSelect<LinkedModel>>());
+        Click(Popovers, () => Popovers.FindAll(".mud-list-item").Single(o => o.TextContent == "ShiftC.rvt"));
+        screen.InvokeAsync(() => screen.Find("thead input").Change(true)).GetAwaiter().GetResult();
+        screen.InvokeAsync(() => screen.Find("tr.cursor-pointer").Click(new MouseEventArgs { ShiftKey = true })).GetAwaiter().GetResult();
+
+        Assert.Contains("C101", screen.Find("tr.yellow").TextContent);
+    }
+
+    [Fact]
+    public void A_model_without_links_shows_no_sheets()
+    {
+        var host = new RevitModel(@"C:\Jobs\NoLinks.rvt");
+        Host.Open(host.Doc, host.Plan);
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Contains("No available sheets found on this model.", screen.Markup));
+        Assert.True(screen.FindComponent<MudSelect<LinkedModel>>().Instance.Disabled);
     }
 }

@@ -62,11 +62,14 @@ public partial class Main
         // First throws if the service returns no entry with the "INTERNAL" id; its sheets are kept
         // to flag numbers that already exist in this model.
         _internalSheets = _linkedModels.First(x => x.ElementId == "INTERNAL").Sheets.ToList();
-        // Removed so the current model cannot be picked as a source; the next First then needs at
-        // least one linked model left.
+        // Removed so the current model cannot be picked as a source. With no linked model left,
+        // nothing is chosen and the table shows no sheets.
         _linkedModels.RemoveAll(x => x.ElementId == "INTERNAL");
-        await SelectedModelChanged(_linkedModels.First());
-        AvailableSheets = _selectedLinkedModel.Sheets;
+        if (_linkedModels.Count > 0)
+        {
+            await SelectedModelChanged(_linkedModels.First());
+            AvailableSheets = _selectedLinkedModel.Sheets;
+        }
         _sheetsLoading = false;
         _linkedModelsLoading = false;
     }
@@ -203,7 +206,7 @@ public partial class Main
                     start = currentSelectedIndex;
                     end = lastSelectedIndex;
                 }
-                for (int i = start; i <= end; i++)
+                for (int i = Math.Max(start, 0); i <= end; i++)
                 {
                     AvailableSheets[i].IsSelected = true;
                 }
