@@ -5,6 +5,7 @@ using GaltaTo.Tests.ToolbarJobs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
 using AddIn = GaltaTo.Toolbar.Toolbar;
 using Screen = GaltaTo.Client.Components.ProjectSetup.Main;
 
@@ -88,5 +89,33 @@ public class ProjectSetupTests : ScreenTest
         Assert.Equal(96, placed[4].View.Scale);
         Assert.Equal(new[] { false, false, true, true, false, true }, placed.Select(p => p.View.RightDirection.IsAlmostEqualTo(XYZ.BasisY)));
         Assert.True(RevitLinkType.IsLoaded(host.Doc, link.GetTypeId()));
+    }
+
+    [Fact]
+    public void Shift_click_after_choosing_another_model_or_set_keeps_the_selection()
+    {
+        Data.SaveTradeSettingSet(new TradeSettingSet { Name = "Office", TradeSettings = new List<TradeSetting> { new() { Name = "Mechanical", Abbreviation = "M" } } });
+        Data.SaveTradeSettingSet(new TradeSettingSet { Name = "Site", TradeSettings = new List<TradeSetting> { new() { Name = "Civil", Abbreviation = "C" }, new() { Name = "Electrical", Abbreviation = "E" } } });
+        var host = new RevitModel(@"C:\Jobs\ShiftSetup.rvt", "H", "TB Host");
+        host.Link(new RevitModel(@"C:\Jobs\Arch.rvt"));
+        host.Link(new RevitModel(@"C:\Jobs\Struct.rvt", "S"));
+        Host.Open(host.Doc, host.Plan);
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Equal(2, screen.FindAll("tr.cursor-pointer").Count));
+        Click(screen, () => screen.FindAll("tr.cursor-pointer").Single(r => r.TextContent.Contains("A101")));
+        Click(screen, () => screen.FindAll("tr.cursor-pointer").Single(r => r.TextContent.Contains("Mechanical")));
+        Open(screen.FindComponent<MudSelect<LinkedModel>>());
+        Click(Popovers, () => Popovers.FindAll(".mud-list-item").Single(o => o.TextContent == "Struct.rvt"));
+        Open(screen.FindComponent<MudSelect<TradeSettingSet>>());
+        Click(Popovers, () => Popovers.FindAll(".mud-list-item").Single(o => o.TextContent == "Site"));
+
+        // The anchors are rows of the other model and set; select-all sets no new one.
+        screen.InvokeAsync(() => screen.FindAll("thead input")[0].Change(true)).GetAwaiter().GetResult();
+        screen.InvokeAsync(() => screen.FindAll("tr.cursor-pointer")[0].Click(new MouseEventArgs { ShiftKey = true })).GetAwaiter().GetResult();
+        screen.InvokeAsync(() => screen.FindAll("thead input")[1].Change(true)).GetAwaiter().GetResult();
+        screen.InvokeAsync(() => screen.FindAll("tr.cursor-pointer").Last().Click(new MouseEventArgs { ShiftKey = true })).GetAwaiter().GetResult();
+
+        Assert.Contains("Creating 2 Sheets", screen.Markup);
     }
 }

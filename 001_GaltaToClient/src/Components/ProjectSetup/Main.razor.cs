@@ -766,7 +766,7 @@ public class Main : ComponentBase
             }
 
             // IndexOf gives -1 if the anchor is not in this list, for example after the model
-            // changed.
+            // changed; the range then starts at the first row.
             int start = sheets.IndexOf(_lastSelectedSheet);
             int end = sheets.IndexOf(item);
 
@@ -796,7 +796,7 @@ public class Main : ComponentBase
 
             // The range is inclusive at both ends and only adds selections. For example, an anchor
             // at 5 and a click at 2 select rows 2 through 5 and leave others as they were.
-            for (int jj = ii; jj <= ll; jj++)
+            for (int jj = Math.Max(ii, 0); jj <= ll; jj++)
             {
                 sheets[jj].IsSelected = true;
             }
@@ -857,7 +857,8 @@ public class Main : ComponentBase
                 return; // No previous selection exists
             }
 
-            // A new trade setting set rebuilds Trades, so an old anchor gives -1 here.
+            // A new trade setting set rebuilds Trades, so an old anchor gives -1 here and the
+            // range starts at the first row.
             int start = Trades.IndexOf(_lastSelectedTrade);
             int end = Trades.IndexOf(item);
 
@@ -886,7 +887,7 @@ public class Main : ComponentBase
 
             // This selects every trade between the anchor and the clicked row, both included,
             // leaving others untouched.
-            for (int jj = ii; jj <= ll; jj++)
+            for (int jj = Math.Max(ii, 0); jj <= ll; jj++)
             {
                 Trades[jj].IsSelected = true;
             }
@@ -918,11 +919,12 @@ public class Main : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // Not awaited, so trade setting sets load alongside the linked model request. The result
-        // is only picked up by a later render, and an exception in it is not observed here.
-        Task.Run(LoadTradeSettingDataAsync);
+        // Trade setting sets load alongside the linked model request, and both are in before the
+        // loaded layout, which reads them, first renders.
+        var tradeSettingsLoad = Task.Run(LoadTradeSettingDataAsync);
             
         _linkedModels = await GardeniaDataService.RequestLinkedModels();
+        await tradeSettingsLoad;
 
         _isDarkMode = ThemeHelper.IsDarkMode();
 
