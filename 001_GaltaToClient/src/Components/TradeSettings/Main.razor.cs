@@ -542,8 +542,8 @@ namespace GaltaTo.Client.Components.TradeSettings
 
         /// <summary>
         /// Replaces the set list and selects the first set when there is one. The template lists
-        /// are rebuilt here from the saved sets alone. Only the initial load goes on to append the
-        /// model templates.
+        /// are rebuilt here from the saved sets, and the model templates are appended again once
+        /// the initial load has fetched them.
         /// </summary>
         private async Task LoadInitialDataAsync()
         {
@@ -564,6 +564,7 @@ namespace GaltaTo.Client.Components.TradeSettings
             _availableFloorPlanTemplates.AddRange(GetAllExistingFloorPlanTemplates(_tradeSettingSets));
             _availableCeilingPlanTemplates.AddRange(GetAllExistingCeilingPlanTemplates(_tradeSettingSets));
             _availableStructuralPlanTemplates.AddRange(GetAllExistingStructuralPlanTemplates(_tradeSettingSets));
+            if (!_loadingViewTemplates) await LoadModelViewTemplates();
 
             _loadingTradeSettings = false;
         }
@@ -592,17 +593,14 @@ namespace GaltaTo.Client.Components.TradeSettings
             // The row is created first so that the same reference can be added to the set and then
             // put into edit mode.
             var blankTradeSetting = new TradeSetting();
-            Task.Run(() =>
+            if (_selectedTradeSettingSet == null) return;
+
+            if (_selectedTradeSettingSet.TradeSettings == null)
             {
-                if (_selectedTradeSettingSet == null) return;
+                _selectedTradeSettingSet.TradeSettings = new List<TradeSetting>();
+            }
 
-                if (_selectedTradeSettingSet.TradeSettings == null)
-                {
-                    _selectedTradeSettingSet.TradeSettings = new List<TradeSetting>();
-                }
-
-                _selectedTradeSettingSet.TradeSettings.Add(blankTradeSetting);
-            });
+            _selectedTradeSettingSet.TradeSettings.Add(blankTradeSetting);
 
             StateHasChanged();
 
@@ -724,6 +722,7 @@ namespace GaltaTo.Client.Components.TradeSettings
         private void BeginEditTradeSettingSetName()
         {
             var tsSet = _selectedTradeSettingSet;
+            if (tsSet == null) return;
             _editableTradeSettingSetName = new EditableTradeSettingSetName()
             {
                 TradeSettingSetId = tsSet.TradeSettingSetId,
@@ -814,6 +813,7 @@ namespace GaltaTo.Client.Components.TradeSettings
 
         private async Task DuplicateSet()
         {
+            if (_selectedTradeSettingSet == null) return;
             var dialog = await DialogService.ShowAsync<NewTradeSetDialog>();
             var result = await dialog.Result;
             if (result.Canceled) return;
@@ -822,7 +822,7 @@ namespace GaltaTo.Client.Components.TradeSettings
             // of the source set.
             var newTradeSettings = new List<TradeSetting>();
 
-            foreach (var item in _selectedTradeSettingSet.TradeSettings)
+            foreach (var item in _selectedTradeSettingSet.TradeSettings ?? new List<TradeSetting>())
             {
                 var newTradeSetting = new TradeSetting()
                 {
@@ -860,6 +860,7 @@ namespace GaltaTo.Client.Components.TradeSettings
 
         private async Task DeleteTradeSettingSet()
         {
+            if (_selectedTradeSettingSet == null) return;
             var confirm = await ConfirmDelete(_selectedTradeSettingSet.Name);
             if (!confirm) return;
 
@@ -882,6 +883,7 @@ namespace GaltaTo.Client.Components.TradeSettings
         [JSInvokable]
         private async Task DownloadJsonFile()
         {
+            if (_selectedTradeSettingSet == null) return;
             // Serialize the object into a JSON string
             var jsonString = System.Text.Json.JsonSerializer.Serialize(_selectedTradeSettingSet, new JsonSerializerOptions { WriteIndented = true });
 
