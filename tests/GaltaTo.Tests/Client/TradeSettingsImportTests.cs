@@ -37,4 +37,22 @@ public class TradeSettingsImportTests : ScreenTest
         var imported = Data.LoadTradeSettingSets().Single();
         Assert.Equal((stored.TradeSettingSetId, "Civil"), (imported.TradeSettingSetId, imported.TradeSettings.Single().Name));
     }
+
+    [Fact]
+    public async Task Importing_the_same_new_set_again_asks_before_overwriting_it()
+    {
+        var file = JsonSerializer.Serialize(new TradeSettingSet { Name = "Site", TradeSettings = new List<TradeSetting> { new() { Name = "Civil", Abbreviation = "C" } } });
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(file, "site.json"));
+        screen.WaitForAssertion(() => Assert.Contains("Import Complete!", screen.Markup));
+        ClickButton(screen, "Import Another");
+
+        var uploading = Task.Run(() => screen.WaitForComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText(file, "site.json")));
+        Dialogs.WaitForAssertion(() => Assert.Contains("Overwrite", Dialogs.Markup));
+        ClickButton(Dialogs, "Overwrite");
+        await uploading;
+
+        screen.WaitForAssertion(() => Assert.Contains("Import Complete!", screen.Markup));
+        Assert.Equal("Site", Data.LoadTradeSettingSets().Single().Name);
+    }
 }

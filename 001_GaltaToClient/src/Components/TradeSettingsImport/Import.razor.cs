@@ -222,7 +222,9 @@ public class Main : ComponentBase
             using (var reader = new StreamReader(stream))
             {
                 var fileText = await reader.ReadToEndAsync();
-                _uploadedTradeSettingSet = JsonSerializer.Deserialize<TradeSettingSet>(fileText);
+                // A file holding only null is no set, and is handled like any other bad file.
+                _uploadedTradeSettingSet = JsonSerializer.Deserialize<TradeSettingSet>(fileText)
+                    ?? throw new JsonException("The file holds no trade setting set.");
                 
             }
         }
@@ -268,7 +270,8 @@ public class Main : ComponentBase
 
     /// <summary>
     /// On a name match, only TradeSettings of the existing object is replaced and that object is
-    /// saved, so its other properties are kept. Otherwise the uploaded set is saved as parsed.
+    /// saved, so its other properties are kept. Otherwise the uploaded set is saved as parsed and
+    /// joins the known sets, so importing it again asks first.
     /// </summary>
     private async Task SaveSettings()
     {
@@ -282,7 +285,7 @@ public class Main : ComponentBase
         }
         else
         {
-            GardeniaDataService.SaveTradeSettingSet(_uploadedTradeSettingSet);
+            _tradeSettingSets.Add(GardeniaDataService.SaveTradeSettingSet(_uploadedTradeSettingSet));
         }
     }
 
