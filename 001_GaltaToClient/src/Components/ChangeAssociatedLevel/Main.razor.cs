@@ -21,6 +21,8 @@ public partial class Main
 
     [Inject]
     private GardeniaDataService GardeniaDataService { get; set; }
+    [Inject]
+    private IDialogService DialogService { get; set; }
 
     private List<ClientLevel> _availableLevels = [];
     private ClientLevel _selectedTargetLevel;
@@ -78,6 +80,13 @@ public partial class Main
         {
             Console.WriteLine("Initiating shutdown...");
             App.InitiateShutdownFromBlazor();
+        }
+        else
+        {
+            // On a refusal the host's message is shown and the target level can be sent again.
+            _loading = false;
+            _guardChangeLevelButton = false;
+            await DialogService.ShowMessageBox("Change Level", response.Message);
         }
     }
 }
