@@ -52,8 +52,24 @@ namespace GaltaTo.Client.Components.ProjectSetup
             _elapsedTime = DateTime.UtcNow - _initializedAt;
 
             // Replaced wholesale each tick; the markup reads ProjectName, PercentComplete and
-            // LastMessage from whatever this returns.
-            StateBox = await GardeniaDataService.GetProjectSetupState();
+            // LastMessage from whatever this returns. A failed poll is skipped and the next tick
+            // asks again; a poll that finishes after one that saw completion is dropped.
+            ProjectSetupStateBox state;
+            try
+            {
+                state = await GardeniaDataService.GetProjectSetupState();
+            }
+            catch (Exception)
+            {
+                return;
+            }
+
+            if (StateBox.Complete)
+            {
+                return;
+            }
+
+            StateBox = state;
 
             if (!_firstHeartbeat)
             {
