@@ -561,14 +561,22 @@ public class Main : ComponentBase, IDisposable
 
     /// <summary>
     /// The timer fires every 10 seconds. A reload happens after _maxCount ticks, so 30 × 10 s = 300
-    /// s, or 5 minutes.
+    /// s, or 5 minutes. A failed reload stops the timer and shows the timeout dialog.
     /// </summary>
-    private void handle_Tick(Object sender, EventArgs e)
+    private async void handle_Tick(Object sender, EventArgs e)
     {
         _tickCount++;
         if (_tickCount >= _maxCount)
         {
-            StashAndLoad();
+            try
+            {
+                await StashAndLoad();
+            }
+            catch (Exception)
+            {
+                _timer.Stop();
+                await ShowTimeoutDialog();
+            }
         }
     }
 
@@ -786,7 +794,16 @@ public class Main : ComponentBase, IDisposable
             RefactorItems = _filteredResults.Where(r => r.IsSelected).ToList()
         };
 
-        _refactorData = await GardeniaDataService.RunRefactor(request);
+        try
+        {
+            _refactorData = await GardeniaDataService.RunRefactor(request);
+        }
+        catch (Exception)
+        {
+            _refactorClicked = false;
+            await ShowTimeoutDialog();
+            return;
+        }
         // Resets the refresh countdown, because the data was just reloaded by the refactor call.
         _tickCount = 0;
         _refactorClicked = false;
@@ -795,11 +812,14 @@ public class Main : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Stopping the timer prevents reloads after the page has been left.
+    /// Stopping the timer prevents reloads after the page has been left; unhooking it and
+    /// releasing the reference handed to script let the page go.
     /// </summary>
     public void Dispose()
     {
         _timer.Stop();
+        _timer.Tick -= handle_Tick;
+        DotNetRef?.Dispose();
     }
 
     private bool OneItemSelected => _filteredResults.Any(r => r.IsSelected);
