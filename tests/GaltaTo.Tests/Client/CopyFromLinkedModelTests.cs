@@ -3,6 +3,7 @@ using GaltaTo.Shared.Models;
 using GaltaTo.Tests.ToolbarJobs;
 using GaltaTo.Toolbar.Models;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Autodesk.Revit.DB;
@@ -68,5 +69,35 @@ public class CopyFromLinkedModelTests : ScreenTest
         Assert.Contains("B Level 1", state.LastMessage);
         await Task.Delay(1100);
         Assert.Equal(state.LastHeartbeat, (await Data.GetProjectSetupState()).LastHeartbeat);
+    }
+
+    [Fact]
+    public void Shift_click_after_choosing_another_link_selects_from_the_first_row()
+    {
+        var host = new RevitModel(@"C:\Jobs\ShiftHost.rvt", "A", "TB Host");
+        host.Link(new RevitModel(@"C:\Jobs\ShiftB.rvt", "B"));
+        host.Link(new RevitModel(@"C:\Jobs\ShiftC.rvt", "C"));
+        Host.Open(host.Doc, host.Plan);
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Contains("B101", screen.Find("tr.cursor-pointer").TextContent));
+        Click(screen, () => screen.Find("tr.cursor-pointer"));
+        Open(screen.FindComponent<MudSelect<LinkedModel>>());
+        Click(Popovers, () => Popovers.FindAll(".mud-list-item").Single(o => o.TextContent == "ShiftC.rvt"));
+        screen.InvokeAsync(() => screen.Find("thead input").Change(true)).GetAwaiter().GetResult();
+        screen.InvokeAsync(() => screen.Find("tr.cursor-pointer").Click(new MouseEventArgs { ShiftKey = true })).GetAwaiter().GetResult();
+
+        Assert.Contains("C101", screen.Find("tr.yellow").TextContent);
+    }
+
+    [Fact]
+    public void A_model_without_links_shows_no_sheets()
+    {
+        var host = new RevitModel(@"C:\Jobs\NoLinks.rvt");
+        Host.Open(host.Doc, host.Plan);
+
+        var screen = Ctx.Render<Screen>();
+        screen.WaitForAssertion(() => Assert.Contains("No available sheets found on this model.", screen.Markup));
+        Assert.True(screen.FindComponent<MudSelect<LinkedModel>>().Instance.Disabled);
     }
 }
