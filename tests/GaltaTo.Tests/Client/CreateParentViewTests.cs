@@ -41,5 +41,11 @@ public class CreateParentViewTests : ScreenTest
 
         ClickButton(Dialogs, "Ok");
         screen.WaitForAssertion(() => Assert.Contains("A Level 1 - Parent", screen.Markup));
+
+        // A second parent of the same plan can't take its name, and isn't reported as made.
+        screen.WaitForAssertion(() => Assert.Empty(screen.FindAll(".mud-table-loading")));
+        Click(screen, () => screen.FindAll("tbody tr").Single(r => r.QuerySelector("td").TextContent.Trim() == "A Level 1"));
+        ClickButton(screen, "Create Parent View");
+        Dialogs.WaitForAssertion(() => Assert.Contains("could not be created", Dialogs.Markup));
     }
 }

@@ -76,17 +76,18 @@ public partial class Main
         };
         var response = await GardeniaDataService.BeginChangeAssociatedLevel(beginChangeLevel);
         
-        if (response.Success)
+        if (response?.Success == true)
         {
             Console.WriteLine("Initiating shutdown...");
             App.InitiateShutdownFromBlazor();
         }
         else
         {
-            // On a refusal the host's message is shown and the target level can be sent again.
+            // On a refusal, or no answer from a failed run, the host's message is shown and the
+            // target level can be sent again.
             _loading = false;
             _guardChangeLevelButton = false;
-            await DialogService.ShowMessageBox("Change Level", response.Message);
+            await DialogService.ShowMessageBox("Change Level", response?.Message ?? "The view's level could not be changed.");
         }
     }
 }

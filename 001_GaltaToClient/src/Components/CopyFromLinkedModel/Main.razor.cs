@@ -112,7 +112,8 @@ public partial class Main
         }
         var response = await GardeniaDataService.BeginCopyFromLinkedModelRequest(request);
 
-        if (response.Success)
+        // A copy that could not start is answered with no response.
+        if (response?.Success == true)
         {
             NavManager.NavigateTo("/Status", forceLoad: false);
         }

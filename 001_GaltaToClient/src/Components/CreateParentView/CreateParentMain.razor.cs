@@ -102,7 +102,15 @@ public partial class CreateParentMain : ComponentBase
             AdditionalChildViews = _searchResultResponse.Items.Where(x => x.IsSelected).ToList()
         };
 
-        await GardeniaDataService.RunCreateParentView(request);
+        var response = await GardeniaDataService.RunCreateParentView(request);
+
+        // A run that failed in Revit is answered with no response.
+        if (response?.Success != true)
+        {
+            _createViewClicked = false;
+            await DialogService.ShowMessageBox("Create Parent View", "The parent view could not be created.");
+            return;
+        }
 
         await ShowSuccessDialog();
 
