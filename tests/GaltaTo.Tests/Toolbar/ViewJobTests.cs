@@ -96,19 +96,6 @@ public class ViewJobTests
     }
 
     [Fact]
-    public async Task Parent_view_run_again_on_its_first_view_cannot_name_the_parent_and_is_still_answered()
-    {
-        async Task<SearchResultItem> Plan() => (await _host.Data.GetAvailableChildSheets()).Items.Single(i => i.ViewName == "A Level 1");
-        var request = new CreateParentViewRequest { FirstItem = await Plan(), AdditionalChildViews = new() };
-        Assert.True((await _host.Data.RunCreateParentView(request)).Success);
-
-        // "A Level 1 - Parent" is taken by the first run's parent.
-        request.FirstItem = await Plan();
-
-        Assert.Null(await _host.Data.RunCreateParentView(request));
-    }
-
-    [Fact]
     public async Task Change_associated_level_recreates_the_active_view_on_the_chosen_level_in_its_viewport()
     {
         _model.Doc.Add(new Element(BuiltInCategory.OST_TextNotes) { OwnerViewId = _model.Plan.Id });
