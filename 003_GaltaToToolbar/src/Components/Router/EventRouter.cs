@@ -90,11 +90,11 @@ public class EventRouter
 
             System.Console.WriteLine("Received event out data: " + thisEvent.Output);
             await ctx.Response.Send(thisEvent.Output);
-            thisEvent.Ready = false;
-            thisEvent.Output = string.Empty;
         }
         finally
         {
+            thisEvent.Ready = false;
+            thisEvent.Output = string.Empty;
             gate.Release();
         }
     }
@@ -134,13 +134,11 @@ public class EventRouter
                 System.Console.WriteLine("Received event out data: " + thisEvent.Output);
                 await ctx.Response.Send(thisEvent.Output);
             });
-
-
-            thisEvent.Ready = false;
-            thisEvent.Output = string.Empty;
         }
         finally
         {
+            thisEvent.Ready = false;
+            thisEvent.Output = string.Empty;
             gate.Release();
         }
     }
