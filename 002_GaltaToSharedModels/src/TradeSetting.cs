@@ -144,14 +144,14 @@ namespace GaltaTo.Shared.Models
             }
         }
 
-        private bool _hideReflectedReflectedCeilingPlanViewTitle;
+        private bool _hideReflectedCeilingPlanViewTitle;
         public bool HideReflectedCeilingPlanViewTitle
         {
-            get => _hideReflectedReflectedCeilingPlanViewTitle;
+            get => _hideReflectedCeilingPlanViewTitle;
             set
             {
-                if (value == _hideReflectedReflectedCeilingPlanViewTitle) return;
-                _hideReflectedReflectedCeilingPlanViewTitle = value;
+                if (value == _hideReflectedCeilingPlanViewTitle) return;
+                _hideReflectedCeilingPlanViewTitle = value;
                 OnPropertyChanged(nameof(HideReflectedCeilingPlanViewTitle));
             }
         }
