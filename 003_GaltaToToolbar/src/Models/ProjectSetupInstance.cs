@@ -136,8 +136,8 @@ namespace GaltaTo.Toolbar.Models
                 var typeId = ElementId.Parse(rltId);
               if (RevitLinkType.IsLoaded(TargetDoc, typeId))
               {
-                  var table = TargetDoc.GetElement(typeId) as RevitLinkType;
-                  table.Unload(null);
+                  var linkType = TargetDoc.GetElement(typeId) as RevitLinkType;
+                  linkType.Unload(null);
               }
             }
         }
@@ -156,8 +156,8 @@ namespace GaltaTo.Toolbar.Models
                 if (RevitLinkType.IsLoaded(TargetDoc, typeId))
                     continue;
                 
-                var table = TargetDoc.GetElement(typeId) as RevitLinkType;
-                table.Load();
+                var linkType = TargetDoc.GetElement(typeId) as RevitLinkType;
+                linkType.Load();
             }
         }
 
@@ -492,11 +492,11 @@ namespace GaltaTo.Toolbar.Models
                         // Area plans use the mapped copy of the source's own area view type.
                         // LoadViewFamilyTypes must have run first, and First throws if the source
                         // type is missing from ViewTypeFamilyMaps.
-                        var targetViewFamilyType = ViewTypeFamilyMaps.First(x=>x.SourceFamilyId.ToString()==sourceViewPlan.ViewTypeFamilyId).TargetFamilyId;
+                        var targetViewFamilyTypeId = ViewTypeFamilyMaps.First(x=>x.SourceFamilyId==sourceViewPlan.ViewTypeFamilyId).TargetFamilyId;
                         var projectSetupViewPlan =
                             new ProjectSetupViewPlan()
                             {
-                                PlanTypeId = targetViewFamilyType,
+                                PlanTypeId = targetViewFamilyTypeId,
                                 ViewPlanType = ViewPlanTypes.AreaPlan,
                                 DetailNumber = sourceViewPlan.DetailNumber,
                             };
@@ -608,9 +608,9 @@ namespace GaltaTo.Toolbar.Models
             var td = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
-                var (md5, num) = projectSetupSheet.CreateSheet(TargetDoc);
+                var (sheetNumber, sheetName) = projectSetupSheet.CreateSheet(TargetDoc);
 
-                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
+                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {sheetNumber} | {sheetName}");
             }
         }
         
@@ -619,8 +619,8 @@ namespace GaltaTo.Toolbar.Models
             var td = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
-                var (md5, num) =  projectSetupSheet.CopyCreateSheet(TargetDoc);
-                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {md5} | {num}");
+                var (sheetNumber, sheetName) =  projectSetupSheet.CopyCreateSheet(TargetDoc);
+                Toolbar.ProjectSetupStateBox.UpdateProgress($"Creating sheet: {sheetNumber} | {sheetName}");
             }
         }
 
@@ -765,10 +765,10 @@ namespace GaltaTo.Toolbar.Models
                 .Where(x => x.FamilyName.Contains("Floor")).First();
             try
             {
-                if (areaViewFamilyType.Duplicate("GaltaTo Area Plan") is ViewFamilyType newFloor)
+                if (areaViewFamilyType.Duplicate("GaltaTo Area Plan") is ViewFamilyType newArea)
                 {
-                    newFloor.DefaultTemplateId = tempViewPlan.Id;
-                    AreaPlanViewFamilyTypeId = newFloor.Id.ToString();
+                    newArea.DefaultTemplateId = tempViewPlan.Id;
+                    AreaPlanViewFamilyTypeId = newArea.Id.ToString();
                 }
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException e)
@@ -781,9 +781,9 @@ namespace GaltaTo.Toolbar.Models
                 .Where(x => x.FamilyName.Contains("Structural Plan")).First();
             try
             {
-                if (strViewFamilyType.Duplicate("GaltaTo Structural Plan") is ViewFamilyType newFloor)
+                if (strViewFamilyType.Duplicate("GaltaTo Structural Plan") is ViewFamilyType newStructural)
                 {
-                    StructuralPlanViewFamilyTypeId = newFloor.Id.ToString();
+                    StructuralPlanViewFamilyTypeId = newStructural.Id.ToString();
                 }
                 else
                 {
@@ -814,16 +814,16 @@ namespace GaltaTo.Toolbar.Models
             var existingTemplates = new FilteredElementCollector(TargetDoc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(vp => vp.IsTemplate).ToList();
 
-            var existingTemplateId =  existingTemplates.First().Duplicate(ViewDuplicateOption.Duplicate);
+            var newTemplateId =  existingTemplates.First().Duplicate(ViewDuplicateOption.Duplicate);
             
-            var existingTemplatesCreateViewTemplate = TargetDoc.GetElement(existingTemplateId) as ViewPlan;
-            existingTemplatesCreateViewTemplate.Name = "GaltaTo ViewPlan Template";
-            var edts = existingTemplatesCreateViewTemplate.GetTemplateParameterIds();
+            var newTemplate = TargetDoc.GetElement(newTemplateId) as ViewPlan;
+            newTemplate.Name = "GaltaTo ViewPlan Template";
+            var templateParameterIds = newTemplate.GetTemplateParameterIds();
 
             // Every template parameter is marked non-controlled, so applying this template changes
             // nothing on a view.
-            existingTemplatesCreateViewTemplate.SetNonControlledTemplateParameterIds(edts);
-            return existingTemplatesCreateViewTemplate;
+            newTemplate.SetNonControlledTemplateParameterIds(templateParameterIds);
+            return newTemplate;
         }
         
         /// <summary>
@@ -846,10 +846,10 @@ namespace GaltaTo.Toolbar.Models
             var existingTemplates = new FilteredElementCollector(TargetDoc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                 .Where(vp => vp.IsTemplate).ToList();
 
-            ElementId createViewTemplateId;
+            ElementId newTemplateId;
             if (existingTemplates.Any())
             {
-                createViewTemplateId = existingTemplates.First().CreateViewTemplate().Id;
+                newTemplateId = existingTemplates.First().CreateViewTemplate().Id;
             }
             else
             {
@@ -862,16 +862,16 @@ namespace GaltaTo.Toolbar.Models
                     .OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>()
                     .Where(vft => vft.FamilyName.Contains("Floor Plan")).First();
                 var vp = ViewPlan.Create(TargetDoc, viewFamilyType.Id, level.Id);
-                createViewTemplateId = vp.CreateViewTemplate().Id;
+                newTemplateId = vp.CreateViewTemplate().Id;
                 TargetDoc.Delete(vp.Id);
             }
 
-            var createViewTemplate = TargetDoc.GetElement(createViewTemplateId) as ViewPlan;
-            createViewTemplate.Name = "GaltaTo ViewPlan Template";
-            var edts = createViewTemplate.GetTemplateParameterIds();
+            var newTemplate = TargetDoc.GetElement(newTemplateId) as ViewPlan;
+            newTemplate.Name = "GaltaTo ViewPlan Template";
+            var templateParameterIds = newTemplate.GetTemplateParameterIds();
 
-            createViewTemplate.SetNonControlledTemplateParameterIds(edts);
-            return createViewTemplate;
+            newTemplate.SetNonControlledTemplateParameterIds(templateParameterIds);
+            return newTemplate;
         }
 
         /// <summary>
