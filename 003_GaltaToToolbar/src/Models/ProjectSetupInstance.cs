@@ -371,7 +371,6 @@ namespace GaltaTo.Toolbar.Models
                 var copyPasteOptions = new CopyPasteOptions();
                 copyPasteOptions.SetDuplicateTypeNamesHandler(new DupeNameHandler());
                 var targetVtId = ElementTransformUtils.CopyElements(SourceDoc, srcVfts, TargetDoc, null, copyPasteOptions).First();
-                var targetVt = TargetDoc.GetElement(targetVtId);
                 map.TargetFamilyId = targetVtId.ToString();
                 ViewTypeFamilyMaps.Add(map);
             }
@@ -605,7 +604,6 @@ namespace GaltaTo.Toolbar.Models
 
         public void CreateSheets()
         {
-            var td = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
                 var (sheetNumber, sheetName) = projectSetupSheet.CreateSheet(TargetDoc);
@@ -616,7 +614,6 @@ namespace GaltaTo.Toolbar.Models
         
         public void CopyCreateSheets()
         {
-            var td = TargetDoc;
             foreach (var projectSetupSheet in ProjectSetupSheets)
             {
                 var (sheetNumber, sheetName) =  projectSetupSheet.CopyCreateSheet(TargetDoc);
@@ -678,11 +675,10 @@ namespace GaltaTo.Toolbar.Models
             using (var db = new LiteDatabase(DbConn))
             {
                 var projectSetupInstanceCollection = db.GetCollection<ProjectSetupInstance>();
-                var projectSetupInstance = projectSetupInstanceCollection
+                return projectSetupInstanceCollection
                     .Query()
                     .Where(psi => psi.ProjectSetupInstanceId == projectSetupInstanceCollection.Max().AsObjectId)
                     .First();
-                return projectSetupInstance;
             }
         }
 
