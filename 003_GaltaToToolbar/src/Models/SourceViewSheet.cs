@@ -62,7 +62,7 @@ namespace GaltaTo.Toolbar.Models
             {
                 // Unlike the View constructor, CropBoxMax and CropBoxMin are kept in crop box
                 // coordinates here. SheetShift copies TranslationCompensation as it stands now.
-                var SourceViewPlan = new SourceViewPlan
+                var sourceViewPlan = new SourceViewPlan
                 {
                     // View plan data
                     ElementId = viewPlan.Id.ToString(),
@@ -93,7 +93,7 @@ namespace GaltaTo.Toolbar.Models
                 // viewport data.
                 if (viewPlan.HasParentView())
                 {
-                    SourceViewPlan.ParentView = new SourceParentView
+                    sourceViewPlan.ParentView = new SourceParentView
                     {
                         ParentViewPlan = new SourceViewPlan(viewPlan.GetParentView(sourceDoc))
                     };
@@ -109,54 +109,54 @@ namespace GaltaTo.Toolbar.Models
                 // get the source viewport type matching the viewport
                 Element sourceViewportType = sourceDoc.GetElement(viewport.GetTypeId());
 
-                SourceViewPlan.ViewportTypeName = sourceViewportType.Name;
-                SourceViewPlan.ViewportTypeId = sourceViewportType.Id.ToString();
+                sourceViewPlan.ViewportTypeName = sourceViewportType.Name;
+                sourceViewPlan.ViewportTypeId = sourceViewportType.Id.ToString();
 
                 // Center and outline are in sheet coordinates, which GetTranslationVector scales
                 // to model units.
                 XYZ viewportXYZ = viewport.GetBoxCenter();
 
-                SourceViewPlan.ViewportCenter = viewportXYZ;
+                sourceViewPlan.ViewportCenter = viewportXYZ;
 
                 Outline viewportOutline = viewport.GetBoxOutline();
 
-                SourceViewPlan.ViewportOutlineMax = viewportOutline.MaximumPoint;
-                SourceViewPlan.ViewportOutlineMin = viewportOutline.MinimumPoint;
+                sourceViewPlan.ViewportOutlineMax = viewportOutline.MaximumPoint;
+                sourceViewPlan.ViewportOutlineMin = viewportOutline.MinimumPoint;
 
                 // Defaults are set first, so a thrown InternalException and an empty outline both
                 // end with ViewportLabelIsEmpty true and null label points.
                 try
                 {
-                    SourceViewPlan.ViewportLabelIsEmpty = true;
-                    SourceViewPlan.ViewportLabelOutlineMax = null;
-                    SourceViewPlan.ViewportLabelOutlineMin = null;
+                    sourceViewPlan.ViewportLabelIsEmpty = true;
+                    sourceViewPlan.ViewportLabelOutlineMax = null;
+                    sourceViewPlan.ViewportLabelOutlineMin = null;
 
                     Outline labelOutline = viewport.GetLabelOutline();
 
                     if (!labelOutline.IsEmpty)
                     {
-                        SourceViewPlan.ViewportLabelIsEmpty = false;
-                        SourceViewPlan.ViewportLabelOutlineMax = labelOutline.MaximumPoint;
-                        SourceViewPlan.ViewportLabelOutlineMin = labelOutline.MinimumPoint;
+                        sourceViewPlan.ViewportLabelIsEmpty = false;
+                        sourceViewPlan.ViewportLabelOutlineMax = labelOutline.MaximumPoint;
+                        sourceViewPlan.ViewportLabelOutlineMin = labelOutline.MinimumPoint;
                     }
                 }
                 catch (Autodesk.Revit.Exceptions.InternalException)
                 {
-                    SourceViewPlan.ViewportLabelIsEmpty = true;
-                    SourceViewPlan.ViewportLabelOutlineMax = null;
-                    SourceViewPlan.ViewportLabelOutlineMin = null;
+                    sourceViewPlan.ViewportLabelIsEmpty = true;
+                    sourceViewPlan.ViewportLabelOutlineMax = null;
+                    sourceViewPlan.ViewportLabelOutlineMin = null;
                 }
 
-                SourceViewPlan.LevelName = viewPlan.GenLevel.Name;
+                sourceViewPlan.LevelName = viewPlan.GenLevel.Name;
 
                 // Same crop capture as the View constructor: first loop only, endpoints only.
                 if (viewPlan.GetCropRegionShapeManager().GetCropShape().Count == 0)
                 {
-                    SourceViewPlan.CropRegionShapeIsSet = false;
+                    sourceViewPlan.CropRegionShapeIsSet = false;
                 }
                 else
                 {
-                    SourceViewPlan.CropRegionShapeIsSet = true;
+                    sourceViewPlan.CropRegionShapeIsSet = true;
                     var i = 0;
                     foreach (Curve curve in viewPlan.GetCropRegionShapeManager().GetCropShape()[0])
                     {
@@ -171,15 +171,15 @@ namespace GaltaTo.Toolbar.Models
                             EndPoint = endPoint,
                             Order = i
                         };
-                        SourceViewPlan.CropShapeLines.Add(sourceCropShapeCurveLineItem);
+                        sourceViewPlan.CropShapeLines.Add(sourceCropShapeCurveLineItem);
 
                         i++;
                     }
                 }
 
-                SourceViewPlan.DownloadComplete = true;
+                sourceViewPlan.DownloadComplete = true;
 
-                SourceViewPlans.Add(SourceViewPlan);
+                SourceViewPlans.Add(sourceViewPlan);
                 // Set on the first captured plan. A sheet with no qualifying plans keeps false.
                 DownloadComplete = true;
             }
