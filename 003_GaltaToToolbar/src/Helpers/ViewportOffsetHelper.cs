@@ -68,7 +68,6 @@ public class ViewportOffsetHelper
         var xTranslation = originalCenterX - newCenterX;
         var yTranslation = originalCenterY - newCenterY;
         // Z is 0 because sheet placement is planar.
-        var newCenter = new XYZ(OriginalCenter.X + xTranslation, OriginalCenter.Y + yTranslation, 0);
-        return newCenter;
+        return new XYZ(OriginalCenter.X + xTranslation, OriginalCenter.Y + yTranslation, 0);
     }
 }

@@ -192,14 +192,12 @@ namespace GaltaTo.Toolbar.Models
             XYZ tempXMax = new XYZ(tempMax.X + labelWidth / 2, (tempMax.Y + (labelHeight)), tempMax.Z);
             XYZ tempXMin = new XYZ(tempMin.X - labelWidth / 2, (tempMax.Y), tempMin.Z);
 
-            var bb = new BoundingBoxXYZ
+            return new BoundingBoxXYZ
             {
                 Max = tempXMax,
                 Min = tempXMin,
                 Enabled = true
             };
-
-            return bb;
         }
 
         /// <summary>
