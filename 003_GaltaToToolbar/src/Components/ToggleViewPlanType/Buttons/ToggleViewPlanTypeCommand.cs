@@ -200,10 +200,9 @@ namespace GaltaTo.Toolbar.Components.ToggleViewPlanType.Buttons
 
             Transaction renameTransaction = new Transaction(doc);
             renameTransaction.Start("Rename initial view");
-            View initialView = activeView;
             // The source view gets the new view's id as its suffix, so the next toggle finds it
             // through the EndsWith lookup.
-            initialView.Name = string.Concat(initialView.Name, $"__{newView.Id}");
+            activeView.Name = string.Concat(activeView.Name, $"__{newView.Id}");
             renameTransaction.Commit();
 
             if (viewport != null)
