@@ -39,33 +39,33 @@ public class CreateParentViewCommandLegacy : IExternalCommand
             
             // Any selected element that is not a plan view ends the command here, before any view
             // is created.
-            if (doc.GetElement(selectedElement) is not ViewPlan springView)
+            if (doc.GetElement(selectedElement) is not ViewPlan selectedViewPlan)
             {
                 message = "Select plan views only.";
                 return Result.Failed;
             }
             SourceViewPlan sourceViewPlan = new ()
             {
-                LevelId = springView.GenLevel.Id.ToString(),
-                LevelName = springView.GenLevel.Name,
-                Scale = springView.Scale,
-                CropBoxIsSet = springView.CropBoxActive,
-                Name = springView.Name,
-                DetailNumber = springView.get_Parameter(BuiltInParameter.VIEWER_DETAIL_NUMBER).AsString(),
-                CropBoxEnabled = springView.CropBox.Enabled,
-                CropBoxVisible = springView.CropBoxVisible,
-                TitleOnSheet = springView.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString(),
-                RightDirection = springView.RightDirection,
-                OutlineMax = springView.Outline.Max,
-                OutlineMin = springView.Outline.Min,
-                CropBoxMax = springView.CropBox.Transform.OfPoint(springView.CropBox.Max),
-                CropBoxMin = springView.CropBox.Transform.OfPoint(springView.CropBox.Min),
-                TransformOrigin = springView.CropBox.Transform.Origin,
+                LevelId = selectedViewPlan.GenLevel.Id.ToString(),
+                LevelName = selectedViewPlan.GenLevel.Name,
+                Scale = selectedViewPlan.Scale,
+                CropBoxIsSet = selectedViewPlan.CropBoxActive,
+                Name = selectedViewPlan.Name,
+                DetailNumber = selectedViewPlan.get_Parameter(BuiltInParameter.VIEWER_DETAIL_NUMBER).AsString(),
+                CropBoxEnabled = selectedViewPlan.CropBox.Enabled,
+                CropBoxVisible = selectedViewPlan.CropBoxVisible,
+                TitleOnSheet = selectedViewPlan.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION).AsString(),
+                RightDirection = selectedViewPlan.RightDirection,
+                OutlineMax = selectedViewPlan.Outline.Max,
+                OutlineMin = selectedViewPlan.Outline.Min,
+                CropBoxMax = selectedViewPlan.CropBox.Transform.OfPoint(selectedViewPlan.CropBox.Max),
+                CropBoxMin = selectedViewPlan.CropBox.Transform.OfPoint(selectedViewPlan.CropBox.Min),
+                TransformOrigin = selectedViewPlan.CropBox.Transform.Origin,
                 CropShapeLines = new List<SourceCropShapeCurveLine>(),
                 CorrectForShiftedDoc = false,
-                IsRotated = !springView.RightDirection.IsAlmostEqualTo(new XYZ(1, 0, 0)),
-                ViewType = springView.ViewType,
-                ViewTypeFamilyId = springView.GetTypeId().ToString()
+                IsRotated = !selectedViewPlan.RightDirection.IsAlmostEqualTo(new XYZ(1, 0, 0)),
+                ViewType = selectedViewPlan.ViewType,
+                ViewTypeFamilyId = selectedViewPlan.GetTypeId().ToString()
             };
             
             // Finds the viewport that places this view on a sheet, matching on the id's string
@@ -124,10 +124,10 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                     sourceViewPlan.ViewportLabelOutlineMin = null;
                 }
             }
-            sourceViewPlan.LevelName = springView.GenLevel.Name;
+            sourceViewPlan.LevelName = selectedViewPlan.GenLevel.Name;
             // Only the first loop of a split crop region is copied, and each edge keeps its index
             // in Order so the shape can be rebuilt in sequence.
-            if (springView.GetCropRegionShapeManager().GetCropShape().Count == 0)
+            if (selectedViewPlan.GetCropRegionShapeManager().GetCropShape().Count == 0)
             {
                 sourceViewPlan.CropRegionShapeIsSet = false;
             }
@@ -140,7 +140,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 // Then we enumerate all the edges of the loop.
                 // Each edge is a curve, whose line end points are what we want to establish the crop shape.
                 int count = 0;
-                foreach (Curve curve in springView.GetCropRegionShapeManager().GetCropShape()[0])
+                foreach (Curve curve in selectedViewPlan.GetCropRegionShapeManager().GetCropShape()[0])
                 {
                     
                     XYZ startPt = curve.GetEndPoint(0);
@@ -251,7 +251,7 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 // SWAP VIEW
                 using Transaction swapView = new (doc);
                 swapView.Start("Swap placed view");
-                ElementId viewportId = ElementId.Parse(thisView.SourceViewportId.ToString());
+                ElementId viewportId = ElementId.Parse(thisView.SourceViewportId);
                 Viewport viewport = (Viewport)doc.GetElement(viewportId);
                 // The box minimum is saved before the swap, because a viewport resizes to fit its
                 // new view.
@@ -360,11 +360,11 @@ public class CreateParentViewCommandLegacy : IExternalCommand
                 new ParameterValueProvider(new ElementId(BuiltInParameter.ID_PARAM)),
                 new FilterNumericEquals(), viewPlan.Id));
 
-        ElementId eidOfViewWhoseCropBoxOwnsViewPlan = new FilteredElementCollector(targetDoc)
+        ElementId cropBoxId = new FilteredElementCollector(targetDoc)
             .WherePasses(elementFilter).ToElementIds()
             .FirstOrDefault(eid => eid.ToString() != viewPlan.Id.ToString());
 
         // When nothing but the view matches, the id is null and the rotation above fails.
-        return targetDoc.GetElement(eidOfViewWhoseCropBoxOwnsViewPlan);
+        return targetDoc.GetElement(cropBoxId);
     }
 }
