@@ -73,7 +73,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         // pull data
         foreach (var childId in request.GetChildIds())
         {
-            var v = new CreateParentViewSourceView()
+            var sourceView = new CreateParentViewSourceView()
             {
                 SourceViewPlanElementId = childId,
                 SourceDataCopyComplete = false
@@ -86,7 +86,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             var revitView = (ViewPlan)doc.GetElement(viewId);
 
             // Create SourceViewPlan
-            var vp = new SourceViewPlan()
+            var sourceViewPlan = new SourceViewPlan()
             {
                 ElementId = revitView.Id.ToString(),
                 LevelId = revitView.GenLevel.Id.ToString(),
@@ -123,59 +123,59 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             // whether the sheet swap runs.
             if (vport != null)
             {
-                v.SourceViewportId = vport.Id.ToString();
-                v.SourceViewSheetElementId = vport.SheetId.ToString();
+                sourceView.SourceViewportId = vport.Id.ToString();
+                sourceView.SourceViewSheetElementId = vport.SheetId.ToString();
 
                 var viewportType = doc.GetElement(vport.GetTypeId());
-                vp.ViewportTypeName = viewportType.Name;
-                vp.ViewportTypeId = viewportType.Id.ToString();
+                sourceViewPlan.ViewportTypeName = viewportType.Name;
+                sourceViewPlan.ViewportTypeId = viewportType.Id.ToString();
 
                 var vPoint = vport.GetBoxCenter();
-                vp.ViewportCenter = vPoint;
+                sourceViewPlan.ViewportCenter = vPoint;
 
                 var vOutline = vport.GetBoxOutline();
-                vp.ViewportOutlineMax = vOutline.MaximumPoint;
-                vp.ViewportOutlineMin = vOutline.MinimumPoint;
+                sourceViewPlan.ViewportOutlineMax = vOutline.MaximumPoint;
+                sourceViewPlan.ViewportOutlineMin = vOutline.MinimumPoint;
 
                 
-                v.LabelOffset = vport.LabelOffset;
-                v.LabelLineLength = vport.LabelLineLength;
+                sourceView.LabelOffset = vport.LabelOffset;
+                sourceView.LabelLineLength = vport.LabelLineLength;
 
                 // GetLabelOutline can throw InternalException, which is treated the same as an
                 // empty label.
                 try
                 {
-                    vp.ViewportLabelIsEmpty = true;
-                    vp.ViewportLabelOutlineMax = null;
-                    vp.ViewportLabelOutlineMin = null;
+                    sourceViewPlan.ViewportLabelIsEmpty = true;
+                    sourceViewPlan.ViewportLabelOutlineMax = null;
+                    sourceViewPlan.ViewportLabelOutlineMin = null;
 
                     var vpLabelOutline = vport.GetLabelOutline();
                     if (!vpLabelOutline.IsEmpty)
                     {
-                        vp.ViewportLabelIsEmpty = false;
-                        vp.ViewportLabelOutlineMax = vpLabelOutline.MaximumPoint;
-                        vp.ViewportLabelOutlineMin = vpLabelOutline.MinimumPoint;
+                        sourceViewPlan.ViewportLabelIsEmpty = false;
+                        sourceViewPlan.ViewportLabelOutlineMax = vpLabelOutline.MaximumPoint;
+                        sourceViewPlan.ViewportLabelOutlineMin = vpLabelOutline.MinimumPoint;
                     }
                 }
                 catch ( Autodesk.Revit.Exceptions.InternalException)
                 { 
-                    vp.ViewportLabelIsEmpty = true;
-                    vp.ViewportLabelOutlineMax = null;
-                    vp.ViewportLabelOutlineMin = null;
+                    sourceViewPlan.ViewportLabelIsEmpty = true;
+                    sourceViewPlan.ViewportLabelOutlineMax = null;
+                    sourceViewPlan.ViewportLabelOutlineMin = null;
                 }
             }
 
             // get level
-            vp.LevelName = revitView.GenLevel.Name;
+            sourceViewPlan.LevelName = revitView.GenLevel.Name;
 
             // get crop shape
             if (revitView.GetCropRegionShapeManager().GetCropShape().Count == 0)
             {
-                vp.CropRegionShapeIsSet = false;
+                sourceViewPlan.CropRegionShapeIsSet = false;
             }
             else
             {
-                vp.CropRegionShapeIsSet = true;
+                sourceViewPlan.CropRegionShapeIsSet = true;
 
                 int i = 0;
                 // Only the first curve loop of the crop shape is recorded; Order keeps the curve
@@ -191,15 +191,15 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
                         Order = i
                     };
 
-                    vp.CropShapeLines.Add(lineObj);
+                    sourceViewPlan.CropShapeLines.Add(lineObj);
                     i++;
                 }
             }
             
-            vp.DownloadComplete = true;
-            v.SourceViewPlanData = vp;
-            v.SourceDataCopyComplete = true;
-            op.SourceViews.Add(v);
+            sourceViewPlan.DownloadComplete = true;
+            sourceView.SourceViewPlanData = sourceViewPlan;
+            sourceView.SourceDataCopyComplete = true;
+            op.SourceViews.Add(sourceView);
         }
 
         // calculate range
@@ -219,23 +219,22 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         var y2 = maxY < minY ? maxY : minY;
 
         // add breathing room
-        var xWidth = y1 - y2;
-        // Names are crossed: xWidth is the Y span and yWidth is the X span. Each side grows by 5%
-        // of its own axis span, e.g. a 100 ft X span becomes 110 ft.
-        var yWidth = x1 - x2;
+        var ySpan = y1 - y2;
+        // Each side grows by 5% of its own axis span, e.g. a 100 ft X span becomes 110 ft.
+        var xSpan = x1 - x2;
 
-        y1 = y1 + xWidth * 0.05;
-        y2 = y2 - xWidth * 0.05;
-        x1 = x1 + yWidth * 0.05;
-        x2 = x2 - yWidth * 0.05;
+        y1 = y1 + ySpan * 0.05;
+        y2 = y2 - ySpan * 0.05;
+        x1 = x1 + xSpan * 0.05;
+        x2 = x2 - xSpan * 0.05;
 
 
         // create parent view
         var firstViewId = ElementId.Parse(request.FirstItem.Id);
         var originalView = (ViewPlan)doc.GetElement(firstViewId);
 
-        using var t1 = new Transaction(doc);
-        t1.Start("Create parent view");
+        using var createParentTxn = new Transaction(doc);
+        createParentTxn.Start("Create parent view");
         // The parent is a plain duplicate of the first requested view, so it inherits that view's
         // type and level.
         var duplicatedParent = originalView.Duplicate(ViewDuplicateOption.Duplicate);
@@ -249,7 +248,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         newCropBox.Min = new XYZ(x2, y2, originalView.CropBox.Min.Z);
         newCropBox.Enabled = true;
         parentViewPlan.CropBox = newCropBox;
-        t1.Commit();
+        createParentTxn.Commit();
 
         var parentViewResponseObj = new ViewDataLite()
         {
@@ -265,11 +264,11 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         {
             // A separate transaction per child keeps each committed new view available to the
             // sheet swap that follows.
-            using var t2 = new Transaction(doc);
-            t2.Start("Create Dependent View");
+            using var createChildTxn = new Transaction(doc);
+            createChildTxn.Start("Create Dependent View");
 
             var duplicatedChild = CreateView(doc, viewProps, parentViewPlan);
-            t2.Commit();
+            createChildTxn.Commit();
 
             var viewDataObj = new ViewDataLite()
             {
@@ -282,26 +281,26 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
             //swap if needed
             if (viewProps.SourceViewSheetElementId != null)
             {
-                using var t3 = new Transaction(doc);
-                t3.Start("Swap placed view");
-                var vpIdParsed = ElementId.Parse(viewProps.SourceViewportId.ToString());
+                using var swapViewTxn = new Transaction(doc);
+                swapViewTxn.Start("Swap placed view");
+                var vpIdParsed = ElementId.Parse(viewProps.SourceViewportId);
                 var viewPort = (Viewport)doc.GetElement(vpIdParsed);
                 // The box position is read before the swap because the viewport box changes size
                 // when the new view is assigned.
                 var oldBoundOutline = viewPort.GetBoxOutline().MinimumPoint;
                 viewPort.ViewId = duplicatedChild.Id;
-                t3.Commit();
+                swapViewTxn.Commit();
 
                 // The new box is read after the swap commits so it reflects the regenerated
                 // viewport. The label is then shifted by the box movement, which keeps it in the
                 // same place on the sheet.
-                using var t4 = new Transaction(doc);
-                t4.Start("Alter Label Position");
+                using var labelTxn = new Transaction(doc);
+                labelTxn.Start("Alter Label Position");
                 var newBoundOutline = viewPort.GetBoxOutline().MinimumPoint;
                 var offset = oldBoundOutline - newBoundOutline;
                 viewPort.LabelLineLength = viewProps.LabelLineLength;
                 viewPort.LabelOffset = viewProps.LabelOffset + offset;
-                t4.Commit();
+                labelTxn.Commit();
 
                 viewDataObj.PlacedOnSheet = true;
 
@@ -327,7 +326,7 @@ public class  RunCreateParentViewEventHandler : IWrappedExternalEvent, IExternal
         var sourceProps = viewProps.SourceViewPlanData;
 
         var newViewName = sourceProps.Name;
-        var viewIdParsed = ElementId.Parse(sourceProps.ElementId.ToString());
+        var viewIdParsed = ElementId.Parse(sourceProps.ElementId);
         var originalViewPlan = (ViewPlan) doc.GetElement(viewIdParsed);
 
         var utcTime = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
