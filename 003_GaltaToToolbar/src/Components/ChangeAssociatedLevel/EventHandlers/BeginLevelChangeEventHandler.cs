@@ -147,13 +147,13 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
                     XYZ center = 0.5 * (newSourceView.CropBox.Max + newSourceView.CropBox.Min);
                     // The rotation axis is vertical and passes through the crop box centre, so the
                     // box turns in plan without tilting.
-                    Line historicallyCorrectLine = Line.CreateBound(
+                    Line rotationAxis = Line.CreateBound(
                         center,
                         center + XYZ.BasisZ);
 
                     Element cropBox = GetCropBox(newSourceView, doc);
                     double radians = sourceViewPlan.GetViewRotation();
-                    ElementTransformUtils.RotateElement(doc, cropBox.Id, historicallyCorrectLine, radians);
+                    ElementTransformUtils.RotateElement(doc, cropBox.Id, rotationAxis, radians);
                     // The move comes after the rotation, so the transform origin is applied to the
                     // already rotated box.
                     ElementTransformUtils.MoveElement(doc, cropBox.Id, transformOrigin);
@@ -210,7 +210,7 @@ namespace GaltaTo.Toolbar.Components.ChangeAssociatedLevel.EventHandlers
                                                           .ToString());
 
             // If no other element matches, cropBoxId is null.
-            return targetDoc.GetElement(cropBoxId) as Element;
+            return targetDoc.GetElement(cropBoxId);
         }
 
         private bool IsViewNameTaken(string name)
