@@ -90,21 +90,21 @@ public static class RefactorHelpers
 
     public static void ProcessRefactor(Document doc, RefactorRequest inputData)
     {
-        foreach (var i in inputData.RefactorItems)
+        foreach (var refactorItem in inputData.RefactorItems)
         {
-            switch (i.ItemType)
+            switch (refactorItem.ItemType)
             {
                 case RefactorType.SheetNumber:
-                    RefactorSheetNumber(doc, i);
+                    RefactorSheetNumber(doc, refactorItem);
                     break;
                 case RefactorType.ViewName:
-                    RefactorViewName(doc, i);
+                    RefactorViewName(doc, refactorItem);
                     break;
                 case RefactorType.ViewTitleOnSheet:
-                    RefactorTitleOnSheet(doc, i);
+                    RefactorTitleOnSheet(doc, refactorItem);
                     break;
                 case RefactorType.SheetName:
-                    RefactorSheetName(doc, i);
+                    RefactorSheetName(doc, refactorItem);
                     break;
             }
         }

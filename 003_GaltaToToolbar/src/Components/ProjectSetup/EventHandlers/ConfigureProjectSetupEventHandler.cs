@@ -49,26 +49,26 @@ public class ConfigureProjectSetupEventHandler : IWrappedExternalEvent, IExterna
 
         newProject.ProjectFingerprint = Hashing.GetHash(newProject.SourceRevitFile + newProject.TargetRevitFile);
 
-        foreach (var m in inputData.SelectedSheets)
+        foreach (var sheet in inputData.SelectedSheets)
         {
-            foreach (var t in inputData.SelectedTrades)
+            foreach (var trade in inputData.SelectedTrades)
             {
                 var thisSheet = new ConfigurationSheet
                 {
-                    TradeName = t.Name,
-                    Abbreviation = t.Abbreviation,
-                    FloorPlan = t.FloorPlan,
-                    FloorPlanViewTemplate = t.FloorPlanViewTemplate,
-                    HideFloorPlanViewTitle = t.HideFloorPlanViewTitle,
-                    ReflectedCeilingPlan = t.ReflectedCeilingPlan,
-                    ReflectedCeilingPlanViewTemplate = t.ReflectedCeilingPlanViewTemplate,
-                    HideReflectedCeilingPlanViewTitle = t.HideReflectedCeilingPlanViewTitle,
-                    StructuralPlan = t.StructuralPlan,
-                    StructuralPlanViewTemplate = t.StructuralPlanViewTemplate,
-                    HideStructuralPlanViewTitle = t.HideStructuralPlanViewTitle,
-                    SourceViewSheetName = m.Name,
-                    SourceViewSheetNumber = m.SheetNumber,
-                    SourceViewSheetElementId = m.ElementId
+                    TradeName = trade.Name,
+                    Abbreviation = trade.Abbreviation,
+                    FloorPlan = trade.FloorPlan,
+                    FloorPlanViewTemplate = trade.FloorPlanViewTemplate,
+                    HideFloorPlanViewTitle = trade.HideFloorPlanViewTitle,
+                    ReflectedCeilingPlan = trade.ReflectedCeilingPlan,
+                    ReflectedCeilingPlanViewTemplate = trade.ReflectedCeilingPlanViewTemplate,
+                    HideReflectedCeilingPlanViewTitle = trade.HideReflectedCeilingPlanViewTitle,
+                    StructuralPlan = trade.StructuralPlan,
+                    StructuralPlanViewTemplate = trade.StructuralPlanViewTemplate,
+                    HideStructuralPlanViewTitle = trade.HideStructuralPlanViewTitle,
+                    SourceViewSheetName = sheet.Name,
+                    SourceViewSheetNumber = sheet.SheetNumber,
+                    SourceViewSheetElementId = sheet.ElementId
                 };
 
                 newProject.ConfigurationSheets.Add(thisSheet);
