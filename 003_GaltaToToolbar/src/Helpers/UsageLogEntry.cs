@@ -23,14 +23,14 @@ public class UsageLogEntry
     /// </summary>
     public static async Task Send(ProjectSetupInstance projectSetupInstance)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         // Only a hash of the target file path is sent, never the path itself. MD5 gives 16 bytes,
         // which become a 24-character Base64 string.
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(projectSetupInstance.TargetRevitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(projectSetupInstance.TargetRevitFile));
         }
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
         // Counts distinct sheet numbers, so a sheet that appears in several setup rows counts
         // once. For example, rows for A101, A101 and A102 give 2.
         var sheetCount = projectSetupInstance.ProjectSetupSheets.Select(pss => pss.SourceViewSheet.SheetNumber).Distinct().Count();
@@ -77,13 +77,13 @@ public class UsageLogEntry
     public static async Task Send(BeginCopyFromLinkedModel beginCopyFromLinkedModel,
         ProjectSetupInstance projectSetupInstance)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(projectSetupInstance.TargetRevitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(projectSetupInstance.TargetRevitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
         var sheetCount = projectSetupInstance.ProjectSetupSheets.Select(pss => pss.SourceViewSheet.SheetNumber)
             .Distinct().Count();
         try
@@ -120,13 +120,13 @@ public class UsageLogEntry
     /// </summary>
     public static async Task SendLevelChangeLog(Level targetLevel, Level sourceLevel, string sourceViewName, string revitFile)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
 
         try
         {
@@ -165,13 +165,13 @@ public class UsageLogEntry
     /// </summary>
     public static async Task SendCreateParentViewLog(GaltaTo.Shared.Models.ParentViews.CreateParentViewRequest inputData, string revitFile)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
 
         try
         {
@@ -206,13 +206,13 @@ public class UsageLogEntry
     
     public static async Task SendImportTitleblocksLog(string revitFile)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
 
         try
         {
@@ -243,13 +243,13 @@ public class UsageLogEntry
 
     public static async Task SendRefactorNamesLog(RefactorRequest inputData, string revitFile)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
 
         try
         {
@@ -281,13 +281,13 @@ public class UsageLogEntry
 
     public static async Task SendToggleViewPlanTypeLog(View activeView, ViewType targetViewPlanType, string revitFile)
     {
-        byte[] inputBytes;
+        byte[] hashBytes;
         using (MD5 md5 = MD5.Create())
         {
-            inputBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
+            hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(revitFile));
         }
 
-        var fileHashMd5 = Convert.ToBase64String(inputBytes);
+        var fileHashMd5 = Convert.ToBase64String(hashBytes);
 
         try
         {
