@@ -77,8 +77,7 @@ public class EventRouter
             {
                 System.Console.WriteLine("Received POST request");
                 //set in object from inbound request
-                var inData = ctx.Request.DataAsString;
-                thisEvent.Input = inData;
+                thisEvent.Input = ctx.Request.DataAsString;
             }
 
             thisEvent.ExternalEventInstance.Raise();

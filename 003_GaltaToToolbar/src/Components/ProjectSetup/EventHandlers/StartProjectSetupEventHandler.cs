@@ -78,7 +78,7 @@ public class StartProjectSetupEventHandler: IWrappedExternalEvent
 
             using var transGetOrCreateBlankViewPlanTemplate = new Transaction(targetDoc);
             transGetOrCreateBlankViewPlanTemplate.Start("Create duplicate view templates");
-            var templ = setup.GetOrCreateBlankViewPlanTemplate();
+            setup.GetOrCreateBlankViewPlanTemplate();
             transGetOrCreateBlankViewPlanTemplate.Commit();
 
             using var transCreateViewFamilyTypes = new Transaction(targetDoc);

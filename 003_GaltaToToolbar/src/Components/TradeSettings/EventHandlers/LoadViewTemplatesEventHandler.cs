@@ -52,8 +52,7 @@ public class LoadViewTemplatesEventHandler : IWrappedExternalEvent, IExternalEve
                     ViewType = v.ViewType.ToString()
                 })
                 .ToList();
-            var responseJson = JsonSerializer.Serialize(templates);
-            Output = responseJson;
+            Output = JsonSerializer.Serialize(templates);
         }
         finally
         {
