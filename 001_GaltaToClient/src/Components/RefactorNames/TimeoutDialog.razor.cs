@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 
@@ -18,34 +19,34 @@ namespace GaltaTo.Client.Components.RefactorNames
         /// </summary>
         [CascadingParameter] private IMudDialogInstance MudDialog { get; set; }
 
-        protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            __builder.OpenComponent<MudDialog>(0);
-            __builder.AddAttribute(1, "DialogContent", (RenderFragment)(__builder2 =>
+            builder.OpenComponent<MudDialog>(0);
+            builder.AddAttribute(1, "DialogContent", (RenderFragment)(content =>
             {
-                __builder2.OpenComponent<MudStack>(2);
-                __builder2.AddAttribute(3, "ChildContent", (RenderFragment)(__builder3 =>
+                content.OpenComponent<MudStack>(2);
+                content.AddAttribute(3, "ChildContent", (RenderFragment)(stack =>
                 {
-                    __builder3.OpenComponent<MudText>(4);
-                    __builder3.AddComponentParameter(5, "Typo", (object)Typo.h5);
-                    __builder3.AddAttribute(6, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddContent(7, "Error: Timeout")));
-                    __builder3.CloseComponent();
-                    __builder3.AddMarkupContent(8, "\r\n            ");
-                    __builder3.OpenComponent<MudText>(9);
-                    __builder3.AddAttribute(10, "ChildContent", (RenderFragment)(__builder4 => __builder4.AddMarkupContent(11, "\r\n                Name data may be out of sync.\r\n            ")));
-                    __builder3.CloseComponent();
+                    stack.OpenComponent<MudText>(4);
+                    stack.AddComponentParameter(5, "Typo", Typo.h5);
+                    stack.AddAttribute(6, "ChildContent", (RenderFragment)(text => text.AddContent(7, "Error: Timeout")));
+                    stack.CloseComponent();
+                    stack.AddMarkupContent(8, "\r\n            ");
+                    stack.OpenComponent<MudText>(9);
+                    stack.AddAttribute(10, "ChildContent", (RenderFragment)(text => text.AddMarkupContent(11, "\r\n                Name data may be out of sync.\r\n            ")));
+                    stack.CloseComponent();
                 }));
-                __builder2.CloseComponent();
+                content.CloseComponent();
             }));
-            __builder.AddAttribute(12, "DialogActions", (RenderFragment)(__builder2 =>
+            builder.AddAttribute(12, "DialogActions", (RenderFragment)(actions =>
             {
-                __builder2.OpenComponent<MudButton>(13);
-                __builder2.AddComponentParameter(14, "Color", (object)Color.Primary);
-                __builder2.AddComponentParameter(15, "OnClick", (object)EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(CloseApp)));
-                __builder2.AddAttribute(16, "ChildContent", (RenderFragment)(__builder3 => __builder3.AddContent(17, "Close Window")));
-                __builder2.CloseComponent();
+                actions.OpenComponent<MudButton>(13);
+                actions.AddComponentParameter(14, "Color", Color.Primary);
+                actions.AddComponentParameter(15, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseApp));
+                actions.AddAttribute(16, "ChildContent", (RenderFragment)(button => button.AddContent(17, "Close Window")));
+                actions.CloseComponent();
             }));
-            __builder.CloseComponent();
+            builder.CloseComponent();
         }
 
         /// <summary>
