@@ -767,11 +767,11 @@ public class Main : ComponentBase
 
             // IndexOf gives -1 if the anchor is not in this list, for example after the model
             // changed; the range then starts at the first row.
-            int start = sheets.IndexOf(_lastSelectedSheet);
-            int end = sheets.IndexOf(item);
+            int lastSelectedIndex = sheets.IndexOf(_lastSelectedSheet);
+            int currentSelectedIndex = sheets.IndexOf(item);
 
             // A Shift click on the anchor itself toggles it instead of selecting a one-row range.
-            if (end == start)
+            if (currentSelectedIndex == lastSelectedIndex)
             {
                 item.IsSelected = !item.IsSelected;
                 _lastSelectedSheet = item;
@@ -779,26 +779,26 @@ public class Main : ComponentBase
                 return;
             }
 
-            int ii = 0;
-            int ll = 0;
+            int start = 0;
+            int end = 0;
 
-            if (start < end)
+            if (lastSelectedIndex < currentSelectedIndex)
             {
-                ii = start;
-                ll = end;
+                start = lastSelectedIndex;
+                end = currentSelectedIndex;
             }
 
-            if (end < start)
+            if (currentSelectedIndex < lastSelectedIndex)
             {
-                ii = end;
-                ll = start;
+                start = currentSelectedIndex;
+                end = lastSelectedIndex;
             }
 
             // The range is inclusive at both ends and only adds selections. For example, an anchor
             // at 5 and a click at 2 select rows 2 through 5 and leave others as they were.
-            for (int jj = Math.Max(ii, 0); jj <= ll; jj++)
+            for (int i = Math.Max(start, 0); i <= end; i++)
             {
-                sheets[jj].IsSelected = true;
+                sheets[i].IsSelected = true;
             }
 
             _lastSelectedSheet = item;
@@ -859,10 +859,10 @@ public class Main : ComponentBase
 
             // A new trade setting set rebuilds Trades, so an old anchor gives -1 here and the
             // range starts at the first row.
-            int start = Trades.IndexOf(_lastSelectedTrade);
-            int end = Trades.IndexOf(item);
+            int lastSelectedIndex = Trades.IndexOf(_lastSelectedTrade);
+            int currentSelectedIndex = Trades.IndexOf(item);
 
-            if (end == start)
+            if (currentSelectedIndex == lastSelectedIndex)
             {
                 item.IsSelected = !item.IsSelected;
                 _lastSelectedTrade = item;
@@ -870,26 +870,26 @@ public class Main : ComponentBase
                 return;
             }
 
-            int ii = 0;
-            int ll = 0;
+            int start = 0;
+            int end = 0;
 
-            if (start < end)
+            if (lastSelectedIndex < currentSelectedIndex)
             {
-                ii = start;
-                ll = end;
+                start = lastSelectedIndex;
+                end = currentSelectedIndex;
             }
 
-            if (end < start)
+            if (currentSelectedIndex < lastSelectedIndex)
             {
-                ii = end;
-                ll = start;
+                start = currentSelectedIndex;
+                end = lastSelectedIndex;
             }
 
             // This selects every trade between the anchor and the clicked row, both included,
             // leaving others untouched.
-            for (int jj = Math.Max(ii, 0); jj <= ll; jj++)
+            for (int i = Math.Max(start, 0); i <= end; i++)
             {
-                Trades[jj].IsSelected = true;
+                Trades[i].IsSelected = true;
             }
 
             _lastSelectedTrade = item;
