@@ -613,7 +613,7 @@ public class Main : ComponentBase, IDisposable
             FullScreen = false,
             FullWidth = false,
         };
-        var dialog = await DialogService.ShowAsync<TimeoutDialog>("Error: Timeout", options);
+        await DialogService.ShowAsync<TimeoutDialog>("Error: Timeout", options);
     }
 
     private void SearchTextChanged(string value)
@@ -668,8 +668,7 @@ public class Main : ComponentBase, IDisposable
 
         // ToList copies the list but not the items. Flags set below, such as IsSelected and the
         // highlight text, change the same objects that _refactorData holds.
-        var refactorListFull = _refactorData.RefactorableItems.ToList();
-        var refactorList = refactorListFull;
+        var refactorList = _refactorData.RefactorableItems.ToList();
 
         // Clears the preview fields on every item, including ones filtered out below, so no old
         // highlight survives a change to the search text.
@@ -826,12 +825,11 @@ public class Main : ComponentBase, IDisposable
 
     public void HandleRowClick(TableRowClickEventArgs<RefactorableItem> args)
     {
-        var e = args;
-        var currentItem = e.Item;
+        var currentItem = args.Item;
 
         // Ctrl is checked before Shift, so Ctrl+Shift behaves like Ctrl.
-        bool multiSelect = e.MouseEventArgs.CtrlKey;
-        bool rangeSelect = e.MouseEventArgs.ShiftKey;
+        bool multiSelect = args.MouseEventArgs.CtrlKey;
+        bool rangeSelect = args.MouseEventArgs.ShiftKey;
 
         // The plain click also sets the anchor that a later Shift+click measures from.
         if (!multiSelect && !rangeSelect) // only clicking, select this one, deselect the rest
