@@ -821,7 +821,7 @@ public class Main : ComponentBase, IDisposable
         DotNetRef?.Dispose();
     }
 
-    private bool OneItemSelected => _filteredResults.Any(r => r.IsSelected);
+    private bool AnyItemSelected => _filteredResults.Any(r => r.IsSelected);
 
     public void HandleRowClick(TableRowClickEventArgs<RefactorableItem> args)
     {
@@ -855,7 +855,7 @@ public class Main : ComponentBase, IDisposable
         }
 
         // Shift with nothing selected has no range to extend, so it acts like a single toggle.
-        if (!OneItemSelected) // holding shift with nothing selected, toggle this one
+        if (!AnyItemSelected) // holding shift with nothing selected, toggle this one
         {
             currentItem.IsSelected = !currentItem.IsSelected;
             if (currentItem.IsSelected)
@@ -865,7 +865,7 @@ public class Main : ComponentBase, IDisposable
             return;
         }
 
-        if (OneItemSelected && rangeSelect)
+        if (AnyItemSelected && rangeSelect)
         {
             // check if _lastItemSelected is not null
             if (_lastItemSelected is null)
