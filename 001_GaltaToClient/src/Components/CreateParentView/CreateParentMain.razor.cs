@@ -52,7 +52,7 @@ public partial class CreateParentMain : ComponentBase
     private SearchResultItem _firstSelected { get; set; }
 
 
-    private async Task MakeSelection(SearchResultItem selectdItem)
+    private async Task MakeSelection(SearchResultItem selectedItem)
     {
 
         // Row clicks are ignored while a parent view is being created.
@@ -65,12 +65,12 @@ public partial class CreateParentMain : ComponentBase
         // sent separately as FirstItem, so it never appears in AdditionalChildViews.
         if (_firstSelected == null)
         {
-            _firstSelected = selectdItem;
+            _firstSelected = selectedItem;
             await _mudDataGrid.ReloadServerData();
             return;
         }
 
-        selectdItem.IsSelected = !selectdItem.IsSelected;
+        selectedItem.IsSelected = !selectedItem.IsSelected;
 
         string htmlText = "";
         foreach (var item in _searchResultResponse.Items.Where(x => x.IsSelected))
