@@ -211,8 +211,7 @@ public class Main : ComponentBase
         if(files.Count == 0)
             return;
 
-        var file = files[0];
-        _uploadFile = file;
+        _uploadFile = files[0];
 
         try
         {
