@@ -289,11 +289,11 @@ namespace GaltaTo.Client.Components.TradeSettings
             builder.AddComponentParameter(10, "MultiSelection", false);
             builder.AddComponentParameter(11, "SelectOnRowClick", false);
             builder.AddComponentParameter(12, "CanCancelEdit", false);
-            builder.AddComponentParameter(13, "CanceledEditingItem", EventCallback.Factory.Create<TradeSetting>(this, (Action<TradeSetting>)CanceledEdit));
+            builder.AddComponentParameter(13, "CanceledEditingItem", EventCallback.Factory.Create<TradeSetting>(this, CanceledEdit));
             builder.AddComponentParameter(14, "CommittedItemChanges", EventCallback.Factory.Create<TradeSetting>(this, CommitChanges));
             // Items is the selected set's own list, so grid edits change that object in place.
             // CommitChanges then saves the whole set.
-            builder.AddComponentParameter(15, "Items", (IEnumerable<TradeSetting>)_selectedTradeSettingSet?.TradeSettings);
+            builder.AddComponentParameter(15, "Items", _selectedTradeSettingSet?.TradeSettings);
             builder.AddComponentParameter(16, "Height", "calc(100vh - 250px)");
             builder.AddComponentParameter(17, "Style", "max-width: calc(100vw - 25px);");
             builder.AddAttribute(18, "Columns", (RenderFragment)RenderColumns);
